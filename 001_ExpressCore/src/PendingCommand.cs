@@ -1,9 +1,7 @@
-using BACnet;
 using RedefineImpossible;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using static Express_Core.Models.Rule;
 
 namespace Express_Core
 {

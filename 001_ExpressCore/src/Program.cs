@@ -1,4 +1,3 @@
-using Express_Core.Classes.General;
 using Express_Core.DataAccess;
 using Express_Core.Models;
 using Microsoft.AspNetCore.Hosting;

@@ -1,4 +1,3 @@
-using BACnet;
 using RedefineImpossible;
 using System;
 using System.Collections.Generic;
@@ -44,7 +43,7 @@ namespace Express_Core
         }
 
         [DBMethod("RuleActionResult_ClearMessagesBySentToDeviceID")]
-        [DBMethodBody(DBMS.MySQL, @"UPDATE dbo.[RuleActionResult] SET [Delivered] = 1, [Status] = 'Cancelled' WHERE SentToDeviceID = @SensorID AND (Delivered IS NULL OR Delivered = 0);")]
+        [DBMethodBody(DBMS.MySQL, @"UPDATE RuleActionResult SET Delivered = 1, Status = 'Cancelled' WHERE SentToDeviceID = @SensorID AND (Delivered IS NULL OR Delivered = 0);")]
         internal class RuleActionResult_ClearMessagesBySentToDeviceID : BaseDBMethod
         {
             [DBMethodParam("SensorID", typeof(long))]

@@ -1,4 +1,3 @@
-using BACnet;
 using RedefineImpossible;
 using System.Collections.Generic;
 

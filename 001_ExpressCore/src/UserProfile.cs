@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Security.Claims;
 
-using BACnet;
 using RedefineImpossible;
 
 namespace Express_Core

@@ -12,6 +12,7 @@ namespace Express_Core
         Wit_2 = 2,
         Wit_Industrial = 3,
         WIFI_Wit = 4,
-        Wit_XL = 5
+        Wit_XL = 5,
+        LTE = 6
     }
 }

@@ -5,7 +5,7 @@ using Express_Core;
 using Express_Core.Controllers;
 using Express_Core.Models;
 using Express_Core_Interfaces;
-using Express_Core_Interfaces.Interfaces;
+using static Express_Core_Interfaces.Interfaces;
 using RedefineImpossible;
 
 namespace Express_Core_Rules

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Express_Core;
 using Express_Core.Models;
 using Express_Core_Interfaces;
-using Express_Core_Interfaces.Interfaces;
+using static Express_Core_Interfaces.Interfaces;
 using RedefineImpossible;
 using Newtonsoft.Json;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using Express_Core;
 using Express_Core.Models;
 using Express_Core_Interfaces;
-using Express_Core_Interfaces.Interfaces;
+using static Express_Core_Interfaces.Interfaces;
 using RedefineImpossible;
 using System.Net;
 using System.Net.Mail;

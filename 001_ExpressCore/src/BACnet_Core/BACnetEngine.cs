@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Express_Core_Interfaces;
-using Belvador.Mine;
+using Monnit.Mine;
 using System.IO.BACnet;
 using BACnet_Core.Models;
 using RedefineImpossible;
+using Express_Core;
+using BaCSharp;
 
 namespace BACnet_Core
 {

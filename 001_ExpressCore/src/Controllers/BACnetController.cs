@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Newtonsoft.Json;
-using BACnet;
 using static System.IO.File;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Http;
@@ -64,6 +63,10 @@ namespace Express_Core.Controllers
             {
                 State = "False";
             }
+            BACnetConfig.SetAppSettings("BACnet", Level);
+            BACnetConfig.SetAppSettings("BatteryLevel", Battery);
+            BACnetConfig.SetAppSettings("SignalStrength", Signal);
+            BACnetConfig.SetAppSettings("State", State);
             // A relative "Index" resolves against the current request path rather than through
             // routing.
             return Redirect("Index");            

@@ -115,7 +115,7 @@ namespace Express_Core.Controllers
 		}
 
 		[HttpPost, Authorize]
-		public ActionResult ManualAddSensor(Sensor sensor, FormCollection collection)
+		public ActionResult ManualAddSensor(Sensor sensor, IFormCollection collection)
         {
 			if (ModelState.IsValid)
 			{

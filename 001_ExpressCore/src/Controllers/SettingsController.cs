@@ -9,7 +9,7 @@ using Express_Core.Models;
 using System.Data;
 using Express_Core_Interfaces;
 using Microsoft.Extensions.Configuration;
-using Express_Core_Interfaces.Interfaces;
+using static Express_Core_Interfaces.Interfaces;
 using Newtonsoft.Json;
 
 namespace Express_Core.Controllers

@@ -591,7 +591,7 @@ namespace Express_Core.Models
 
 				DELETE FROM DataMessage 
 				WHERE SensorID = @SensorID 
-				AND MessageDate < (SELECT Min(MessageDate) FROM (SELECT MessageDate FROM DataMessage WHERE SensorID = @SensorID ORDER BY MessageDate DESC limit 5000));				
+				AND MessageDate < (SELECT Min(MessageDate) FROM (SELECT MessageDate FROM DataMessage WHERE SensorID = @SensorID ORDER BY MessageDate DESC limit 5000) AS t);				
 		")]
         [DBMethod("DataMessage_Insert")]
         class Insert : BaseDBMethod

@@ -8,8 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using BaseApplication;
 using RedefineImpossible;
-using RedefineImpossible.Mine;
-using Belvador.Mine;
+using Monnit.Mine;
 using Newtonsoft.Json;
 
 namespace Express_Core.Models
@@ -17,7 +16,7 @@ namespace Express_Core.Models
     [DBClass("Gateway")]
     public class Gateway : BaseDBObject, INotifyPropertyChanged
     {
-        public Belvador.Mine.Gateway MineGateway;
+        public Monnit.Mine.Gateway MineGateway;
 
         /// <summary>
         /// Builds a placeholder device object so that every property that reads through MineGateway
@@ -25,7 +24,7 @@ namespace Express_Core.Models
         /// </summary>
         public Gateway()
         {
-            MineGateway = new Belvador.Mine.Gateway(0, eGatewayType.Gateway3510, "0.0.0.0", "0.0.0.0", "staging.gateway-host.example", 3000);
+            MineGateway = new Monnit.Mine.Gateway(0, eGatewayType.Gateway3510, "0.0.0.0", "0.0.0.0", "staging.gateway-host.example", 3000);
         }
 
         /// <summary>
@@ -33,7 +32,7 @@ namespace Express_Core.Models
         /// the wrapped settings come from mineGateway while the row-only fields come from the
         /// database. If no row exists, Load returns null and the assignment throws.
         /// </summary>
-        public static Gateway Create(Belvador.Mine.Gateway mineGateway)
+        public static Gateway Create(Monnit.Mine.Gateway mineGateway)
         {
             Gateway gateway = Gateway.Load((long)mineGateway.GatewayID);
             gateway.MineGateway = mineGateway;
@@ -2327,7 +2326,7 @@ namespace Express_Core.Models
         /// Mark the gateway settings as "unchanged" or "clean" so that 
         /// working changes are tracked against this settings entry
         /// </summary>
-        public void MarkClean(bool autoSave)
+        public void MarkClean(bool autoSave = false)
         {
             // Clearing the flag on its own does not persist it. Pass autoSave to save immediately.
             IsDirty = false;

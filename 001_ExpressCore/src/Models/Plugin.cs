@@ -161,7 +161,7 @@ namespace Express_Core.Models
 				}
 				catch (Exception ex)
 				{
-					Express_Core.Extention.ExtentionMethods.Log(ex, "Plugin.StartServer Failed");
+					Express_Core.ExtentionMethods.Log(ex, "Plugin.StartServer Failed");
 				}
 			}
 		}
@@ -178,7 +178,7 @@ namespace Express_Core.Models
 				}
 				catch (Exception ex)
 				{
-					Express_Core.Extention.ExtentionMethods.Log(ex, "Plugin.StopServer Failed");
+					Express_Core.ExtentionMethods.Log(ex, "Plugin.StopServer Failed");
 				}
 			}
 		}

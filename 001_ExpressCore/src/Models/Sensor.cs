@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.ComponentModel;
-using Belvador.Mine;
+using Monnit.Mine;
 using BaseApplication;
 using RedefineImpossible;
 
@@ -13,18 +13,18 @@ namespace Express_Core.Models
     public class Sensor : BaseDBObject, ISensor, INotifyPropertyChanged, ISuppressPropertyChanged, Express_Core_Interfaces.IPluginSensor
     {
 
-        public Belvador.Mine.Sensor MineSensor;
+        public Monnit.Mine.Sensor MineSensor;
         public Sensor()
         {
             // Placeholder radio object so the delegating properties work before any data is bound.
-            MineSensor = new Belvador.Mine.Sensor(0, eSensorApplication.GenericGateway, "0.0.0.0", "GEN2");
+            MineSensor = new Monnit.Mine.Sensor(0, eSensorApplication.GenericGateway, "0.0.0.0", "GEN2");
         }
 
         /// <summary>
         /// The record is loaded by ID and the given radio object is attached. An unknown ID makes
         /// Load return null, and this then throws.
         /// </summary>
-        public static Sensor Create(Belvador.Mine.Sensor mineSensor)
+        public static Sensor Create(Monnit.Mine.Sensor mineSensor)
         {
             var returnValue = Load(mineSensor.SensorID);
             returnValue.MineSensor = mineSensor;
@@ -1699,7 +1699,7 @@ namespace Express_Core.Models
         /// Clears every dirty flag and the pending command. When events are enabled, this clearing
         /// still raises change notifications.
         /// </summary>
-        public void MarkClean(bool autoSave)
+        public void MarkClean(bool autoSave = false)
         {
             GeneralConfigDirty = false;
             GeneralConfig2Dirty = false;

@@ -1,0 +1,319 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Express_Core.Models;
+using Xunit;
+
+namespace Express_Core.Tests
+{
+    /// <summary>
+    /// The start, account, settings and plug-in pages, used through the in-process host as a person uses them in a browser.
+    /// </summary>
+    public class WebPagesTests
+    {
+        private static string Location(HttpResponseMessage response)
+        {
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            return response.Headers.Location.OriginalString;
+        }
+
+        private static async Task<WebApp> SignedIn()
+        {
+            var app = new WebApp();
+            await app.SignInAsAdmin();
+            return app;
+        }
+
+        private static async Task<string> IdOnSettingsPage(WebApp app)
+        {
+            return Regex.Match(await app.GetString("/Account/Settings"), "name=\"id\" value=\"(\\d+)\"").Groups[1].Value;
+        }
+
+        private static string FirstAdminUrl(string email, string password)
+        {
+            return "/Account/CreateUserProfile?email=" + WebUtility.UrlEncode(email) + "&password=" + WebUtility.UrlEncode(password);
+        }
+
+        [Fact]
+        public async Task ProgramStartsAndSendsSignedOutVisitorsToLogin()
+        {
+            using var app = new WebApp();
+            Assert.Equal("Active", await app.GetString("/Home/ExpressCoreActive"));
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/")));
+            string login = await app.GetString("/Account/Login");
+            Assert.Contains("name=\"password\"", login);
+            Assert.Contains("Create the first administrator", login);
+        }
+
+        [Fact]
+        public async Task FirstAdminIsCreatedOnlyOnceAndOnlyWithValidInput()
+        {
+            using var app = new WebApp();
+            Assert.Equal("Invalid email", await app.GetString(FirstAdminUrl("not-an-email", WebApp.AdminPassword)));
+            Assert.Equal("Password must be at least 8 characters.", await app.GetString(FirstAdminUrl(WebApp.AdminEmail, "short7!")));
+            Assert.Equal("Success", await app.GetString(FirstAdminUrl(WebApp.AdminEmail, WebApp.AdminPassword)));
+            Assert.Equal("Initial user already created", await app.GetString(FirstAdminUrl("second@example.com", WebApp.AdminPassword)));
+            Assert.True(UserProfile.FindEmail(WebApp.AdminEmail).IsAdmin);
+            Assert.DoesNotContain("Create the first administrator", await app.GetString("/Account/Login"));
+        }
+
+        [Fact]
+        public async Task LoginChecksThePasswordAndLogoutLocksProtectedPages()
+        {
+            using var app = new WebApp();
+            await app.GetString(FirstAdminUrl(WebApp.AdminEmail, WebApp.AdminPassword));
+            Assert.Equal("Login failed", await app.PostString("/Account/Login", "email", WebApp.AdminEmail, "password", "wrong-password"));
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Account/UserList")));
+            Assert.Equal("Success", await app.PostString("/Account/Login", "email", WebApp.AdminEmail, "password", WebApp.AdminPassword));
+            string users = await app.GetString("/Account/UserList");
+            Assert.Contains(WebApp.AdminEmail, users);
+            Assert.Contains("href=\"/Settings/Index\"", users);
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Account/Logout")));
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Settings/SQLQuery")));
+        }
+
+        [Fact]
+        public async Task UsersAreCreatedEditedAndDeleted()
+        {
+            using var app = await SignedIn();
+            Assert.Equal("Success", await app.PostString("/Account/CreateUserProfile", "email", "bob@example.com", "password", "bobpassword1", "isadmin", "true"));
+            Assert.Equal("Email already registered", await app.PostString("/Account/CreateUserProfile", "email", "BOB@example.com", "password", "x", "isadmin", "true"));
+            Assert.Contains("bob@example.com", await app.GetString("/Account/UserList"));
+            string id = UserProfile.FindEmail("bob@example.com").UserID.ToString();
+            Assert.Equal("Invalid email", await app.PostString("/Account/UserEdit", "id", id, "email", "bob", "password1", "a", "password2", "a"));
+            Assert.Equal("Passwords don't match", await app.PostString("/Account/UserEdit", "id", id, "email", "bob@example.com", "password1", "a", "password2", "b"));
+            Assert.Equal("Success", await app.PostString("/Account/UserEdit", "id", id, "email", "robert@example.com", "password1", "pw123456", "password2", "pw123456"));
+            var robert = UserProfile.FindEmail("robert@example.com");
+            Assert.Equal(id, robert.UserID.ToString());
+            Assert.False(robert.IsAdmin);
+            Assert.Equal("Success", await app.GetString("/Account/DeleteUserProfile/" + id));
+            Assert.DoesNotContain("robert@example.com", await app.GetString("/Account/UserList"));
+        }
+
+        [Fact]
+        public async Task PasswordsAreChangedAndSetSecurely()
+        {
+            using var app = await SignedIn();
+            await app.PostString("/Account/CreateUserProfile", "email", "carol@example.com", "password", "carolpass1");
+            Assert.Equal("Success", await app.PostString("/Account/Login", "email", "carol@example.com", "password", "carolpass1"));
+            string id = await IdOnSettingsPage(app);
+            Assert.Equal(UserProfile.FindEmail("carol@example.com").UserID.ToString(), id);
+            Assert.Equal("Failed", await app.PostString("/Account/ChangePassword", "id", id, "newpassword", "carolpass2", "confirmpassword", "other"));
+            Assert.Contains("/Account/Logout", Location(await app.Post("/Account/ChangePassword", "id", id, "newpassword", "carolpass2", "confirmpassword", "carolpass2")));
+            await app.Client.GetAsync("/Account/Logout");
+            Assert.Equal("Login failed", await app.PostString("/Account/Login", "email", "carol@example.com", "password", "carolpass1"));
+            Assert.Equal("Success", await app.PostString("/Account/Login", "email", "carol@example.com", "password", "carolpass2"));
+            Assert.Equal("Success", await app.PostString("/Account/CreateSecurePassword", "id", id, "password", "carolpass3"));
+            Assert.Equal("Success", await app.PostString("/Account/Login", "email", "carol@example.com", "password", "carolpass3"));
+        }
+
+        [Fact]
+        public async Task SecurityAnswersLetAForgetfulUserSignIn()
+        {
+            using var app = await SignedIn();
+            string id = await IdOnSettingsPage(app);
+            Assert.Equal("Success", await app.PostString("/Account/SelectSecurityQuestionAndAnswer", "id", id, "ansID", "0",
+                "question1", "1", "question2", "2", "question3", "3", "answer1", "Rex", "answer2", "Paris", "answer3", "Oak School"));
+            await app.Client.GetAsync("/Account/Logout");
+
+            Assert.Contains("No user found", await app.PostString("/Account/ForgotPassword", "email", "nobody@example.com"));
+            string questions = await app.PostString("/Account/ForgotPassword", "email", WebApp.AdminEmail);
+            Assert.Contains(WebUtility.HtmlEncode(SecurityQuestion.Load(2).Question), questions);
+            Assert.Contains("name=\"SecurityAnswerID_3\"", questions);
+            Assert.Equal("Incorrect Answers", await app.PostString("/Account/CheckAnswer", "email", WebApp.AdminEmail,
+                "SecurityAnswerID_1", "rex", "SecurityAnswerID_2", "London", "SecurityAnswerID_3", "oak school"));
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Account/Settings")));
+            Assert.Equal("Success", await app.PostString("/Account/CheckAnswer", "email", WebApp.AdminEmail,
+                "SecurityAnswerID_1", "REX", "SecurityAnswerID_2", "paris", "SecurityAnswerID_3", "Oak School"));
+            Assert.Equal(HttpStatusCode.OK, (await app.Client.GetAsync("/Account/Settings")).StatusCode);
+        }
+
+        [Fact]
+        public async Task SmtpAndPluginSettingsAreSaved()
+        {
+            using var app = await SignedIn();
+            string[] form = { "SMTPHost", "smtp.example.com", "SMTPPort", "587", "SMTPUser", "mailer", "SMTPPassword", "secret",
+                "SMTPFromName", "Express", "SMTPFromEmail", "express@example.com", "SMTPUseSSL", "true", "EnablePlugins", "true" };
+            Assert.Equal("Index", Location(await app.Post("/Settings/SettingsEdit", form)));
+            Assert.Contains("value=\"smtp.example.com\"", await app.GetString("/Settings/Index"));
+            Assert.Equal("587", ConfigData.AppSettings("SMTPPort"));
+            Assert.Equal("true", ConfigData.AppSettings("SMTPUseSSL"));
+            Assert.Equal("true", ConfigData.AppSettings("EnablePlugins"));
+            Assert.Equal("Index", Location(await app.Post("/Settings/SettingsEdit", form[..12])));
+            Assert.Equal("false", ConfigData.AppSettings("SMTPUseSSL"));
+            Assert.Equal("false", ConfigData.AppSettings("EnablePlugins"));
+        }
+
+        [Fact]
+        public async Task SqlQueryPageAnswersEachKindOfStatement()
+        {
+            using var app = await SignedIn();
+            Assert.Contains("name=\"query\"", await app.GetString("/Settings/SQLQuery"));
+            string table = await app.PostString("/Settings/SQLQuery", "query", "SELECT KeyName, Value FROM ConfigData WHERE KeyName = 'WorkFactor'");
+            Assert.Contains("<th>KeyName</th>", table);
+            Assert.Contains("<td>100000</td>", table);
+            string[] cases =
+            {
+                "UPDATE ConfigData SET Value = Value WHERE KeyName = 'WorkFactor'", "Success",
+                "", "No query submitted",
+                "SELECT * FROM ConfigData WHERE 1 = 0", "No Data Returned",
+                "SELECT * FROM NoSuchTable", "Failed. Could not find table.",
+                "DELETE FRM ConfigData", "Failed",
+            };
+            for (int i = 0; i < cases.Length; i += 2)
+                Assert.Equal(cases[i + 1], await app.PostString("/Settings/SQLQuery", "query", cases[i]));
+        }
+
+        [Fact]
+        public async Task CertificateUploadWritesTheCertificateFiles()
+        {
+            using var app = await SignedIn();
+            string pfx = Path.Combine(ExpressUtil.RootPath, "certificate.pfx");
+            string json = Path.Combine(ExpressUtil.RootPath, "certificate.json");
+            Assert.False(File.Exists(pfx) || File.Exists(json), "certificate files already present in " + ExpressUtil.RootPath);
+            try
+            {
+                string refused = await app.PostString("/Settings/CertUpload");
+                Assert.Contains("File required", refused);
+                Assert.Contains("Password required", refused);
+                Assert.False(File.Exists(pfx));
+
+                var form = new MultipartFormDataContent();
+                form.Add(new StringContent("pfx \"pass\""), "certPassword");
+                form.Add(new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "mine.pfx");
+                string page = await (await app.Client.PostAsync("/Settings/CertUpload", form)).Content.ReadAsStringAsync();
+                Assert.Contains("Success! Restart the application", page);
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(pfx));
+                Assert.Contains("\"password\": \"pfx \\\"pass\\\"\"", File.ReadAllText(json));
+            }
+            finally
+            {
+                File.Delete(pfx);
+                File.Delete(json);
+            }
+        }
+
+        [Fact]
+        public async Task PluginsAreEditedToggledAndArchiveSettingsSaved()
+        {
+            using var app = await SignedIn();
+            Plugin original = Plugin.Load(1);
+            try
+            {
+                Assert.Contains("href=\"/Plugin/Edit/1\"", await app.GetString("/Plugin/Index"));
+                Assert.Contains("name=\"PluginID\" value=\"1\"", await app.GetString("/Plugin/Edit/1"));
+                Location(await app.Post("/Plugin/ConfigurePlugin", "PluginID", "1", "Name", "BACnet renamed", "Class", original.Class,
+                    "Path", original.Path, "Url", original.Url, "Svg", "<svg></svg>"));
+                Assert.Equal("BACnet renamed", Plugin.Load(1).Name);
+                Assert.Equal("<svg></svg>", Plugin.Load(1).Svg);
+                Assert.Equal("Success", await app.GetString("/Plugin/TogglePlugin/1?enablePlugin=" + (!original.IsActive).ToString().ToLower()));
+                Assert.Equal(!original.IsActive, Plugin.Load(1).IsActive);
+
+                ConfigData.SetAppSettings("CSVArchivePath", "");
+                Assert.Contains("name=\"CSVArchivePath\"", await app.GetString("/Plugin/ArchiveEdit"));
+                Assert.Equal("Failed", await app.PostString("/Plugin/ToggleArchive", "ArchiveIsActive", "true", "CSVArchivePath", ""));
+                Assert.Equal("Success", await app.PostString("/Plugin/ToggleArchive", "ArchiveIsActive", "true", "CSVArchivePath", "/tmp/csv"));
+                Assert.Equal("True", ConfigData.AppSettings("CSVArchiveEnabled"));
+                Assert.Equal("/tmp/csv", ConfigData.AppSettings("CSVArchivePath"));
+                Assert.Equal("Success", await app.PostString("/Plugin/ToggleArchive", "CSVArchivePath", ""));
+                Assert.Equal("False", ConfigData.AppSettings("CSVArchiveEnabled"));
+            }
+            finally
+            {
+                original.Save();
+                ConfigData.SetAppSettings("CSVArchivePath", "");
+            }
+        }
+
+        [Fact]
+        public async Task PluginPageStoredInTheDatabaseIsServed()
+        {
+            using var app = await SignedIn();
+            var view = new PluginView { PluginID = 1, Location = "/Views/Plugin/TestPage.cshtml", Content = "<p>Plug-in page @(40 + 2)</p>",
+                LastModified = DateTime.UtcNow.AddMinutes(-1), LastRequested = DateTime.UtcNow };
+            view.Save();
+            TimedCache.RemoveObject("PluginViews");
+            try
+            {
+                Assert.Contains("<p>Plug-in page 42</p>", await app.GetString("/Plugin/Pages/TestPage"));
+            }
+            finally
+            {
+                view.Delete();
+                TimedCache.RemoveObject("PluginViews");
+            }
+        }
+
+        [Fact]
+        public async Task BacnetFlagsAreShownAndSaved()
+        {
+            using var app = await SignedIn();
+            Assert.Contains("name=\"SignalStrength\"", await app.GetString("/BACnet/Index"));
+            try
+            {
+                Assert.Equal("Index", Location(await app.Post("/BACnet/ConfigEdit", "BatteryLevel", "true", "State", "on")));
+                Assert.Equal("True", BACnetConfig.FindValue("BatteryLevel"));
+                Assert.Equal("True", BACnetConfig.FindValue("State"));
+                Assert.Equal("False", BACnetConfig.FindValue("SignalStrength"));
+                Assert.Contains("name=\"BatteryLevel\" value=\"true\" checked", await app.GetString("/BACnet/Index"));
+            }
+            finally
+            {
+                await app.Post("/BACnet/ConfigEdit");
+            }
+            Assert.Equal("False", BACnetConfig.FindValue("BatteryLevel"));
+        }
+
+        [Fact]
+        public async Task ActivationPageRefusesKeysTheLicenceServerCannotConfirm()
+        {
+            using var app = await SignedIn();
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Home/Index")));
+            var fromSettings = new HttpRequestMessage(HttpMethod.Get, "/Home/Index");
+            fromSettings.Headers.Referrer = new Uri(app.Server.BaseAddress, "/Settings/Index");
+            Assert.Contains("name=\"ActivationKey\"", await (await app.Client.SendAsync(fromSettings)).Content.ReadAsStringAsync());
+
+            Assert.Contains("Invalid Activation Key", await app.PostString("/Home/Index", "ActivationKey", "ABCD-1234"));
+            Assert.Contains("Manual activation failed", await app.PostString("/Home/Index", "ActivationKey", "ABCD-1234", "ManualActivation", "not base64!"));
+            Assert.Equal(0, ExpressUtil.MaxSensors());
+        }
+
+        [Fact]
+        public async Task PrivacyAndErrorPagesRender()
+        {
+            using var app = new WebApp();
+            Assert.Contains("<h1>Privacy</h1>", await app.GetString("/Home/Privacy"));
+            Assert.Contains("Request ID", await app.GetString("/Home/Error"));
+        }
+    }
+
+    /// <summary>The e-mail and password rules the account pages rest on.</summary>
+    public class AccountRulesTests
+    {
+        [Fact]
+        public void OnlyPlainAddressesAreValidEmails()
+        {
+            Assert.True(UserProfile.IsValidEmail("someone@example.com"));
+            Assert.False(UserProfile.IsValidEmail("Someone <someone@example.com>"));
+            Assert.False(UserProfile.IsValidEmail("someone"));
+            Assert.False(UserProfile.IsValidEmail(""));
+            Assert.False(UserProfile.IsValidEmail(null));
+        }
+
+        [Fact]
+        public void SecurePasswordMatchesOnlyItsOwnHash()
+        {
+            TestDb.ClearDevices();
+            var user = new UserProfile { Email = "hash@example.com", Salt = ExpressUtil.GenerateSalt(), WorkFactor = 1000, IsAdmin = false };
+            user.SaltedPassword = ExpressUtil.GenerateHash("right password", user.Salt, user.WorkFactor);
+            user.Save();
+            Assert.True(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right password"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "Right password"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID + 1, "right password"));
+            Assert.NotEqual(user.SaltedPassword, ExpressUtil.GenerateHash("right password", ExpressUtil.GenerateSalt(), user.WorkFactor));
+        }
+    }
+}
