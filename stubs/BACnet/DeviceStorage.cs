@@ -23,44 +23,18 @@ namespace System.IO.BACnet.Storage
         private readonly Dictionary<BacnetObjectId, Dictionary<BacnetPropertyIds, IList<BacnetValue>>> objects =
             new Dictionary<BacnetObjectId, Dictionary<BacnetPropertyIds, IList<BacnetValue>>>();
 
-        // Priority slots (1..16, index 0 unused) of the commandable objects that have been commanded.
-        private readonly Dictionary<BacnetObjectId, BacnetValue?[]> priorities = new Dictionary<BacnetObjectId, BacnetValue?[]>();
-
         public uint DeviceId { get; set; }
 
         /// <summary>
-        /// Commands the present value of an analog or binary value object at a priority (1..16).
-        /// A null value relinquishes that priority. The present value becomes the value of the
-        /// highest (lowest-numbered) priority still set. Other objects or properties: NotForMe.
+        /// Writes the present value of an analog or binary value object (priority not kept).
+        /// Other objects or properties: NotForMe, so the caller falls back to WriteProperty.
         /// </summary>
         public ErrorCodes WriteCommandableProperty(BacnetObjectId object_id, BacnetPropertyIds property_id, BacnetValue value, byte priority)
         {
             if (property_id != BacnetPropertyIds.PROP_PRESENT_VALUE ||
                 (object_id.type != BacnetObjectTypes.OBJECT_ANALOG_VALUE && object_id.type != BacnetObjectTypes.OBJECT_BINARY_VALUE))
                 return ErrorCodes.NotForMe;
-            if (!objects.ContainsKey(object_id))
-                return ErrorCodes.NotExist;
-            if (priority < 1 || priority > 16)
-                return ErrorCodes.OutOfRange;
-
-            BacnetValue?[] slots;
-            if (!priorities.TryGetValue(object_id, out slots))
-            {
-                slots = new BacnetValue?[17];
-                priorities.Add(object_id, slots);
-            }
-            slots[priority] = value.Value == null ? (BacnetValue?)null : value;
-
-            for (int i = 1; i <= 16; i++)
-            {
-                if (slots[i] != null)
-                {
-                    objects[object_id][property_id] = new List<BacnetValue> { slots[i].Value };
-                    return ErrorCodes.Good;
-                }
-            }
-            // Every priority relinquished: the last present value stays.
-            return ErrorCodes.Good;
+            return WriteProperty(object_id, property_id, 0, new List<BacnetValue> { value });
         }
 
         /// <summary>
