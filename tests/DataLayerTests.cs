@@ -27,14 +27,15 @@ namespace Express_Core.Tests
         public void UpdateDB_OnEmptyDatabase_CreatesSchemaAndSeeds_AndASecondRunChangesNothing()
         {
             string testDb = Environment.GetEnvironmentVariable("EXPRESS_DB");
+            string build = TestDb.Name + "_build";
             using (var connection = new MySqlConnection(TestDb.Server))
             {
                 connection.Open();
-                new MySqlCommand("DROP DATABASE IF EXISTS express_core_build; CREATE DATABASE express_core_build;", connection).ExecuteNonQuery();
+                new MySqlCommand("CREATE DATABASE `" + build + "`;", connection).ExecuteNonQuery();
             }
             try
             {
-                Environment.SetEnvironmentVariable("EXPRESS_DB", TestDb.Server + "Database=express_core_build;");
+                Environment.SetEnvironmentVariable("EXPRESS_DB", TestDb.Server + "Database=" + build + ";");
                 DataBaseBuilder.UpdateDB(new Version(1, 2, 3, 4), true);
                 string first = Snapshot();
 
@@ -51,7 +52,7 @@ namespace Express_Core.Tests
             {
                 Environment.SetEnvironmentVariable("EXPRESS_DB", testDb);
                 DataBaseBuilder.UpdateDB(typeof(Program).Assembly.GetName().Version, true);
-                Database.ExecuteNonQuery("DROP DATABASE express_core_build;");
+                Database.ExecuteNonQuery("DROP DATABASE `" + build + "`;");
             }
         }
 

@@ -25,11 +25,11 @@ namespace Express_Core_Rules
             List<RuleParameterValue> ruleParams = RuleParameterValue.LoadAllByRuleDefinitionID(ruleid);
             string triggervalue = string.Empty;
             string triggertype = "=";
-            // long.MaxValue marks an unset parameter. The later checks test MinValue, though, so
-            // an unset app, display or datum still gets loaded.
-            long relevantApp = long.MaxValue;
-            long relevantDisplay = long.MaxValue;
-            long relevantDatum = long.MaxValue;
+            // long.MinValue marks an unset parameter, as the checks below test: an unset datum
+            // compares the first entry.
+            long relevantApp = long.MinValue;
+            long relevantDisplay = long.MinValue;
+            long relevantDatum = long.MinValue;
 
             Monnit.Datum messagedatum = new Monnit.Datum();
             Application app = new Application();

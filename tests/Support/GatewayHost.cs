@@ -20,24 +20,32 @@ namespace Express_Core.Tests
         {
             lock (padlock)
             {
-                if (started)
+                // A disposed WebApp stops the server (Startup's shutdown handler clears isRunning):
+                // wait until it has closed its port, then start it again.
+                if (started && GatewayServer.isRunning)
                     return;
+                if (started && !WaitFor(() => !Listening()))
+                    throw new InvalidOperationException("The stopped gateway server still listens");
+                started = false;
+                GatewayServer.isRunning = true;
                 TestDb.Ensure();
                 Database.ExecuteNonQuery("DELETE FROM Sensor;");
                 new Thread(GatewayServer.startServer) { IsBackground = true }.Start();
-                for (int i = 0; i < 100 && !started; i++)
-                {
-                    try
-                    {
-                        using (new TcpClient("127.0.0.1", Port)) { started = true; }
-                    }
-                    catch (SocketException)
-                    {
-                        Thread.Sleep(100);
-                    }
-                }
+                started = WaitFor(Listening, 10000);
                 if (!started)
                     throw new InvalidOperationException("The gateway server did not start");
+            }
+        }
+
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", Port)) { return true; }
+            }
+            catch (SocketException)
+            {
+                return false;
             }
         }
 

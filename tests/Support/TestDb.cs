@@ -8,11 +8,11 @@ using RedefineImpossible;
 namespace Express_Core.Tests
 {
     /// <summary>
-    /// Points the program at a fresh test database (EXPRESS_DB), built once by the program's own UpdateDB.
+    /// Points the program at a fresh test database of this test run (EXPRESS_DB), built once by the program's own UpdateDB.
     /// </summary>
     public static class TestDb
     {
-        public const string Name = "express_core_test";
+        public static readonly string Name = "express_core_test_" + Environment.ProcessId;
         private static readonly object padlock = new object();
         private static bool ready;
 
@@ -31,6 +31,7 @@ namespace Express_Core.Tests
                 }
                 Environment.SetEnvironmentVariable("EXPRESS_DB", Server + "Database=" + Name + ";");
                 DataBaseBuilder.UpdateDB(typeof(Program).Assembly.GetName().Version, true);
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Database.ExecuteNonQuery("DROP DATABASE IF EXISTS `" + Name + "`;");
                 ready = true;
             }
         }

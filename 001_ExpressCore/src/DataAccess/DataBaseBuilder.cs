@@ -172,7 +172,7 @@ namespace Express_Core.DataAccess
             CREATE TABLE IF NOT EXISTS `PendingCommand` (
               `PendingCommandID` BIGINT NOT NULL AUTO_INCREMENT, `SensorID` BIGINT NOT NULL,
               `IsDeleted` TINYINT(1) NOT NULL DEFAULT 0, `IsUrgent` TINYINT(1) NOT NULL DEFAULT 0,
-              `CommandFrame` VARBINARY(255) NOT NULL, `QueueID` BIGINT NULL, `CreateDate` DATETIME NULL,
+              `CommandFrame` VARBINARY(255) NOT NULL, `QueueID` BIGINT NULL, `CreateDate` DATETIME(6) NULL,
               `SerializedRecipientProperties` VARCHAR(2000) NULL, PRIMARY KEY (`PendingCommandID`),
               KEY `IX_PendingCommand_SensorID` (`SensorID`)
             ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
