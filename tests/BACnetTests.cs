@@ -85,6 +85,7 @@ namespace Express_Core.Tests
         [Fact]
         public async Task SettingsPostedOnTheBACnetPageAreStoredAndReadByTheEngine()
         {
+            SetFlags("False");
             BACnetConfig.SetAppSettings("SignalStrength", "True");
             using (var app = new WebApp())
             {

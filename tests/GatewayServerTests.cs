@@ -83,6 +83,7 @@ namespace Express_Core.Tests
             RuleDevice.Create(rule.RuleDefinitionID, 3001, null);
             string folder = Directory.CreateTempSubdirectory().FullName;
             var old = new[] { "CSVArchiveEnabled", "CSVArchivePath", "ExecutionPath" }.ToDictionary(k => k, ConfigData.FindValue);
+            var dbg = new StringWriter(); Console.SetError(dbg);
             try
             {
                 ConfigData.SetAppSettings("CSVArchiveEnabled", "True");
@@ -93,7 +94,7 @@ namespace Express_Core.Tests
                 gateway.Send(Readings(3001, Reading(3001, first, 21.5), Reading(3001, second, 22)));
 
                 Func<string> csv = () => Directory.GetFiles(folder, "3001_*.csv").Select(File.ReadAllText).SingleOrDefault() ?? "";
-                Assert.True(GatewayHost.WaitFor(() => csv().Split("\"3001\"").Length == 3), csv());
+                Assert.True(GatewayHost.WaitFor(() => csv().Split("\"3001\"").Length == 3), csv() + dbg.ToString());
                 Assert.Single(csv().Split("\"DataMessageGUID\",").Skip(1));
                 var row = Database.ExecuteQuery("SELECT CalculatedData, Battery, GatewayID FROM DataMessage WHERE SensorID = 3001 ORDER BY MessageDate").Tables[0].Rows[0];
                 Assert.Equal(("[{\"Description\":\"Temperature\",\"Data\":\"21.5\"}]", 50, 3001L), ((string)row[0], Convert.ToInt32(row[1]), Convert.ToInt64(row[2])));

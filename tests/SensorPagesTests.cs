@@ -238,11 +238,11 @@ namespace Express_Core.Tests
             await SignInAndAdd(8001, 12, 3);
             Assert.Contains("name=\"Relay\"", await web.GetString("/Sensor/Control/8001"));
 
-            var response = await web.Post("/Sensor/Control/8001", "Relay", "1", "State", "1", "Time", "60");
+            var response = await web.Post("/Sensor/Control/8001", "Relay", "1", "State", "2", "Time", "60");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var command = PendingCommand.LoadBySensorID(8001).Single();
-            Assert.Equal("1|0|60|0|1", command.SerializedRecipientProperties);
-            Assert.Equal(Monnit.Control_1Base.ControlFrame(8001, 1, 0, 60, 0, (int)command.QueueID), command.CommandFrame);
+            Assert.Equal("2|0|60|0|1", command.SerializedRecipientProperties);
+            Assert.Equal(Monnit.Control_1Base.ControlFrame(8001, 2, 0, 60, 0, (int)command.QueueID), command.CommandFrame);
             Assert.True(Stored(8001).PendingActionControlCommand);
 
             Database.ExecuteNonQuery("INSERT INTO RuleActionResult (SensorID, SentToDeviceID, Delivered, Status, NotificationDate) VALUES (1, 8001, 0, 'Queued', UTC_TIMESTAMP()), (2, 8001, 1, 'Sent', UTC_TIMESTAMP()), (3, 9999, 0, 'Queued', UTC_TIMESTAMP());");

@@ -7,45 +7,45 @@ using RedefineImpossible;
 namespace Express_Core.Tests
 {
     /// <summary>
-    /// Starts the program's gateway server once per test run, on its own thread as Program.Main does
+    /// Starts the program's gateway server for the tests, on its own thread as Program.Main does
     /// (while there are no sensors, as the licence check allows), and connects gateways to it.
     /// </summary>
     public static class GatewayHost
     {
         public const int Port = 3000;
         private static readonly object padlock = new object();
-        private static bool started;
+        private static Thread server;
 
+        /// <summary>
+        /// Starts the server, or starts it again when a web host's shutdown (Startup.OnShutdown) stopped it.
+        /// Call it before adding sensors: a start first removes them, since the licence allows none.
+        /// </summary>
         public static void Ensure()
         {
             lock (padlock)
             {
-                // A disposed WebApp stops the server (Startup's shutdown handler clears isRunning):
-                // wait until it has closed its port, then start it again.
-                if (started && GatewayServer.isRunning)
+                if (server != null && server.IsAlive && GatewayServer.isRunning)
                     return;
-                if (started && !WaitFor(() => !Listening()))
-                    throw new InvalidOperationException("The stopped gateway server still listens");
-                started = false;
-                GatewayServer.isRunning = true;
+                if (server != null)
+                    server.Join();
                 TestDb.Ensure();
                 Database.ExecuteNonQuery("DELETE FROM Sensor;");
-                new Thread(GatewayServer.startServer) { IsBackground = true }.Start();
-                started = WaitFor(Listening, 10000);
-                if (!started)
-                    throw new InvalidOperationException("The gateway server did not start");
-            }
-        }
-
-        private static bool Listening()
-        {
-            try
-            {
-                using (new TcpClient("127.0.0.1", Port)) { return true; }
-            }
-            catch (SocketException)
-            {
-                return false;
+                GatewayServer.isRunning = true;
+                server = new Thread(GatewayServer.startServer) { IsBackground = true };
+                server.Start();
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        using (new TcpClient("127.0.0.1", Port))
+                            return;
+                    }
+                    catch (SocketException)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+                throw new InvalidOperationException("The gateway server did not start");
             }
         }
 
