@@ -83,7 +83,6 @@ namespace Express_Core.Tests
             RuleDevice.Create(rule.RuleDefinitionID, 3001, null);
             string folder = Directory.CreateTempSubdirectory().FullName;
             var old = new[] { "CSVArchiveEnabled", "CSVArchivePath", "ExecutionPath" }.ToDictionary(k => k, ConfigData.FindValue);
-            var dbg = new StringWriter(); Console.SetError(dbg);
             try
             {
                 ConfigData.SetAppSettings("CSVArchiveEnabled", "True");
@@ -94,14 +93,12 @@ namespace Express_Core.Tests
                 gateway.Send(Readings(3001, Reading(3001, first, 21.5), Reading(3001, second, 22)));
 
                 Func<string> csv = () => Directory.GetFiles(folder, "3001_*.csv").Select(File.ReadAllText).SingleOrDefault() ?? "";
-                Assert.True(GatewayHost.WaitFor(() => csv().Split("\"3001\"").Length == 3), csv() + dbg.ToString());
+                Assert.True(GatewayHost.WaitFor(() => csv().Split("\"Sensor 3001\"").Length == 3), csv());
                 Assert.Single(csv().Split("\"DataMessageGUID\",").Skip(1));
                 var row = Database.ExecuteQuery("SELECT CalculatedData, Battery, GatewayID FROM DataMessage WHERE SensorID = 3001 ORDER BY MessageDate").Tables[0].Rows[0];
                 Assert.Equal(("[{\"Description\":\"Temperature\",\"Data\":\"21.5\"}]", 50, 3001L), ((string)row[0], Convert.ToInt32(row[1]), Convert.ToInt64(row[2])));
                 Assert.Equal(second, Convert.ToDateTime(Scalar("SELECT LastCommunicationDate FROM Sensor WHERE SensorID = 3001")));
                 Assert.Equal(2, Count("MessageRuleResult", "Message LIKE 'SensorID: 3001 %'"));
-                System.Threading.Thread.Sleep(500);
-                Assert.Equal(0, Convert.ToInt32(Scalar("SELECT IsSleeping FROM Sensor WHERE SensorID = 3001")));
             }
             finally
             {

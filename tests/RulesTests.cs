@@ -16,16 +16,24 @@ namespace Express_Core.Tests
 {
     /// <summary>
     /// Rules on readings and their actions, loaded by the rules engine from Express_Core_Rules.dll.
-    /// Sensors 4001-4099; power source 1 turns 2.0-3.0 V into 0-100 % battery.
+    /// Sensors 4000-4999; power source 1 turns 2.0-3.0 V into 0-100 % battery.
     /// </summary>
-    public class RulesTests
+    public class RulesTests : IDisposable
     {
+        private const string Ids = " BETWEEN 4000 AND 4999;";
         private static readonly string[] SmtpKeys = { "SMTPHost", "SMTPPort", "SMTPUser", "SMTPPassword", "SMTPFromName", "SMTPFromEmail", "SMTPUseSSL" };
 
         public RulesTests()
         {
+            // The licence lets the gateway server start only while there are no sensors; Startup sets
+            // the rules' folder at every start.
             GatewayHost.Ensure();
             ConfigData.SetAppSettings("ExecutionPath", ExpressUtil.RootPath);
+        }
+
+        public void Dispose()
+        {
+            Database.ExecuteNonQuery("DELETE FROM Sensor WHERE SensorID" + Ids + "DELETE FROM RuleDevice WHERE SensorID" + Ids + "DELETE FROM PendingCommand WHERE SensorID" + Ids);
         }
 
         private static void AddSensor(long id, long application, long display)

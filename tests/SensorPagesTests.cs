@@ -233,8 +233,9 @@ namespace Express_Core.Tests
         }
 
         [Fact]
-        public async Task ControlQueuesAFrameAndClearsHistoryAndCommands()
+        public async Task ControlQueuesAFrameForTheGatewayAndClearsHistoryAndCommands()
         {
+            using var gateway = GatewayHost.Connect();
             await SignInAndAdd(8001, 12, 3);
             Assert.Contains("name=\"Relay\"", await web.GetString("/Sensor/Control/8001"));
 
@@ -244,6 +245,9 @@ namespace Express_Core.Tests
             Assert.Equal("2|0|60|0|1", command.SerializedRecipientProperties);
             Assert.Equal(Monnit.Control_1Base.ControlFrame(8001, 2, 0, 60, 0, (int)command.QueueID), command.CommandFrame);
             Assert.True(Stored(8001).PendingActionControlCommand);
+            string line;
+            do { line = gateway.ReadLine(); } while (line != null && !line.Contains("\"command\""));
+            Assert.Contains(Convert.ToHexString(command.CommandFrame), line);
 
             Database.ExecuteNonQuery("INSERT INTO RuleActionResult (SensorID, SentToDeviceID, Delivered, Status, NotificationDate) VALUES (1, 8001, 0, 'Queued', UTC_TIMESTAMP()), (2, 8001, 1, 'Sent', UTC_TIMESTAMP()), (3, 9999, 0, 'Queued', UTC_TIMESTAMP());");
             Assert.Equal("/Sensor/Control/8001", (await web.Client.GetAsync("/Sensor/ClearPendingControlHistory?sensorID=8001")).Headers.Location.OriginalString);

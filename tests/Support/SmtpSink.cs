@@ -85,6 +85,18 @@ namespace Express_Core.Tests
 
         private void Serve(TcpClient client)
         {
+            try
+            {
+                Converse(client);
+            }
+            catch (IOException)
+            {
+                // The mail client may drop the connection without QUIT.
+            }
+        }
+
+        private void Converse(TcpClient client)
+        {
             using (client)
             using (var reader = new StreamReader(client.GetStream(), Encoding.ASCII))
             using (var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })

@@ -374,6 +374,7 @@ namespace Express_Core.Controllers
 			}
 
 			double val;
+			long previousCalibration = s.Calibration1;
 			if (double.TryParse((String)collection["actual"], out val))
 			{
 				if (collection["tempScale"] == "C")
@@ -388,6 +389,7 @@ namespace Express_Core.Controllers
 				if (s.Calibration1 / 10 < -100 || s.Calibration1 / 10 > 300)
 				{
 					ModelState.AddModelError("actual", "Calibration value out of range!");
+					s.Calibration1 = previousCalibration;
 				}
 			}
 			else
