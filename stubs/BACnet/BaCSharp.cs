@@ -44,11 +44,6 @@ namespace BaCSharp
             this.units = units;
         }
 
-        /// <summary>
-        /// Set by Enable_Reporting; the stand-in raises no events.
-        /// </summary>
-        public bool ReportingEnabled { get; private set; }
-
         public uint PROP_EVENT_STATE
         {
             get { return (uint)BacnetEventStates.EVENT_STATE_NORMAL; }
@@ -59,9 +54,11 @@ namespace BaCSharp
             get { return (uint)units; }
         }
 
+        /// <summary>
+        /// The stand-in reports nothing over a network.
+        /// </summary>
         public void Enable_Reporting(bool enable)
         {
-            ReportingEnabled = enable;
         }
     }
 
@@ -116,23 +113,9 @@ namespace BaCSharp
         /// </summary>
         public List<BaCSharpObject> ObjectsList { get; private set; }
 
-        /// <summary>
-        /// False, and nothing added, when an object with the same identifier is already held.
-        /// </summary>
-        public bool AddBacnetObject(BaCSharpObject obj)
+        public void AddBacnetObject(BaCSharpObject obj)
         {
-            if (FindBacnetObject(obj.PROP_OBJECT_IDENTIFIER) != null)
-                return false;
             ObjectsList.Add(obj);
-            return true;
-        }
-
-        /// <summary>
-        /// The held object with this identifier, or null.
-        /// </summary>
-        public BaCSharpObject FindBacnetObject(BacnetObjectId objectId)
-        {
-            return ObjectsList.Find(o => o.PROP_OBJECT_IDENTIFIER == objectId);
         }
 
         /// <summary>
