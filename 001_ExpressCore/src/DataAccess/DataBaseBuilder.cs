@@ -23,16 +23,10 @@ namespace Express_Core.DataAccess
         {
             Database.ExecuteNonQuery(TablesSql);
 
-            // The caches may hold rows of another database (or none of the seeds yet).
-            TimedCache.RemoveObject(ConfigData.CacheKey);
-            TimedCache.RemoveObject("CachedConfig_DataList");
-
             ConfigData version = ConfigData.LoadAll().FirstOrDefault(cd => cd.KeyName == VersionKey);
             if (version == null)
             {
                 Database.ExecuteNonQuery(SeedSql);
-                TimedCache.RemoveObject(ConfigData.CacheKey);
-                TimedCache.RemoveObject("CachedConfig_DataList");
                 version = new ConfigData();
                 version.KeyName = VersionKey;
             }
@@ -43,6 +37,10 @@ namespace Express_Core.DataAccess
                 version.Value = versionText;
                 version.Save();
             }
+
+            // Settings cached before this run may not match the table.
+            TimedCache.RemoveObject(ConfigData.CacheKey);
+            TimedCache.RemoveObject("CachedConfig_DataList");
         }
 
         private const string TablesSql = """
