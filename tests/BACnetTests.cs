@@ -155,6 +155,7 @@ namespace Express_Core.Tests
         public async Task StoppingThePluginsStopsTheEngineAndALaterStartBuildsItAfresh()
         {
             using var app = new WebApp();
+            await app.SignInAsAdmin();
             AddSensor(5301, SensorApplications.Temperature);
             Plugin row = Plugin.Load(1);
             string[] row1 = { "PluginID", "1", "Name", row.Name, "Class", row.Class, "Path", row.Path, "Url", row.Url, "Svg", row.Svg };

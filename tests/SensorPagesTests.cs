@@ -134,6 +134,7 @@ namespace Express_Core.Tests
             Assert.False(ExpressUtil.ValidateCheckDigit(12345, ""));
             Assert.False(ExpressUtil.ValidateCheckDigit(12345, "DC"));
             Assert.Equal(12345, ExpressUtil.ReverseCheckDigit("DCJH"));
+            Assert.Equal(12345, ExpressUtil.ReverseCheckDigit("XXDCJH"));
             Assert.Equal(0, ExpressUtil.ReverseCheckDigit("DCJ"));
         }
 

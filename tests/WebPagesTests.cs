@@ -4,7 +4,9 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using BaCSharp;
 using Express_Core.Models;
+using Express_Core_Interfaces;
 using Xunit;
 
 namespace Express_Core.Tests
@@ -81,6 +83,7 @@ namespace Express_Core.Tests
             Assert.Equal("Success", await app.PostString("/Account/CreateUserProfile", "email", "bob@example.com", "password", "bobpassword1", "isadmin", "true"));
             Assert.Equal("Email already registered", await app.PostString("/Account/CreateUserProfile", "email", "BOB@example.com", "password", "x", "isadmin", "true"));
             Assert.Contains("bob@example.com", await app.GetString("/Account/UserList"));
+            Assert.True(string.IsNullOrEmpty(UserProfile.FindEmail("bob@example.com").Password), "a new user's password is stored only hashed");
             string id = UserProfile.FindEmail("bob@example.com").UserID.ToString();
             Assert.Equal("Invalid email", await app.PostString("/Account/UserEdit", "id", id, "email", "bob", "password1", "a", "password2", "a"));
             Assert.Equal("Passwords don't match", await app.PostString("/Account/UserEdit", "id", id, "email", "bob@example.com", "password1", "a", "password2", "b"));
@@ -88,7 +91,16 @@ namespace Express_Core.Tests
             var robert = UserProfile.FindEmail("robert@example.com");
             Assert.Equal(id, robert.UserID.ToString());
             Assert.False(robert.IsAdmin);
-            Assert.Equal("Success", await app.GetString("/Account/DeleteUserProfile/" + id));
+            Assert.Equal("Success", await app.PostString("/Account/UserEdit", "id", id, "email", "robert@example.com", "password1", "", "password2", ""));
+            Assert.True(ExpressUtil.ValidateSecurePassword((int)robert.UserID, "pw123456"), "empty password boxes keep the password");
+
+            var plain = new UserProfile { Email = "plain@example.com", Password = "plainpass1" };
+            plain.Save();
+            Assert.Equal("Success", await app.PostString("/Account/UserEdit", "id", plain.UserID.ToString(), "email", "plain@example.com", "password1", "newpass12", "password2", "newpass12"));
+            Assert.Equal(long.MinValue, UserProfile.LoadByEmailAndPassword("plain@example.com", "plainpass1").UserID);
+            Assert.Equal(plain.UserID, UserProfile.LoadByEmailAndPassword("plain@example.com", "newpass12").UserID);
+
+            Assert.Equal("Success", await app.PostString("/Account/DeleteUserProfile/" + id));
             Assert.DoesNotContain("robert@example.com", await app.GetString("/Account/UserList"));
         }
 
@@ -107,6 +119,51 @@ namespace Express_Core.Tests
             Assert.Equal("Success", await app.PostString("/Account/Login", "email", Carol, "password", "carolpass2"));
             Assert.Equal("Success", await app.PostString("/Account/CreateSecurePassword", "id", id, "password", "carolpass3"));
             Assert.Equal("Success", await app.PostString("/Account/Login", "email", Carol, "password", "carolpass3"));
+        }
+
+        [Fact]
+        public async Task UsersWhoAreNotAdminsChangeOnlyTheirOwnAccount()
+        {
+            const string Dave = "dave@example.com";
+            using var app = await SignedIn();
+            string admin = await IdOnSettingsPage(app);
+            await app.PostString("/Account/CreateUserProfile", "email", Dave, "password", "davepass1");
+            Assert.Equal("Success", await app.PostString("/Account/Login", "email", Dave, "password", "davepass1"));
+            string dave = await IdOnSettingsPage(app);
+
+            Assert.Equal("Failed to create user", await app.PostString("/Account/CreateUserProfile", "email", "eve@example.com", "password", "evepass12", "isadmin", "true"));
+            Assert.Equal("Could not edit user", await app.PostString("/Account/UserEdit", "id", admin, "email", "eve@example.com", "password1", "evepass12", "password2", "evepass12"));
+            Assert.Equal("Failed to encrypt password", await app.PostString("/Account/CreateSecurePassword", "id", admin, "password", "evepass12"));
+            Assert.Equal("Failed", await app.PostString("/Account/ChangePassword", "id", admin, "newpassword", "evepass12", "confirmpassword", "evepass12"));
+            Assert.Equal("No User Found", await app.PostString("/Account/SelectSecurityQuestionAndAnswer", "id", admin, "ansID", "0",
+                "question1", "1", "question2", "2", "question3", "3", "answer1", "a", "answer2", "b", "answer3", "c"));
+            Assert.Equal("Failed to delete user", await app.PostString("/Account/DeleteUserProfile/" + admin));
+            Assert.Equal("Failed", await app.PostString("/Settings/SQLQuery", "query", "DELETE FROM `User`"));
+            var form = new MultipartFormDataContent { { new StringContent("pass"), "certPassword" }, { new ByteArrayContent(new byte[] { 1 }), "file", "x.pfx" } };
+            Assert.Contains("Administrators only", await (await app.Client.PostAsync("/Settings/CertUpload", form)).Content.ReadAsStringAsync());
+            Assert.False(File.Exists(Path.Combine(ExpressUtil.RootPath, "certificate.pfx")));
+            Assert.Equal(2, UserProfile.LoadAll().Count);
+            Assert.Equal(WebApp.AdminEmail, UserProfile.Load(long.Parse(admin)).Email);
+            Assert.Equal(long.Parse(admin), UserProfile.LoadByEmailAndPassword(WebApp.AdminEmail, WebApp.AdminPassword).UserID);
+
+            Assert.Equal("Success", await app.PostString("/Account/UserEdit", "id", dave, "email", Dave, "password1", "", "password2", "", "isAdmin", "true"));
+            Assert.False(UserProfile.Load(long.Parse(dave)).IsAdmin);
+        }
+
+        [Fact]
+        public async Task SettingsAndPluginsAreNotChangedByVisitorsWhoAreNotSignedIn()
+        {
+            using var app = new WebApp();
+            string host = ConfigData.AppSettings("SMTPHost");
+            bool active = Plugin.Load(1).IsActive;
+            Assert.Contains("/Account/Login", Location(await app.Post("/Settings/SettingsEdit", "SMTPHost", "evil.example.com")));
+            Assert.Contains("/Account/Login", Location(await app.Post("/Plugin/ConfigurePlugin", "PluginID", "1", "Path", "evil.dll")));
+            Assert.Contains("/Account/Login", Location(await app.Post("/Plugin/ToggleArchive", "ArchiveIsActive", "false", "CSVArchivePath", "/tmp/evil")));
+            Assert.Contains("/Account/Login", Location(await app.Client.GetAsync("/Plugin/TogglePlugin/1?enablePlugin=" + !active)));
+            Assert.Equal(host, ConfigData.AppSettings("SMTPHost"));
+            Assert.NotEqual("evil.dll", Plugin.Load(1).Path);
+            Assert.NotEqual("/tmp/evil", ConfigData.AppSettings("CSVArchivePath"));
+            Assert.Equal(active, Plugin.Load(1).IsActive);
         }
 
         [Fact]
@@ -203,6 +260,13 @@ namespace Express_Core.Tests
                 Location(await app.Post("/Plugin/ConfigurePlugin", "PluginID", "1", "Name", "BACnet renamed", "Class", original.Class,
                     "Path", original.Path, "Url", original.Url, "Svg", ""));
                 Assert.Equal("BACnet renamed", Plugin.Load(1).Name);
+                ConfigData.SetAppSettings("EnablePlugins", "true");
+                PluginHelper.Instance.LoadSensorMethod = Sensor.LoadAllForPlugin;
+                Location(await app.Post("/Plugin/ConfigurePlugin", "PluginID", "1", "Name", original.Name, "Class", original.Class, "Path", original.Path, "Url", original.Url, "Svg", ""));
+                Assert.NotNull(BacnetActivity.Device);
+                Assert.Equal(HttpStatusCode.InternalServerError, (await app.Post("/Plugin/ConfigurePlugin", "PluginID", "999", "Name", "none")).StatusCode);
+                Assert.NotNull(BacnetActivity.Device);
+                Assert.Null(Plugin.Plugin_AssemblyResolve(null, new ResolveEventArgs("Express_Core.resources, Culture=fr")));
                 Assert.Equal("Success", await app.GetString("/Plugin/TogglePlugin/1?enablePlugin=false"));
                 Assert.False(Plugin.Load(1).IsActive);
 
@@ -216,6 +280,8 @@ namespace Express_Core.Tests
             }
             finally
             {
+                Plugin.StopPlugins();
+                ConfigData.SetAppSettings("EnablePlugins", "false");
                 original.Save();
                 ConfigData.SetAppSettings("CSVArchivePath", "");
             }
@@ -291,11 +357,14 @@ namespace Express_Core.Tests
         {
             TestDb.ClearDevices();
             var user = new UserProfile { Email = "hash@example.com", Salt = ExpressUtil.GenerateSalt(), WorkFactor = 1000, IsAdmin = false };
-            user.SaltedPassword = ExpressUtil.GenerateHash("right password", user.Salt, user.WorkFactor);
+            user.SaltedPassword = ExpressUtil.GenerateHash("right pässword", user.Salt, user.WorkFactor);
             user.Save();
-            Assert.True(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right password"));
-            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "Right password"));
-            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID + 1, "right password"));
+            Assert.True(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right pässword"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "Right pässword"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right pòssword"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID + 1, "right pässword"));
+            Assert.Equal(user.UserID, UserProfile.LoadByEmailAndPassword("hash@example.com", "right pässword").UserID);
+            Assert.Null(UserProfile.CreatePrincipal(UserProfile.Load(user.UserID)).FindFirst("Password"));
         }
     }
 }

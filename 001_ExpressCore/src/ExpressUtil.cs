@@ -198,12 +198,13 @@ namespace Express_Core
         public static string CheckDigit(long input)
         {
             long reversed = 0;
+            long remaining = input;
             try
             {
-                while (input != 0)
+                while (remaining != 0)
                 {
-                    reversed = reversed * 10 + input % 10;
-                    input /= 10;
+                    reversed = reversed * 10 + remaining % 10;
+                    remaining /= 10;
                 }
 
                 char[] digits = new char[] { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J',
@@ -261,15 +262,17 @@ namespace Express_Core
             int baseBackRev = 0;
             int ndxBaseBackRev = 0;
 
+            // A six-character code carries a two-character prefix: the check digit is its last four.
+            int start = input.Length - 4;
             for (int j = (dxOffset - 1); j >= 0; j--)
             {
-                if (characters[0] == listChar[j])
+                if (characters[start] == listChar[j])
                     baseRev = j;
-                if (characters[1] == listChar[j])
+                if (characters[start + 1] == listChar[j])
                     NdxaseRev = j;
-                if (characters[2] == listChar[j])
+                if (characters[start + 2] == listChar[j])
                     baseBackRev = j;
-                if (characters[3] == listChar[j])
+                if (characters[start + 3] == listChar[j])
                     ndxBaseBackRev = j;
             }
 
@@ -519,7 +522,7 @@ namespace Express_Core
 
         public static byte[] GenerateHash(string password, byte[] salt, int iterations)
         {
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(password);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(password);
             using (var rfcPasswordHash = new Rfc2898DeriveBytes(bytes, salt, iterations))
             {
                 return rfcPasswordHash.GetBytes(24);

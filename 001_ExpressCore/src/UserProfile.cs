@@ -58,7 +58,6 @@ namespace Express_Core
 			{
 				new Claim("UserID", user.UserID.ToString()),
 				new Claim("Email", user.Email),
-				new Claim("Password", user.Password),
 				new Claim("Admin", user.IsAdmin.ToString())
 			};
 
@@ -120,7 +119,8 @@ namespace Express_Core
 		{
 			UserProfile user = List.Where(cd => cd.Email.ToLower() == email.ToLower()).FirstOrDefault();
 
-			if (user != null && user.Password == password)
+			// A password still stored in plain text (from before hashing) is compared as it is; otherwise the salted hash is checked.
+			if (user != null && (string.IsNullOrEmpty(user.Password) ? ExpressUtil.ValidateSecurePassword(user.UserID.ToInt(), password) : user.Password == password))
 			{
 				return user;
 			}

@@ -95,6 +95,11 @@ namespace Express_Core.Controllers
             UserProfile newUser = new UserProfile();
             try
             {
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin)
+                {
+                    return Content("Failed to create user");
+                }
                 newUser = UserProfile.FindEmail(email);
                 if (newUser.UserID < 0)
                 {
@@ -106,7 +111,9 @@ namespace Express_Core.Controllers
                     {
                         return Content("Invalid email");
                     }
-                    newUser.Password = password;
+                    newUser.Salt = ExpressUtil.GenerateSalt();
+                    newUser.WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
+                    newUser.SaltedPassword = ExpressUtil.GenerateHash(password, newUser.Salt, newUser.WorkFactor);
                     newUser.IsAdmin = isadmin;
                     newUser.Save();
 
@@ -127,10 +134,16 @@ namespace Express_Core.Controllers
         /// <param name="id"></param>
         /// <returns></returns>
         [Authorize]
+        [HttpPost]
         public async Task<ActionResult> DeleteUserProfile(long id)
         {
             try
             {
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin && id != User.Claims.FirstOrDefault(c => c.Type == "UserID").Value.ToLong())
+                {
+                    return Content("Failed to delete user");
+                }
                 UserProfile user = UserProfile.Load(id);
                 var CurrentEmail = User.Claims.FirstOrDefault(c => c.Type == "Email").Value;
                 if (user.Email == CurrentEmail)
@@ -153,10 +166,16 @@ namespace Express_Core.Controllers
         /// <param name="password"></param>
         /// <returns></returns>
         [Authorize]
+        [HttpPost]
         public ActionResult CreateSecurePassword(long id, string password)
         {
             try
             {
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin && id != User.Claims.FirstOrDefault(c => c.Type == "UserID").Value.ToLong())
+                {
+                    return Content("Failed to encrypt password");
+                }
                 UserProfile user = UserProfile.Load(id);
                 user.Salt = ExpressUtil.GenerateSalt();
                 user.WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
@@ -184,8 +203,13 @@ namespace Express_Core.Controllers
         {
             try
             {
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin && id != User.Claims.FirstOrDefault(c => c.Type == "UserID").Value.ToLong())
+                {
+                    return Content("Failed");
+                }
                 UserProfile user = UserProfile.Load(id);
-                if (!string.IsNullOrEmpty(user.Password) && newpassword == confirmpassword)
+                if (!string.IsNullOrEmpty(newpassword) && newpassword == confirmpassword)
                 {
                     user.Salt = ExpressUtil.GenerateSalt();
                     user.WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
@@ -279,7 +303,7 @@ namespace Express_Core.Controllers
             try
             {
                 UserProfile user = UserProfile.Load(id);
-                if (user.UserID == long.MinValue)
+                if (user.UserID == long.MinValue || id != User.Claims.FirstOrDefault(c => c.Type == "UserID").Value.ToLong())
                 {
                     return Content("No User Found");
                 }
@@ -441,6 +465,11 @@ namespace Express_Core.Controllers
         {
             try
             {
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin && id != User.Claims.FirstOrDefault(c => c.Type == "UserID").Value.ToLong())
+                {
+                    return Content("Could not edit user");
+                }
                 UserProfile user = UserProfile.Load(id);
                 if (UserProfile.IsValidEmail(email))
                 {
@@ -451,18 +480,20 @@ namespace Express_Core.Controllers
                     return Content("Invalid email");
                 }
 
-                if (password1 == password2)
+                // Two empty password boxes keep the current password.
+                if (!string.IsNullOrEmpty(password1) && password1 == password2)
                 {
                     user.Salt = ExpressUtil.GenerateSalt();
                     user.WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
                     user.SaltedPassword = ExpressUtil.GenerateHash(password1, user.Salt, user.WorkFactor);
+                    user.Password = null;
                 }
-                else
+                else if (password1 != password2)
                 {
                     return Content("Passwords don't match");
                 }
 
-                if (isAdmin != null)
+                if (isAdmin != null && Admin)
                 {
                     user.IsAdmin = isAdmin.Value;
                 }

@@ -23,6 +23,7 @@ namespace Express_Core.Controllers
         /// Each flag becomes the string "True" only when its posted value, lowercased, is "true" or
         /// "on"; an unchecked checkbox posts nothing, so a missing key yields "False".
         /// </summary>
+        [Authorize]
         public ActionResult ConfigEdit(IFormCollection collection)
         {
             string Level;

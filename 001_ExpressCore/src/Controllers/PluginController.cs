@@ -23,16 +23,16 @@ namespace Express_Core.Controllers
             return View(Plugin.LoadAll());
         }
 
+        [Authorize]
         public ActionResult ConfigurePlugin(IFormCollection collection)
         {
-            Plugin.StopPlugins();
-
             var plugin = Plugin.Load(long.Parse(collection["PluginID"]));
             plugin.Name = collection["Name"];
             plugin.Class = collection["Class"];
             plugin.Path = collection["Path"];
             plugin.Url = collection["Url"];
             plugin.Svg = collection["Svg"];
+            Plugin.StopPlugins();
             plugin.Save();
 
             if (ConfigData.FindValue("EnablePlugins").ToBool())
@@ -71,6 +71,7 @@ namespace Express_Core.Controllers
             return View();
         }
 
+        [Authorize]
         public ActionResult ToggleArchive(bool ArchiveIsActive, string CSVArchivePath)
         {
             try
@@ -108,6 +109,7 @@ namespace Express_Core.Controllers
             }
         }
 
+        [Authorize]
         public ActionResult TogglePlugin(long id, bool enablePlugin)
         {
             try

@@ -11,6 +11,7 @@ using Express_Core_Interfaces;
 using Microsoft.Extensions.Configuration;
 using static Express_Core_Interfaces.Interfaces;
 using Newtonsoft.Json;
+using RedefineImpossible;
 
 namespace Express_Core.Controllers
 {
@@ -21,6 +22,7 @@ namespace Express_Core.Controllers
             return View();
         }
 
+        [Authorize]
         public ActionResult SettingsEdit(IFormCollection collection)
         {
             ConfigData.SetAppSettings("SMTPHost", collection["SMTPHost"].ToString());
@@ -95,7 +97,12 @@ namespace Express_Core.Controllers
             string result = string.Empty;
             try
             {
-                if(string.IsNullOrEmpty(query))
+                bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
+                if (!Admin)
+                {
+                    result = "Failed";
+                }
+                else if(string.IsNullOrEmpty(query))
                 {
                     result = "No query submitted";
                 }
@@ -151,6 +158,10 @@ namespace Express_Core.Controllers
             if (string.IsNullOrEmpty(certPassword))
             {
                 ModelState.AddModelError("certPassword", "Password required");
+            }
+            if (User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() != true)
+            {
+                ModelState.AddModelError("", "Administrators only");
             }
 
             if (ModelState.IsValid)

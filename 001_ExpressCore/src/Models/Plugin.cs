@@ -232,7 +232,7 @@ namespace Express_Core.Models
 				return assembly;
 			}
 
-			throw new System.Exception();
+			return null;
 		}
 	}
 }
