@@ -1,9 +1,12 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Threading.Tasks;
 using Express_Core.DataAccess;
 using Express_Core.Models;
+using Express_Core.Models.CustomModels;
 using MySqlConnector;
+using Newtonsoft.Json;
 using RedefineImpossible;
 using Xunit;
 
@@ -90,6 +93,105 @@ namespace Express_Core.Tests
             ConfigData.SetAppSettings("DataLayerTestStored", "stored");
             Assert.Equal("stored", ConfigData.AppSettings("DataLayerTestStored"));
             Assert.Equal("stored", ConfigData.AppSettings("DataLayerTestStored", "fallback"));
+        }
+
+        [Fact]
+        public void NullToEmptyStringResolver_WritesInstancePropertiesOnly()
+        {
+            string json = JsonConvert.SerializeObject(new ExternalDataSubscription(), new JsonSerializerSettings { ContractResolver = new NullToEmptyStringResolver() });
+
+            Assert.Contains("\"EndPoint\":\"\"", json);
+            Assert.DoesNotContain("FirstExternalSubscriptionAttemptImmediate", json);
+        }
+
+        [Fact]
+        public void SensorDisplay_TranslationValueDisplay_WithoutTranslation_IsNotFound()
+        {
+            Assert.Equal("Not Found", SensorDisplay.TranslationValueDisplay(new SensorDisplay(), "true"));
+        }
+
+        [Fact]
+        public void DataMessage_Save_OfAStoredMessage_ReportsAFailedUpdate()
+        {
+            var message = new DataMessage { DataMessageGUID = Guid.NewGuid(), SensorID = 2101, MessageDate = DateTime.UtcNow, HasNote = true };
+            string testDb = Environment.GetEnvironmentVariable("EXPRESS_DB");
+            try
+            {
+                Environment.SetEnvironmentVariable("EXPRESS_DB", TestDb.Server + "Database=" + TestDb.Name + "_missing;");
+                Assert.ThrowsAny<Exception>(() => message.Save());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EXPRESS_DB", testDb);
+            }
+        }
+
+        [Fact]
+        public void Sensor_NewTimeOfDaySchedule_MarksBlock2Dirty()
+        {
+            new Sensor { SensorID = 2102, SensorName = "Schedule", ApplicationID = 2, SensorDisplayID = 1, PowerSourceID = 1 }.ForceInsert();
+            try
+            {
+                Sensor sensor = Sensor.Load(2102);
+                sensor.SetTimeOfDayActive(new TimeSpan(8, 0, 0), new TimeSpan(17, 0, 0));
+                Assert.True(sensor.GeneralConfig2Dirty);
+
+                sensor.MarkClean();
+                sensor.TimeOfDayActive = Sensor.DefaultTimeOfDayBytes(sensor.GenerationType);
+                Assert.True(sensor.GeneralConfig2Dirty);
+            }
+            finally
+            {
+                Database.ExecuteNonQuery("DELETE FROM Sensor WHERE SensorID = 2102;");
+            }
+        }
+
+        [Fact]
+        public void Sensor_NextCommunicationDate_WithLinkIntervalZero_Ends()
+        {
+            foreach (string firmware in new[] { "1.2", "2.5.0.0" })
+            {
+                var sensor = new Sensor { SensorID = 2103, ReportInterval = 10, TransmitIntervalLink = 0, FirmwareVersion = firmware, LastCommunicationDate = DateTime.UtcNow.AddMinutes(-30) };
+                var next = Task.Run(() => sensor.NextCommunicationDate);
+                Assert.True(next.Wait(TimeSpan.FromSeconds(10)), "firmware " + firmware);
+                Assert.Equal(DateTime.MinValue, next.Result);
+            }
+        }
+
+        [Fact]
+        public void Gateway_NewSnmpTrapPort_MarksItDirty()
+        {
+            new Gateway { GatewayID = 2104, Name = "Trap port" }.ForceInsert();
+            try
+            {
+                Gateway loaded = Gateway.Load(2104);
+                loaded.SNMPTrapPort1 = 162;
+                Assert.True(loaded.IsDirty);
+            }
+            finally
+            {
+                Database.ExecuteNonQuery("DELETE FROM Gateway WHERE GatewayID = 2104;");
+            }
+        }
+
+        [Fact]
+        public void Gateway_EditsOfListedGateways_MarkThemDirty()
+        {
+            new Gateway { GatewayID = 2105, Name = "Listed", SensorID = 2105 }.ForceInsert();
+            try
+            {
+                Gateway bySensor = Gateway.LoadbySensorID(2105).Single();
+                bySensor.GatewayIP = "10.0.0.5";
+                Assert.True(bySensor.IsDirty);
+
+                Gateway fromAll = Gateway.LoadAll().Single(g => g.GatewayID == 2105);
+                fromAll.GatewayIP = "10.0.0.6";
+                Assert.True(fromAll.IsDirty);
+            }
+            finally
+            {
+                Database.ExecuteNonQuery("DELETE FROM Gateway WHERE GatewayID = 2105;");
+            }
         }
 
         [Fact]

@@ -144,11 +144,12 @@ namespace Express_Core
         #region Save
         public override void Save()
         {
-            // Only inserts clear the cache. An update to an existing row can stay unseen by Find
-            // for up to two minutes.
-            if (BACnetConfigID == long.MinValue)
-                TimedCache.RemoveObject("CachedConfig_DataList");
+            // Only inserts clear the cache, after the row is written. An update to an existing row
+            // can stay unseen by Find for up to two minutes.
+            bool inserting = BACnetConfigID == long.MinValue;
             base.Save();
+            if (inserting)
+                TimedCache.RemoveObject("CachedConfig_DataList");
         }
         #endregion //End Save Methods
 

@@ -492,16 +492,16 @@ namespace Express_Core.Models
         }
 
         /// <summary>
-        /// Column order must match ToCSVHeaderString. Embedded quotes in the display value and the
-        /// raw data are doubled, as CSV requires inside quoted fields. The date is written in
-        /// server local time.
+        /// Column order must match ToCSVHeaderString. Embedded quotes in the sensor name, the
+        /// display value and the raw data are doubled, as CSV requires inside quoted fields. The
+        /// date is written in server local time.
         /// </summary>
         public string ToCSVString(Sensor sensor)
         {
             string csv = string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\",\"{5}\",\"{6}\",\"{7}\",\"{8}\",\"{9}\",\"{10}\",\"{11}\"\r\n",
                 DataMessageGUID,
                 SensorID,
-                System.Net.WebUtility.HtmlDecode(sensor.SensorName),
+                System.Net.WebUtility.HtmlDecode(sensor.SensorName).Replace("\"", "\"\""),
                 MessageDate.ToLocalTime(),
                 DataMessage.DataDisplay(this).Replace("\"", "\"\""),
                 Battery,
@@ -700,7 +700,7 @@ namespace Express_Core.Models
                 MeetsNotificationRequirement = message.MeetsNotificationRequirement;
                 HasNote = message.HasNote;
 
-                // Any database error is swallowed; callers see it only as Result = false.
+                // A database error is passed on to the caller (through Save).
                 try
                 {
                     this.Execute();
@@ -709,7 +709,7 @@ namespace Express_Core.Models
                 catch
                 {
                     Result = false;
-                    return;
+                    throw;
                 }
             }
         }

@@ -2152,10 +2152,10 @@ namespace Express_Core.Models
             if (propertyName == "SNMPInterfacePort2") { IsDirty = true; }
             if (propertyName == "SNMPInterfacePort3") { IsDirty = true; }
             if (propertyName == "SNMPInterfacePort4") { IsDirty = true; }
-            if (propertyName == "SNMPInterfaceTrapPort1") { IsDirty = true; }
-            if (propertyName == "SNMPInterfaceTrapPort2") { IsDirty = true; }
-            if (propertyName == "SNMPInterfaceTrapPort3") { IsDirty = true; }
-            if (propertyName == "SNMPInterfaceTrapPort4") { IsDirty = true; }
+            if (propertyName == "SNMPTrapPort1") { IsDirty = true; }
+            if (propertyName == "SNMPTrapPort2") { IsDirty = true; }
+            if (propertyName == "SNMPTrapPort3") { IsDirty = true; }
+            if (propertyName == "SNMPTrapPort4") { IsDirty = true; }
             if (propertyName == "GPSReportInterval") { IsDirty = true; }
             if (propertyName == "GatewayPowerMode") { IsDirty = true; }
             if (propertyName == "SecurityKey") { IsDirty = true; }
@@ -2305,12 +2305,18 @@ namespace Express_Core.Models
 
         public static List<Gateway> LoadAll()
         {
-            return LoadAll<Gateway>();
+            var gateways = LoadAll<Gateway>();
+            foreach (Gateway gateway in gateways)
+                gateway.SuppressPropertyChangedEvent = false;
+            return gateways;
         }
 
         public static List<Gateway> LoadbySensorID(long sensorID)
         {
-            return new LoadBySensorID(sensorID).Result;
+            var gateways = new LoadBySensorID(sensorID).Result;
+            foreach (Gateway gateway in gateways)
+                gateway.SuppressPropertyChangedEvent = false;
+            return gateways;
         }
 
         /// <summary>
@@ -2348,8 +2354,8 @@ namespace Express_Core.Models
         [DBMethod("Gateway_ForceInsert")]
         [DBMethodBody(DBMS.SqlServer,
 @"
-        INSERT INTO dbo.[Gateway] (GatewayID, CSNetID, Name, GatewayTypeID)
-        VALUES (@GatewayID,@CSNetID,@Name,@GatewayTypeID);
+        INSERT INTO dbo.[Gateway] (GatewayID, Name, GatewayTypeID)
+        VALUES (@GatewayID,@Name,@GatewayTypeID);
         ")]
         [DBMethodBody(DBMS.MySql, "INSERT INTO Gateway (GatewayID, Name, GatewayTypeID) values (@GatewayID,'@Name',@GatewayTypeID)")]
         internal class ForceInsertGateway : BaseDBMethod

@@ -110,15 +110,16 @@ namespace Express_Core.Models
         }
 
         /// <summary>
-        /// Joins with "|". An item equal to the last item gets no separator, so duplicates of it
-        /// run together. For example, ["a","b","a"] gives "ab|a", not "a|b|a".
+        /// Joins with "|": every item but the last is followed by a separator, so ["a","b","a"]
+        /// gives "a|b|a".
         /// </summary>
         public static string EncodeDeviceList(List<string> list)
         {
             string Sensors = string.Empty;
+            int i = 0;
             foreach (string Sensor in list)
             {
-                if (Sensor != list.LastOrDefault())
+                if (++i < list.Count)
                 {
                     Sensors += Sensor + "|";
                 }

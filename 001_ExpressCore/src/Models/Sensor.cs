@@ -472,9 +472,9 @@ namespace Express_Core.Models
             }
             set
             {
-                // No change event is raised here, so a new value does not mark GeneralConfig2Dirty
-                // on its own.
+                // Compared with the current mask before assigning. A null counts as changed.
                 bool changeEvent = false;
+                if (!SuppressPropertyChangedEvent && (value == null || !System.Linq.Enumerable.SequenceEqual(value, TimeOfDayActive))) changeEvent = true;
                 _TimeOfDayActive = value;
                 if (changeEvent) OnPropertyChanged("TimeOfDayActive");
             }
@@ -683,7 +683,7 @@ namespace Express_Core.Models
             }
         }
 
-        int _TransmitPowerOptions;
+        int _TransmitPowerOptions = int.MinValue;
         [DBProp("TransmitPowerOptions")]
         public int TransmitPowerOptions
         {
@@ -1297,7 +1297,9 @@ namespace Express_Core.Models
                         if (this.TransmitIntervalLink < 0)
                             this.TransmitIntervalLink = 2;
                         // The loop relies on each step moving forward. A TransmitIntervalLink of 0
-                        // or 100 adds nothing, so the loop never ends.
+                        // adds nothing, so no estimate is given.
+                        if (this.TransmitIntervalLink == 0)
+                            return DateTime.MinValue;
                         if (this.TransmitIntervalLink > 100)
                             returnValue = returnValue.AddMinutes(this.TransmitIntervalLink - 100);
                         else
@@ -1309,8 +1311,8 @@ namespace Express_Core.Models
                     int i;
                     // Newer firmware retries after 1 minute, then after min(10, link), then after
                     // min(30, link), then after the full link interval each time. Example with
-                    // link 60: +1, +10, +30, +60, +60 and so on. A link of 0 never advances the
-                    // date, so the loop cannot end.
+                    // link 60: +1, +10, +30, +60, +60 and so on. A link of 0 or below never
+                    // advances the date, so no estimate is given.
                     for (i = 1; returnValue < DateTime.UtcNow; i++)
                     {
                         if (i == 1)
@@ -1318,6 +1320,8 @@ namespace Express_Core.Models
                             returnValue = returnValue.AddMinutes(1);
                             continue;
                         }
+                        if (this.TransmitIntervalLink <= 0)
+                            return DateTime.MinValue;
                         if (i == 2)
                         {
                             returnValue = returnValue.AddMinutes(10 < this.TransmitIntervalLink ? 10 : this.TransmitIntervalLink);
@@ -1481,8 +1485,8 @@ namespace Express_Core.Models
         [DBMethod("Sensor_ForceInsert")]
         [DBMethodBody(DBMS.SQLserver,
                       @"
-    INSERT INTO dbo.[Sensor] (SensorID,AccountID, BelvadorApplicationID,CSNetID,SensorName,ReportInterval,ActiveStateInterval,MinimumCommunicationFrequency,LastCommunicationDate)
-    VALUES (@SensorID,@AccountID,@BelvadorApplicationID,@CSNetID,@SensorName,@ReportInterval,@ActiveStateInterval,@MinimumCommunicationFrequency,@LastCommunicationDate);
+    INSERT INTO dbo.[Sensor] (SensorID, BelvadorApplicationID,SensorName,ReportInterval,ActiveStateInterval,MinimumCommunicationFrequency,LastCommunicationDate)
+    VALUES (@SensorID,@ApplicationID,@SensorName,@ReportInterval,@ActiveStateInterval,@MinimumCommunicationFrequency,@LastCommunicationDate);
     ")]
         [DBMethodBody(DBMS.MySql, "INSERT INTO Sensor (SensorID,  ApplicationID, SensorName, ReportInterval, ActiveStateInterval, MinimumCommunicationFrequency, LastCommunicationDate) \r\n    \t                                    values (@SensorID,@ApplicationID,'@SensorName',@ReportInterval,@ActiveStateInterval,@MinimumCommunicationFrequency,'@LastCommunicationDate')")]
         internal class ForceInsertSensor : BaseDBMethod
@@ -1900,6 +1904,7 @@ namespace Express_Core.Models
                 SetPartialTimeOfDayActive(0, 0, 0, startByte, startBit);
                 SetPartialTimeOfDayActive(startByte, startBit, 1, endByte, endBit);
                 SetPartialTimeOfDayActive(endByte, endBit, 0, 11, 7);
+                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(tempTOD, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
                 this.TimeOfDayControl = 1;
                 return;
             }
@@ -1908,6 +1913,7 @@ namespace Express_Core.Models
                 SetPartialTimeOfDayActive(0, 0, 1, endByte, endBit);
                 SetPartialTimeOfDayActive(endByte, endBit, 0, startByte, startBit);
                 SetPartialTimeOfDayActive(startByte, startBit, 1, 11, 7);
+                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(tempTOD, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
                 this.TimeOfDayControl = 1;
             }
         }

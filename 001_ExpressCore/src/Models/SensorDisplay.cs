@@ -160,9 +160,11 @@ namespace Express_Core.Models
             {
                 Monnit.Datum trans = new Monnit.Datum();
                 var remove = item.Replace("[{","").Replace("}]","").Replace("\"","").Trim();
-                // Every entry needs a ':' or remsplit[1] throws. Text after a second ':' is
-                // dropped, and a ',' inside a label splits that entry in two.
+                // An entry without a ':' is skipped. Text after a second ':' is dropped, and a
+                // ',' inside a label splits that entry in two.
                 var remsplit = remove.Split(':');
+                if (remsplit.Length < 2)
+                    continue;
                 trans.Description = remsplit[0].Trim();
                 trans.Data =  remsplit[1].Trim();
                 listt.Add(trans);

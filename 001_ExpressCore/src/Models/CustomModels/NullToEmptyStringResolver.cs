@@ -7,14 +7,15 @@ using Newtonsoft.Json.Serialization;
 namespace Express_Core.Models.CustomModels
 {
     /// <summary>
-    /// Every public property gets the wrapping value provider, so null strings are written as ""
-    /// instead of null.
+    /// Every public instance property that is not an indexer gets the wrapping value provider, so
+    /// null strings are written as "" instead of null.
     /// </summary>
     public class NullToEmptyStringResolver : DefaultContractResolver
     {
         protected override IList<JsonProperty> CreateProperties(Type type, Newtonsoft.Json.MemberSerialization memberSerialization)
         {
-            return type.GetProperties()
+            return type.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)
+                       .Where(p => p.GetIndexParameters().Length == 0)
                        .Select(p => {
                            var jp = base.CreateProperty(p, memberSerialization);
                            // Replaces only the value provider that base.CreateProperty set and
