@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO.BACnet;
+using System.IO.BACnet.Storage;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -219,6 +221,28 @@ namespace Express_Core.Tests
                 var point = Point<AnalogInput<float>>(pair.Key);
                 Assert.Equal(pair.Value, point.internal_PROP_PRESENT_VALUE);
                 Assert.False(InAlarm(point), pair.Key);
+            }
+        }
+
+        [Fact]
+        public void TheBACnetServerGivesObjectIdentifiersAsObjectIdentifiers()
+        {
+            BACnetConfig.SetAppSettings("NodeID", "5043");
+            AddSensor(5601, SensorApplications.Temperature);
+            var server = new BacNetStartUp();
+            server.startServer();
+            try
+            {
+                var device = new BacnetObjectId(BacnetObjectTypes.OBJECT_DEVICE, 5043);
+                foreach (BacnetObjectId id in new[] { device, BacNetStartUp.BacNetDeviceDict[5601]["Battery"] })
+                {
+                    Assert.Equal(DeviceStorage.ErrorCodes.Good, BacNetStartUp.m_storage.ReadProperty(id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, uint.MaxValue, out IList<BacnetValue> value));
+                    Assert.Equal<object>(id, value.Single().Value);
+                }
+            }
+            finally
+            {
+                server.stopServer();
             }
         }
     }

@@ -63,10 +63,11 @@ namespace Express_Core
             }
             catch (Exception e)
             {
-                // Any failure during build or start is only written to the console. The server may
-                // then be left partly initialised, for example with storage built but no client
-                // started.
+                // Any failure during build or start is written to the console and passed on, so
+                // the caller knows the server is not running. The server may then be left partly
+                // initialised, for example with storage built but no client started.
                 Console.WriteLine("Error" + e.Message);
+                throw;
             }
         }
 
@@ -313,7 +314,7 @@ namespace Express_Core
             SensorInstanceList.Add(new BacnetValue(device_id));  
             // Every property here is written with the trailing true flag and array index 1. The
             // same pattern is used for all objects in this file.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id.Instance) }, true); //OBJECT_IDENTIFIER
+            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true); //OBJECT_IDENTIFIER
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(DeviceNameString) }, true); //OBJECT_NAME
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true); //OBJECT_TYPE
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true); //SYSTEM_STATUS
@@ -378,7 +379,7 @@ namespace Express_Core
                 #endregion
                 #region Write Battery Object
                 SensorInstanceList.Add(new BacnetValue(sensor_id));
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id.Instance) }, true); //OBJECT_IDENTIFIER
+                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id) }, true); //OBJECT_IDENTIFIER
                 m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString()+ ":Battery") }, true); //OBJECT_NAME
                 m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue( BacnetObjectTypes.OBJECT_ANALOG_INPUT ) }, true); 
                 m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
@@ -400,7 +401,7 @@ namespace Express_Core
                 BacNetDeviceDict[s.SensorID].Add("SignalStrength", SS_id);
 
                 SensorInstanceList.Add(new BacnetValue(SS_id));
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(SS_id.Instance) }, true); //OBJECT_IDENTIFIER
+                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(SS_id) }, true); //OBJECT_IDENTIFIER
                 m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":SignalStrength") }, true); //OBJECT_NAME
                 m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true); 
                 m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
@@ -425,7 +426,7 @@ namespace Express_Core
                         BacNetDeviceDict[s.SensorID].Add("Temperature", sensor_id1);
 
                         SensorInstanceList.Add(new BacnetValue(sensor_id1));
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id1.Instance) }, true); //OBJECT_IDENTIFIER
+                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id1) }, true); //OBJECT_IDENTIFIER
                         m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
                         m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
                         m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
@@ -451,7 +452,7 @@ namespace Express_Core
                         // stored.
                         BinaryInput TestBInput = new BinaryInput(2003, "TestDry_Contact", "MyDryContact", false);
 
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id2.Instance) }, true); //OBJECT_IDENTIFIER
+                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id2) }, true); //OBJECT_IDENTIFIER
                         m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Dry_Contact") }, true); //OBJECT_NAME
                         m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
                         m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_PRESENT_VALUE) }, true);
@@ -472,7 +473,7 @@ namespace Express_Core
                         BacNetDeviceDict[s.SensorID].Add("Humidity", sensor_id3);
 
                         SensorInstanceList.Add(new BacnetValue(sensor_id3));
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id3.Instance) }, true); //OBJECT_IDENTIFIER
+                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id3) }, true); //OBJECT_IDENTIFIER
                         m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Humidity") }, true); //OBJECT_NAME
                         m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
                         m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
@@ -490,7 +491,7 @@ namespace Express_Core
                         BacNetDeviceDict[s.SensorID].Add("Temperature", sensor_id4);
 
                         SensorInstanceList.Add(new BacnetValue(sensor_id4));
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id4.Instance) }, true); //OBJECT_IDENTIFIER
+                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id4) }, true); //OBJECT_IDENTIFIER
                         m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
                         m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
                         m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
@@ -549,7 +550,7 @@ namespace Express_Core
             //Device Instance list so it knows how many instances of objects it's going to be handling
             IList<BacnetValue> sample_object_list = new BacnetValue[]
             {
-                new BacnetValue(device_id.Instance )
+                new BacnetValue(device_id)
             };
 
         
@@ -564,7 +565,7 @@ namespace Express_Core
 
             // The device name is the sensor name and the model name is the sensor's application
             // name. Every object below uses a fixed instance number instead of the shared counter.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id.Instance) }, true);
+            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(sensor.SensorName) }, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true);
@@ -576,7 +577,7 @@ namespace Express_Core
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_VERSION, 1, new BacnetValue[] { new BacnetValue(1) }, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_SERVICES_SUPPORTED, 1, device_serv_sup, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, 1, device_obj_types, true);
-            // The object list written for this device holds only the device's own instance number.
+            // The object list written for this device holds only the device's own identifier.
             // The sensor objects created below are not listed in it.
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_LIST, 1, sample_object_list, true);
             m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MAX_APDU_LENGTH_ACCEPTED, 1, new BacnetValue[] { new BacnetValue(1) }, true);
@@ -592,7 +593,7 @@ namespace Express_Core
             // Instance numbers here are fixed: the binary input is 0, and the analog inputs are
             // battery 1, signal strength 2, state 3, temperature 4, humidity 5 and data 6.
             d_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_BINARY_INPUT, 0);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(d_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(d_sensor_id) }, true);
             m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("DryContact") }, true);
             m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
             // The dry contact, temperature, humidity and data objects all take their present value
@@ -608,7 +609,7 @@ namespace Express_Core
             #region Temperature
             BacnetObjectId t_sensor_id;
             t_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 4);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(t_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(t_sensor_id) }, true);
             m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Temperature") }, true);
             m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
@@ -621,7 +622,7 @@ namespace Express_Core
             #region Humidity 
             BacnetObjectId h_sensor_id;
             h_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 5);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(h_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(h_sensor_id) }, true);
             m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Humidity") }, true);
             m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
@@ -634,7 +635,7 @@ namespace Express_Core
             #region Data
             BacnetObjectId v_sensor_id;
             v_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 6);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(v_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(v_sensor_id) }, true);
             // The data object is named from the first data entry's description but is always given
             // Celsius units.
             m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Description) }, true);
@@ -649,7 +650,7 @@ namespace Express_Core
             #region Battery_Level
             BacnetObjectId b_sensor_id;
             b_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 1);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(b_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(b_sensor_id) }, true);
             m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Battery") }, true);
             m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // The battery value is the message voltage, so its units are volts rather than the
@@ -664,7 +665,7 @@ namespace Express_Core
             #region SS_level
             BacnetObjectId s_sensor_id;
             s_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 2);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(s_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(s_sensor_id) }, true);
             m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Signal Strength") }, true);
             m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // Signal strength is written as the percentage computed by the message, not as a raw
@@ -679,7 +680,7 @@ namespace Express_Core
             #region State
             BacnetObjectId st_sensor_id;
             st_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 3);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(st_sensor_id.Instance) }, true);
+            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(st_sensor_id) }, true);
             m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("State") }, true);
             m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // State is stored as an analog input with no units.

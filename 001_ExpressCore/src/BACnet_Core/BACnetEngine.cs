@@ -39,8 +39,8 @@ namespace BACnet_Core
                 // and UDP port 47808.
                 uint id = String.IsNullOrEmpty(BACnetConfig.FindValue("NodeID")) ? 2010 : BACnetConfig.FindValue("NodeID").ToUInt();
                 string name = String.IsNullOrEmpty(BACnetConfig.FindValue("DeviceName")) ? "Express BACnet" : BACnetConfig.FindValue("DeviceName");
-                // A non-numeric Port throws here. The exception is caught below, and the plugin
-                // stays subscribed but never starts the device.
+                // A non-numeric Port throws here. The exception is caught below, where the plugin
+                // unsubscribes and passes it on, so the caller knows the device never started.
                 int port = String.IsNullOrEmpty(BACnetConfig.FindValue("Port")) ? 47808 : Int32.Parse(BACnetConfig.FindValue("Port"));
                 // The table must be created before CreateBACnetObjects is called, because that
                 // method adds to it without a null check.
@@ -59,6 +59,8 @@ namespace BACnet_Core
             catch (Exception ex)
             {
                 Console.WriteLine("Error" + ex.Message);
+                PluginHelper.Instance.SensorMessage -= new EventHandler<SensorMessagesEventArgs>(ProcessData);
+                throw;
             }
         }
 
@@ -70,7 +72,7 @@ namespace BACnet_Core
                 // StartPlugin, so this removes the subscription.
                 PluginHelper.Instance.SensorMessage -= new EventHandler<SensorMessagesEventArgs>(ProcessData);
                 // The table and device are cleared before the activity stops. A message handled in
-                // between fails its lookup and is swallowed.
+                // between fails its lookup and is logged and dropped.
                 BacNetDeviceDict = null;
                 BACnetDevice = null;
 
@@ -251,8 +253,9 @@ namespace BACnet_Core
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Express_Core.ExtentionMethods.Log(ex, "BACnetEngine.SetPresentValues Failed");
             }
         }
 
@@ -426,13 +429,12 @@ namespace BACnet_Core
                         break;
                     case (int)SensorApplications.FirstAlertMinMaxAverage:
                         AnalogInput<float> firstAlertHumidityInput = new AnalogInput<float>(index, $"{sensor.SensorID}:Humidity", sensor.SensorID + ":Humidity", 0, BacnetUnitsId.UNITS_PERCENT);
-                        // The humidity limit sits in the upper 16 bits of the threshold. The shift
-                        // and the division by 100 are integer operations, so the fraction is
-                        // dropped before the value becomes a float. For example, 0x12340000 >> 16
-                        // is 4660, and 4660 / 100 gives 46, not 46.6.
-                        firstAlertHumidityInput.m_PROP_HIGH_LIMIT = (sensor.MaximumThreshold >> 16) / 100;
-                        firstAlertHumidityInput.m_PROP_LOW_LIMIT = (sensor.MinimumThreshold >> 16) / 100;
-                        firstAlertHumidityInput.m_PROP_DEADBAND = (sensor.Hysteresis >> 16) / 100;
+                        // The humidity limit sits in the upper 16 bits of the threshold and is
+                        // divided by 100 as a double, so the fraction is kept. For example,
+                        // 0x12340000 >> 16 is 4660, and 4660 / 100 gives 46.6.
+                        firstAlertHumidityInput.m_PROP_HIGH_LIMIT = (float)((sensor.MaximumThreshold >> 16) / (double)100);
+                        firstAlertHumidityInput.m_PROP_LOW_LIMIT = (float)((sensor.MinimumThreshold >> 16) / (double)100);
+                        firstAlertHumidityInput.m_PROP_DEADBAND = (float)((sensor.Hysteresis >> 16) / (double)100);
                         firstAlertHumidityInput.Enable_Reporting(true);
                         firstAlertHumidityInput.PROP_STATUS_FLAGS.SetBit((byte)BacnetStatusFlags.STATUS_FLAG_IN_ALARM, true);
 
@@ -500,9 +502,9 @@ namespace BACnet_Core
                         BacNetDeviceDict[sensor.SensorID].Add("Current_Zero_To_Twenty_Amp-AmpHours", ampHoursInput);
                         index++;
 
-                        // The average current point has no limits. Its key and object name differ
-                        // from the amp-hours point, but its description is the same.
-                        AnalogInput<float> ampAvgInput = new AnalogInput<float>(index, $"{sensor.SensorID}:Current_Zero_To_Twenty_Amp-AvgCurrent", sensor.SensorID + ":Amp Hours", 0, BacnetUnitsId.UNITS_VOLTS);
+                        // The average current point has no limits. Its key, object name and
+                        // description differ from the amp-hours point.
+                        AnalogInput<float> ampAvgInput = new AnalogInput<float>(index, $"{sensor.SensorID}:Current_Zero_To_Twenty_Amp-AvgCurrent", sensor.SensorID + ":Average Current", 0, BacnetUnitsId.UNITS_VOLTS);
                         ampAvgInput.Enable_Reporting(true);
                         ampAvgInput.PROP_STATUS_FLAGS.SetBit((byte)BacnetStatusFlags.STATUS_FLAG_IN_ALARM, true);
 
