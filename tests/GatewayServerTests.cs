@@ -41,9 +41,9 @@ namespace Express_Core.Tests
             }.ForceInsert();
         }
 
-        private static void AddGateway(long id)
+        private static void AddGateway(long id, long sensorID = long.MinValue)
         {
-            new Gateway { GatewayID = id, Name = "Gateway " + id }.ForceInsert();
+            new Gateway { GatewayID = id, Name = "Gateway " + id, SensorID = sensorID }.ForceInsert();
         }
 
         private static void AddCommand(long sensorID, long queueID)
@@ -205,6 +205,19 @@ namespace Express_Core.Tests
             Assert.True(GatewayHost.WaitFor(() => Convert.ToDouble(Scalar("SELECT ReportInterval FROM Sensor WHERE SensorID = 3006")) == 720));
             Assert.Equal(1445, Convert.ToInt32(Scalar("SELECT MinimumCommunicationFrequency FROM Sensor WHERE SensorID = 3006")));
             Assert.True(GatewayHost.WaitFor(() => (Scalar("SELECT APNFirmwareVersion FROM Gateway WHERE GatewayID = 3006") as string) == ConfigData.FindValue("DefaultFirmwareVersion")));
+        }
+
+        [Fact]
+        public void SensorsFoundByGatewayAreOnlyThatGatewaysOwn()
+        {
+            AddSensor(3010, 2, 1);
+            AddSensor(3011, 2, 1);
+            AddGateway(3010, 3010);
+            AddGateway(3011, 3011);
+
+            var found = new ExternalDataAccess().FindSensorsByGateway(3010);
+
+            Assert.Equal(new[] { 3010L }, found.Select(s => s.SensorID));
         }
 
         [Fact]

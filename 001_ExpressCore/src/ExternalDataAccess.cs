@@ -83,7 +83,8 @@ namespace Express_Core
         /// </summary>
         public List<Monnit.Mine.Sensor> FindSensorsByGateway(uint gatewayID)
         {
-            var sensors = Sensor.LoadAll();
+            var gateway = Gateway.Load(gatewayID);
+            var sensors = Sensor.LoadAll().Where(sensor => gateway != null && sensor.SensorID == gateway.SensorID);
             var mines = new List<Monnit.Mine.Sensor>();
 
             foreach (var s in sensors)
