@@ -76,14 +76,16 @@ namespace Express_Core
                 {
                     try
                     {
-                        // ASCII encoding turns any non-ASCII character into '?'.
-                        byte[] msg = System.Text.Encoding.ASCII.GetBytes(message);
+                        byte[] msg = System.Text.Encoding.UTF8.GetBytes(message);
 
                         // QoS 1 means the broker may receive a message more than once. A publish
-                        // failure is swallowed and not logged.
+                        // failure is logged.
                         mqttClient.Publish(topic, msg, MqttMsgBase.QOS_LEVEL_AT_LEAST_ONCE, false);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        ex.Log("ExternalDataPush.MQTTPublish |  Error Publishing! Message: " + ex.Message);
+                    }
                 }
             }
             catch (Exception ex)
@@ -126,11 +128,14 @@ namespace Express_Core
                 {
                     try
                     {
-                        byte[] msg = System.Text.Encoding.ASCII.GetBytes(message);
+                        byte[] msg = System.Text.Encoding.UTF8.GetBytes(message);
 
                         mqttClient.Publish(topic, msg, MqttMsgBase.QOS_LEVEL_AT_LEAST_ONCE, false);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        ex.Log("ExternalDataPush.MQTTPublish |  Error Publishing! Message: " + ex.Message);
+                    }
                 }
                 else
                 {

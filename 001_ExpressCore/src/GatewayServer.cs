@@ -28,6 +28,7 @@ namespace Express_Core
         public static bool isRunning = true;
         public static bool localGatewayActive = false;
         private static bool pushExternal = false;
+        private static readonly object csvLock = new object();
 
 
         private static List<MqttDefaultsModel> _defaultsList = null;
@@ -90,9 +91,6 @@ namespace Express_Core
                 // Enables the ActionCommandResponse event, which clears queued commands once a
                 // device acknowledges them.
                 _Server.ProcessActionCommandResponses = true;
-                _Server.StartServer();
-
-                Console.WriteLine("Mine Started");
 
                 _Server.LogException += Handle_LogException;
                 _Server.PersistGateway += Handle_PersistGateway;
@@ -106,6 +104,10 @@ namespace Express_Core
                 _Server.PersistSensor += Express_Core_Interfaces.PluginHelper.Instance.Handle_PersistSensor;
                 _Server.SensorMessage += Express_Core_Interfaces.PluginHelper.Instance.Handle_SensorMessage;
                 _Server.GatewayMessage += Express_Core_Interfaces.PluginHelper.Instance.Handle_GatewayMessage;
+
+                _Server.StartServer();
+
+                Console.WriteLine("Mine Started");
 
                 // Blocks the calling thread until isRunning is set false elsewhere. It is polled
                 // every 100 ms, after which the server is stopped.
@@ -254,6 +256,9 @@ namespace Express_Core
             // Caches sensors for this call only, so a batch with many readings from one sensor
             // loads it once.
             var sensorCache = new Dictionary<long,Sensor>();
+            // Batches run on their own threads; one at a time keeps the header check, creation and
+            // appends of a file from interleaving.
+            lock (csvLock)
             foreach(var dataMessage in list)
             {
                 try
@@ -364,8 +369,9 @@ namespace Express_Core
                 var dataSensor = Sensor.Create(e.Sensor);
                 dataSensor.Save();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Log("GatewayServer.Handle_PersistSensor failed | SensorID: " + e.Sensor.SensorID);
             }
         }
 
@@ -376,8 +382,9 @@ namespace Express_Core
                 var gateway = Gateway.Create(e.Gateway);
                 gateway.Save();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Log("GatewayServer.Handle_PersistGateway failed | GatewayID: " + e.Gateway.GatewayID);
             }
         }
 

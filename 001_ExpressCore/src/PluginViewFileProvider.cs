@@ -96,15 +96,16 @@ namespace Express_Core
                 _exists = v != null;
                 if (_exists)
                 {
-                    v.LastRequested = DateTime.UtcNow;
-                    v.Save();
                     _viewContent = Encoding.UTF8.GetBytes(v.Content);
                     _lastModified = v.LastModified;
+                    v.LastRequested = DateTime.UtcNow;
+                    v.Save();
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.Log("PluginViewFileInfo.GetView failed | View: " + viewPath);
             }
         }
     }

@@ -94,7 +94,10 @@ namespace Express_Core.Controllers
 							}
 
 						}
-						catch { }
+						catch (Exception ex)
+						{
+							ex.Log("SensorController.AddSensor gateway failed | SensorID: " + id);
+						}
 
 					}
 				}
@@ -181,8 +184,10 @@ namespace Express_Core.Controllers
 				};
 
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				ex.Log("SensorController.LookUpSensor failed | SensorID: " + id);
+				return null;
 			}
 
 			if (sensorElement.Attribute("ReportInterval") != null)
@@ -449,14 +454,14 @@ namespace Express_Core.Controllers
 			bool Admin = User.Claims.FirstOrDefault(c => c.Type == "Admin").Value.ToBool() == true;
 			Sensor sensor = Sensor.Load(id);
 
+			if (sensor == null)
+			{
+				return RedirectToRoute("Default", new { action = "SensorList" });
+			}
+
 			if (Admin)
 			{
 				ViewBag.webRoot = _env.ContentRootPath;
-
-				if (sensor == null)
-				{
-					return RedirectToRoute("Default", new { action = "SensorList" });
-				}
 
 
 
