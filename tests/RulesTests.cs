@@ -151,6 +151,29 @@ namespace Express_Core.Tests
         }
 
         [Fact]
+        public void ARuleWhoseTypeFailsToLoadIsSkippedAndTheOtherRulesAndReadingsStillRun()
+        {
+            AddSensor(4009, 2, 1);
+            Rule(99, 4009);
+            Rule(1, 4009, (1, "100"));
+            RulesEngine.ProcessRule(new List<SensorData> { Reading(4009, 2.5, 21), Reading(4009, 2.4, 21) });
+            Assert.Equal(2, Results(4009).Count);
+        }
+
+        [Fact]
+        public void RuleAndActionLibrariesAreLoadedOnceForManyReadings()
+        {
+            AddSensor(4010, 2, 1);
+            AddAction(Rule(1, 4010, (1, "100")), 2, (4, "4010"), (5, "3"));
+            Func<int> loaded = () => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.GetName().Name == "Express_Core_Rules");
+            RulesEngine.ProcessRule(new List<SensorData> { Reading(4010, 2.5, 21) });
+            int before = loaded();
+            RulesEngine.ProcessRule(new List<SensorData> { Reading(4010, 2.5, 21), Reading(4010, 2.4, 21) });
+            Assert.Equal(before, loaded());
+            Assert.Equal(3, Results(4010).Count);
+        }
+
+        [Fact]
         public async Task SendEmailMailsTitleAndBodyToEachRecipientThroughTheSmtpSettings()
         {
             AddSensor(4005, 2, 1);
@@ -206,11 +229,11 @@ namespace Express_Core.Tests
         }
 
         [Fact]
-        public void CommandLocalAlertQueuesTheMessageFramesSendsThemAndKeepsTheTenNewestGroups()
+        public void CommandLocalAlertQueuesTheMessageFramesSendsThemAndKeepsTheElevenNewestGroupsWhole()
         {
             AddSensor(4007, 13, 4);
             for (int group = 0; group < 11; group++)
-                for (int frame = 0; frame <= group % 2; frame++)
+                for (int frame = 0; frame <= (group + 1) % 2; frame++)
                     new PendingCommand { SensorID = 4007, QueueID = 100 + group, CommandFrame = new byte[] { 0xEE, (byte)group, (byte)frame }, CreateDate = DateTime.UtcNow.AddMinutes(group - 20) }.Save();
             string text = "Tank 7 level is low: the pump is off, check the float switch.";
             AddAction(Rule(1, 4007, (1, "100")), 3, (4, "4007"), (8, "1"), (9, "0"), (10, "1"), (11, text));
@@ -218,15 +241,15 @@ namespace Express_Core.Tests
             gateway.Send(GatewayLine(4007, 13, true, 2.5));
 
             List<string> sent = ReadCommands(gateway, 3, frame => !frame.StartsWith("EE"));
-            Assert.True(GatewayHost.WaitFor(() => PendingCommand.LoadBySensorID(4007).Select(p => p.QueueID).Distinct().Count() == 10));
+            Assert.True(GatewayHost.WaitFor(() => PendingCommand.LoadBySensorID(4007).All(p => p.QueueID != 100)));
             var groups = PendingCommand.LoadBySensorID(4007).GroupBy(p => p.QueueID).ToDictionary(g => g.Key, g => g.ToList());
             List<PendingCommand> alert = groups.Values.Single(g => g[0].QueueID < 100);
             Assert.Equal(sent, alert.Select(p => Convert.ToHexString(p.CommandFrame)));
             Assert.True(alert.All(p => p.IsUrgent && p.SerializedRecipientProperties == "True|False|False|True|"));
             Assert.Contains(text.Substring(0, 48), Encoding.UTF8.GetString(alert[1].CommandFrame));
             Assert.Contains(text.Substring(48), Encoding.UTF8.GetString(alert[2].CommandFrame));
-            Assert.Equal(Enumerable.Range(102, 9).Select(q => (long)q), groups.Keys.Where(q => q >= 100).OrderBy(q => q));
-            Assert.True(groups.Where(g => g.Key >= 100).All(g => g.Value.Count == (g.Key - 100) % 2 + 1));
+            Assert.Equal(Enumerable.Range(101, 10).Select(q => (long)q), groups.Keys.Where(q => q >= 100).OrderBy(q => q));
+            Assert.True(groups.Where(g => g.Key >= 100).All(g => g.Value.Count == (g.Key - 99) % 2 + 1));
         }
 
         [Fact]

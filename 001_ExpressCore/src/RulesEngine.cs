@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using System.IO;
@@ -12,6 +13,7 @@ namespace Express_Core
     /// </summary>
     public class RulesEngine
     {
+        private static readonly ConcurrentDictionary<string, Assembly> Libraries = new ConcurrentDictionary<string, Assembly>();
         /// <summary>
         /// An empty list does nothing. When a rule's result asks to trigger, every action of that
         /// rule definition runs, then the result is saved.
@@ -24,9 +26,16 @@ namespace Express_Core
                 List<RuleDevice> ruleList = RuleDevice.LoadBySensorID(message._SensorID);
                 foreach (RuleDevice rule in ruleList)
                 {
-                    // This call is outside the try below, so a failure while loading the rule type
-                    // leaves ProcessRule and the remaining readings are not processed.
-                    Express_Core_Interfaces.Interfaces.IMessageRule IMR = FindIMessageRule(message, rule.RuleDefinitionID);                        
+                    // A failure while loading the rule type is logged and only this rule is skipped.
+                    Express_Core_Interfaces.Interfaces.IMessageRule IMR = null;
+                    try
+                    {
+                        IMR = FindIMessageRule(message, rule.RuleDefinitionID);
+                    }
+                    catch (Exception ex)
+                    {
+                        ex.Log("RulesEngine.ProcessRule ");
+                    }
                     // Null means the library file is absent or has no matching class implementing
                     // IMessageRule, and the rule is skipped.
                     if (IMR != null)
@@ -86,9 +95,9 @@ namespace Express_Core
                 string file = Path.Combine(path, dll);
                 if (File.Exists(file))
                 {
-                    // Loading from bytes leaves the file unlocked on disk, and every call loads
-                    // the library again.
-                    var dllAss = Assembly.Load(File.ReadAllBytes(file));
+                    // Loading from bytes leaves the file unlocked on disk; each file is loaded
+                    // once and kept.
+                    var dllAss = Libraries.GetOrAdd(file, f => Assembly.Load(File.ReadAllBytes(f)));
 
                     Type[] assTypes = dllAss.GetTypes();
 
@@ -133,7 +142,7 @@ namespace Express_Core
                 Console.WriteLine(file);
                 if (File.Exists(file))
                 {
-                    var dllAss = Assembly.Load(File.ReadAllBytes(file));
+                    var dllAss = Libraries.GetOrAdd(file, f => Assembly.Load(File.ReadAllBytes(f)));
 
                     Type[] assTypes = dllAss.GetTypes();
 

@@ -81,8 +81,8 @@ namespace Express_Core_Rules
                 GatewayServer.RegisterActionCommand(sensorId, command, true);
                 s.Save();
             }
-            // Walk newest first and count each change of queue id. From the tenth change on, every
-            // older command is deleted, so the ten newest groups stay whole; each multi-frame
+            // Walk newest first and count each change of queue id. After more than ten changes,
+            // every older command is deleted, so the groups kept stay whole; each multi-frame
             // message counts as one group.
             List<PendingCommand> plist = PendingCommand.LoadBySensorID(sensorId).OrderByDescending(c => c.CreateDate).ToList();
             foreach (PendingCommand p in plist)
@@ -92,7 +92,7 @@ namespace Express_Core_Rules
                     count++;
                 }
                 tempID = p.QueueID;
-                if (count >= 10)
+                if (count > 10)
                 {
                     p.Delete();
                 }

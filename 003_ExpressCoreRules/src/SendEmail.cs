@@ -57,12 +57,15 @@ namespace Express_Core_Rules
                 }
             }
 
+            string failure = null;
             foreach (UserProfile user in plist)
             {
                 // A null profile from the lookup would throw here, which stops delivery to the
-                // remaining recipients. The string returned by Send is ignored.
-                Send(user.Email, title, body);
+                // remaining recipients. A failed send is thrown once every recipient was tried.
+                string sent = Send(user.Email, title, body);
+                if (sent != "Success") failure = sent;
             }
+            if (failure != null) throw new Exception(failure);
 
         }
 
@@ -82,14 +85,13 @@ namespace Express_Core_Rules
                 string SMTPUseSSL = ConfigData.AppSettings("SMTPUseSSL");
                 string SMTPFromEmail = ConfigData.AppSettings("SMTPFromEmail");
 
-                SmtpClient client = new SmtpClient(SMTPHost);
+                using SmtpClient client = new SmtpClient(SMTPHost);
                 client.Port = Convert.ToInt32(SMTPPort);
                 client.Credentials = new NetworkCredential(SMTPUser, SMTPPassword);
 
-                MailMessage mailMessage = new MailMessage();
+                using MailMessage mailMessage = new MailMessage();
                 mailMessage.From = new MailAddress(SMTPFromEmail, SMTPFromName);
-                // The recipient's display name is set to the sender's configured name.
-                mailMessage.To.Add(new MailAddress(recipientemail, SMTPFromName));
+                mailMessage.To.Add(new MailAddress(recipientemail));
                 mailMessage.Subject = subject;
                 mailMessage.Body = message;
                 // The body is sent as HTML, so rule text is interpreted as markup.
