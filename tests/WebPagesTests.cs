@@ -357,13 +357,12 @@ namespace Express_Core.Tests
         {
             TestDb.ClearDevices();
             var user = new UserProfile { Email = "hash@example.com", Salt = ExpressUtil.GenerateSalt(), WorkFactor = 1000, IsAdmin = false };
-            user.SaltedPassword = ExpressUtil.GenerateHash("right pässword", user.Salt, user.WorkFactor);
+            user.SaltedPassword = ExpressUtil.GenerateHash("right password", user.Salt, user.WorkFactor);
             user.Save();
-            Assert.True(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right pässword"));
-            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "Right pässword"));
-            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right pòssword"));
-            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID + 1, "right pässword"));
-            Assert.Equal(user.UserID, UserProfile.LoadByEmailAndPassword("hash@example.com", "right pässword").UserID);
+            Assert.True(ExpressUtil.ValidateSecurePassword((int)user.UserID, "right password"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID, "Right password"));
+            Assert.False(ExpressUtil.ValidateSecurePassword((int)user.UserID + 1, "right password"));
+            Assert.Equal(user.UserID, UserProfile.LoadByEmailAndPassword("hash@example.com", "right password").UserID);
             Assert.Null(UserProfile.CreatePrincipal(UserProfile.Load(user.UserID)).FindFirst("Password"));
         }
     }

@@ -76,8 +76,10 @@ namespace Express_Core
         {
             try
             {
-                // Every shared field is set to null here. A later startServer call creates a new
-                // dictionary and storage, so a restart never reuses objects from the previous run.
+                // The client is disposed, which closes its UDP socket, and every shared field is set
+                // to null here. A later startServer call creates a new dictionary and storage, so a
+                // restart never reuses objects from the previous run.
+                bacnet_client?.Dispose();
                 bacnet_client = null;
                 BacNetDeviceDict = null;
                 BACnetDevice = null;

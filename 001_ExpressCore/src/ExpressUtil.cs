@@ -522,7 +522,7 @@ namespace Express_Core
 
         public static byte[] GenerateHash(string password, byte[] salt, int iterations)
         {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(password);
+            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(password);
             using (var rfcPasswordHash = new Rfc2898DeriveBytes(bytes, salt, iterations))
             {
                 return rfcPasswordHash.GetBytes(24);

@@ -63,9 +63,15 @@ namespace Express_Core_Rules
                 // A null profile from the lookup would throw here, which stops delivery to the
                 // remaining recipients. A failed send is thrown once every recipient was tried.
                 string sent = Send(user.Email, title, body);
-                if (sent != "Success") failure = sent;
+                if (sent != "Success")
+                {
+                    failure = sent;
+                }
             }
-            if (failure != null) throw new Exception(failure);
+            if (failure != null)
+            {
+                throw new Exception(failure);
+            }
 
         }
 

@@ -17,7 +17,7 @@ namespace System.IO.BACnet
     /// Holds the request handlers a server attaches. With no network no request arrives, so the
     /// handlers are never raised and the replies go nowhere.
     /// </summary>
-    public class BacnetClient
+    public class BacnetClient : IDisposable
     {
         public delegate void WhoIsHandler(BacnetClient sender, BacnetAddress adr, int low_limit, int high_limit);
         public delegate void IamHandler(BacnetClient sender, BacnetAddress adr, uint device_id, uint max_apdu, BacnetSegmentations segmentation, ushort vendor_id);
@@ -39,6 +39,13 @@ namespace System.IO.BACnet
         /// Opens nothing: the stand-in has no network.
         /// </summary>
         public void Start()
+        {
+        }
+
+        /// <summary>
+        /// Closes nothing: the stand-in holds no socket.
+        /// </summary>
+        public void Dispose()
         {
         }
 

@@ -42,6 +42,7 @@ namespace System.IO.BACnet
 
     public enum BacnetUnitsId : uint
     {
+        UNITS_AMPERES = 3,
         UNITS_VOLTS = 5,
         UNITS_DEGREES_CELSIUS = 62,
         UNITS_NO_UNITS = 95,

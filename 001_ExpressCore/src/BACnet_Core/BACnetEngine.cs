@@ -504,7 +504,7 @@ namespace BACnet_Core
 
                         // The average current point has no limits. Its key, object name and
                         // description differ from the amp-hours point.
-                        AnalogInput<float> ampAvgInput = new AnalogInput<float>(index, $"{sensor.SensorID}:Current_Zero_To_Twenty_Amp-AvgCurrent", sensor.SensorID + ":Average Current", 0, BacnetUnitsId.UNITS_VOLTS);
+                        AnalogInput<float> ampAvgInput = new AnalogInput<float>(index, $"{sensor.SensorID}:Current_Zero_To_Twenty_Amp-AvgCurrent", sensor.SensorID + ":Average Current", 0, BacnetUnitsId.UNITS_AMPERES);
                         ampAvgInput.Enable_Reporting(true);
                         ampAvgInput.PROP_STATUS_FLAGS.SetBit((byte)BacnetStatusFlags.STATUS_FLAG_IN_ALARM, true);
 
