@@ -27,8 +27,8 @@ namespace Express_Core_Rules
             long Toggle = -1;
             long Timeout = 0;
 
-            int tog1time = 0;
-            int tog2time = 0;
+            int tog1state = 0;
+            int tog2state = 0;
             ushort pul1time = 0;
             ushort pul2time = 0;
 
@@ -68,15 +68,15 @@ namespace Express_Core_Rules
             if (OutputType == 1)
             {
                 // Convert.ToInt16 throws if the toggle parameter falls outside the short range.
-                tog1time = Convert.ToInt16(Toggle);
-                tog2time = 0;
+                tog1state = Convert.ToInt16(Toggle);
+                tog2state = 0;
                 pul1time = Convert.ToUInt16(Timeout);
                 pul2time = 0;
             }
             else if (OutputType == 2)
             {
-                tog1time = 0;
-                tog2time = Convert.ToInt16(Toggle);
+                tog1state = 0;
+                tog2state = Convert.ToInt16(Toggle);
                 pul1time = 0;
                 pul2time = Convert.ToUInt16(Timeout);
             }
@@ -85,11 +85,11 @@ namespace Express_Core_Rules
             // The same queue id goes into the frame and the stored pending command, so the two can
             // be matched up later.
             queueid = SensorController.GetNextQueueID(sensorId);
-            byte[] command = Monnit.Control_1Base.ControlFrame(sensorId, tog1time, tog2time, pul1time, pul2time, queueid);
+            byte[] command = Monnit.Control_1Base.ControlFrame(sensorId, tog1state, tog2state, pul1time, pul2time, queueid);
 
             PendingCommand pendingcommand = new PendingCommand();
             pendingcommand.QueueID = queueid;
-            pendingcommand.SerializedRecipientProperties = PendingCommand.CreateControlUnitSerializedRecipientProperties(tog1time, tog2time, pul1time, pul2time);
+            pendingcommand.SerializedRecipientProperties = PendingCommand.CreateControlUnitSerializedRecipientProperties(tog1state, tog2state, pul1time, pul2time);
             pendingcommand.SensorID = sensorId;
             pendingcommand.CommandFrame = command;
             pendingcommand.IsUrgent = true;

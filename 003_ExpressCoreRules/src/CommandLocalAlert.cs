@@ -65,7 +65,7 @@ namespace Express_Core_Rules
             List<byte[]> commands = Monnit.AttentionBase.Message(sensorId, sensorId, "", queueId, repeat, redstrobe, violet, siren, beacon, dt, Message);
             // Seeding with the new queue id means the newest group is not counted as a change when
             // pruning begins.
-            long tempID = queueId;
+            long previousQueueID = queueId;
             int count = 0;
             foreach (byte[] command in commands)
             {
@@ -87,11 +87,11 @@ namespace Express_Core_Rules
             List<PendingCommand> plist = PendingCommand.LoadBySensorID(sensorId).OrderByDescending(c => c.CreateDate).ToList();
             foreach (PendingCommand p in plist)
             {
-                if (tempID != p.QueueID)
+                if (previousQueueID != p.QueueID)
                 {
                     count++;
                 }
-                tempID = p.QueueID;
+                previousQueueID = p.QueueID;
                 if (count > 10)
                 {
                     p.Delete();

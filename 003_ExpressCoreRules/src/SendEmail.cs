@@ -48,10 +48,9 @@ namespace Express_Core_Rules
                     }
                     if (actionParam.RuleActionParameterID == 3)
                     {
-                        string p = actionParam.Value;
                         // The last recipient-list parameter wins, and it replaces any list set
                         // earlier.
-                        plist = DecodeRecipientList(p);
+                        plist = DecodeRecipientList(actionParam.Value);
                     }
 
                 }
@@ -149,13 +148,13 @@ namespace Express_Core_Rules
             {
                 // The comparison is by reference against the last item. If the last profile object
                 // also appears earlier in the list, it gets no separator at that earlier spot.
-                if ((object)u != userList.LastOrDefault())
+                if (u != userList.LastOrDefault())
                 {
-                    retvalue = retvalue + u.Email.ToString() + "|";
+                    retvalue = retvalue + u.Email + "|";
                 }
                 else
                 {
-                    retvalue = retvalue + u.Email.ToString();
+                    retvalue = retvalue + u.Email;
                 }
             }
             return retvalue;

@@ -100,7 +100,7 @@ namespace Express_Core_Rules
                 else
                 {
                     result.Message = "SensorID: " + message._SensorID + "  Reading:  " + messagedatum.Data + "   Time: " + result.TriggerDate.ToLocalTime().ToShortDateString() + " " + result.TriggerDate.ToLocalTime().ToShortTimeString();
-                    result.DoTrigger = messagedatum.Data.ToString() == triggervalue.ToString();
+                    result.DoTrigger = messagedatum.Data.ToString() == triggervalue;
                 }
             }
 
