@@ -1,5 +1,6 @@
 using Monnit.Mine;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.Tracing;
 
 namespace Express_Core_Interfaces
@@ -44,7 +45,7 @@ namespace Express_Core_Interfaces
         public event EventHandler<HandlePersistGatewayEventArgs> PersistGateway;
         public event EventHandler<HandleLogExceptionEventArgs> LogException;
         /// <summary>
-        /// Never raised by any method shown here, unlike the other events.
+        /// Never raised by this helper, unlike the other events.
         /// </summary>
         public event EventHandler<EventCommandEventArgs> ControlCommandResponse;
 
@@ -89,9 +90,9 @@ namespace Express_Core_Interfaces
         /// The host assigns LoadSensorMethod; GetSensorList calls it with no null check, so calling
         /// before assignment throws.
         /// </summary>
-        public delegate System.Collections.Generic.List<IPluginSensor> LoadSensorCall();
+        public delegate List<IPluginSensor> LoadSensorCall();
         public LoadSensorCall LoadSensorMethod;
-        public System.Collections.Generic.List<Express_Core_Interfaces.IPluginSensor> GetSensorList()
+        public List<IPluginSensor> GetSensorList()
         {
             return LoadSensorMethod();
         }
