@@ -34,7 +34,7 @@ namespace Express_Core.Models
         /// </summary>
         public static Gateway Create(Monnit.Mine.Gateway mineGateway)
         {
-            Gateway gateway = Gateway.Load((long)mineGateway.GatewayID);
+            Gateway gateway = Gateway.Load(mineGateway.GatewayID);
             gateway.MineGateway = mineGateway;
             return gateway;
         }
@@ -267,7 +267,7 @@ namespace Express_Core.Models
         /// <summary>
         /// The default has all 32 low bits set.
         /// </summary>
-        private long _ChannelMask = 4294967295L;
+        private long _ChannelMask = 0xFFFFFFFF;
         [DBProp("ChannelMask")]
         public long ChannelMask
         {
@@ -579,12 +579,12 @@ namespace Express_Core.Models
             {
                 if (LastCommunicationDate < DateTime.UtcNow.AddMinutes(5) && LastCommunicationDate > DateTime.MinValue && ReportInterval > 0)
                 {
-                    var temp = LastCommunicationDate.AddMinutes(ReportInterval);
-                    while (temp < DateTime.UtcNow)
+                    var nextDate = LastCommunicationDate.AddMinutes(ReportInterval);
+                    while (nextDate < DateTime.UtcNow)
                     {
-                        temp = temp.AddMinutes(ReportInterval);
+                        nextDate = nextDate.AddMinutes(ReportInterval);
                     }
-                    return temp;
+                    return nextDate;
                 }
                 return DateTime.MinValue;
             }
@@ -2181,7 +2181,7 @@ namespace Express_Core.Models
         {
             var data = new byte[14];
 
-            data[0] = (byte)0xF4;
+            data[0] = 0xF4;
             Array.Copy(BitConverter.GetBytes((uint)gatewayID), 0, data, 1, 4);
             Array.Copy(BitConverter.GetBytes((uint)firmwareID), 0, data, 5, 4);
             Array.Copy(BitConverter.GetBytes((uint)firmwareSize), 0, data, 9, 4);
@@ -2222,10 +2222,9 @@ namespace Express_Core.Models
         /// </summary>
         public static byte[] getAutoConfigCommand(long gatewayID, int time)
         {
-            var length = 8;
-            var data = new byte[length];
+            var data = new byte[8];
 
-            data[0] = (byte)0x74;
+            data[0] = 0x74;
             // GetBytes(long) returns 8 bytes, and only the first 4 are copied, which are the
             // low-order bytes on little-endian hosts.
             Array.Copy(BitConverter.GetBytes(gatewayID), 0, data, 1, 4);
@@ -2277,12 +2276,12 @@ namespace Express_Core.Models
                 {
                     try
                     {
-                        int intRawDataBuffer = Convert.ToUInt16(CurrentPower) & 0x7fff;
-                        return PowerSource.Percent(intRawDataBuffer.ToDouble() / 1000).ToInt();
-                    } 
+                        int milliVolts = Convert.ToUInt16(CurrentPower) & 0x7fff;
+                        return PowerSource.Percent(milliVolts.ToDouble() / 1000).ToInt();
+                    }
                     catch (Exception ex)
-                        {
-                        ex.Log("Gateway.Battery_get: GatewayID" + this.GatewayID);
+                    {
+                        ex.Log("Gateway.Battery_get: GatewayID" + GatewayID);
                     }
                 }
 
