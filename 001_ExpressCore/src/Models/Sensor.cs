@@ -70,7 +70,7 @@ namespace Express_Core.Models
             set
             {
                 var prevValue = Application.ToInt();
-                MineSensor.Application = (eSensorApplication)value; ;
+                MineSensor.Application = (eSensorApplication)value;
 
                 if (prevValue != Application.ToInt() && !SuppressPropertyChangedEvent) OnPropertyChanged("ApplicationID");
             }
@@ -492,13 +492,13 @@ namespace Express_Core.Models
             if (GenerationType.ToUpper() != "GEN2")
             {
                 bytes = new byte[12];
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 0, 6);
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 6, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 0, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 6, 6);
             }
             else
             {
                 bytes = new byte[14];
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 0, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 0, 6);
                 Array.Copy(BitConverter.GetBytes(ulong.MaxValue), 0, bytes, 6, 8);
             }
 
@@ -512,13 +512,13 @@ namespace Express_Core.Models
             if (GenerationType.ToUpper() != "GEN2")
             {
                 bytes = new byte[12];
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 0, 6);
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 6, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 0, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 6, 6);
             }
             else
             {
                 bytes = new byte[14];
-                Array.Copy(BitConverter.GetBytes((long)281474976710655), 0, bytes, 0, 6);
+                Array.Copy(BitConverter.GetBytes(281474976710655), 0, bytes, 0, 6);
                 Array.Copy(BitConverter.GetBytes(ulong.MaxValue), 0, bytes, 6, 8);
             }
 
@@ -1568,13 +1568,13 @@ namespace Express_Core.Models
         {
             if (ActiveStartTime == ActiveEndTime) return false;
 
-            TimeSpan now = dateTime.Subtract(dateTime.Date);
+            TimeSpan timeOfDay = dateTime.Subtract(dateTime.Date);
 
             if (ActiveStartTime < ActiveEndTime)
-                if ((now >= ActiveStartTime) && (now <= ActiveEndTime)) return false;
+                if ((timeOfDay >= ActiveStartTime) && (timeOfDay <= ActiveEndTime)) return false;
 
             if (ActiveStartTime > ActiveEndTime)
-                if ((now >= ActiveStartTime) || (now <= ActiveEndTime)) return false;
+                if ((timeOfDay >= ActiveStartTime) || (timeOfDay <= ActiveEndTime)) return false;
 
             return true;
         }
@@ -1811,7 +1811,7 @@ namespace Express_Core.Models
                 {
                     for (int bitpos = 0; bitpos < 8; bitpos++)
                     {
-                        int bitval = (int)(((uint)TimeOfDayActive[i] & (1 << bitpos)) >> bitpos);
+                        int bitval = (TimeOfDayActive[i] & (1 << bitpos)) >> bitpos;
 
                         if (bitval == 0)
                             found = true;
@@ -1839,7 +1839,7 @@ namespace Express_Core.Models
                 {
                     for (int bitpos = 0; bitpos < 8; bitpos++)
                     {
-                        int bitval = (int)(((uint)TimeOfDayActive[i] & (1 << bitpos)) >> bitpos);
+                        int bitval = (TimeOfDayActive[i] & (1 << bitpos)) >> bitpos;
 
                         if (bitval == 1)
                             found = true;
@@ -1872,22 +1872,22 @@ namespace Express_Core.Models
             while (endTime.TotalHours >= 24)
                 endTime = endTime.Subtract(new TimeSpan(24, 0, 0));
 
-            int sec = (int)startTime.TotalMinutes / 15;
-            int startByte = sec / 8;
-            int startBit = sec % 8;
+            int slot = (int)startTime.TotalMinutes / 15;
+            int startByte = slot / 8;
+            int startBit = slot % 8;
 
-            sec = (int)endTime.TotalMinutes / 15;
-            int endByte = sec / 8;
-            int endBit = sec % 8;
+            slot = (int)endTime.TotalMinutes / 15;
+            int endByte = slot / 8;
+            int endBit = slot % 8;
 
-            byte[] tempTOD = new byte[12];
+            byte[] previousTimeOfDayActive = new byte[12];
             if (GenerationType.ToUpper() == "GEN2")
             {
-                tempTOD = new byte[14];
-                Array.Copy(TimeOfDayActive, tempTOD, 14);
+                previousTimeOfDayActive = new byte[14];
+                Array.Copy(TimeOfDayActive, previousTimeOfDayActive, 14);
             }
             else
-                Array.Copy(TimeOfDayActive, tempTOD, 12);
+                Array.Copy(TimeOfDayActive, previousTimeOfDayActive, 12);
 
             // Equal times restore the default bitmap and turn time-of-day control off.
             if (startTime == endTime)
@@ -1904,7 +1904,7 @@ namespace Express_Core.Models
                 SetPartialTimeOfDayActive(0, 0, 0, startByte, startBit);
                 SetPartialTimeOfDayActive(startByte, startBit, 1, endByte, endBit);
                 SetPartialTimeOfDayActive(endByte, endBit, 0, 11, 7);
-                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(tempTOD, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
+                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(previousTimeOfDayActive, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
                 this.TimeOfDayControl = 1;
                 return;
             }
@@ -1913,7 +1913,7 @@ namespace Express_Core.Models
                 SetPartialTimeOfDayActive(0, 0, 1, endByte, endBit);
                 SetPartialTimeOfDayActive(endByte, endBit, 0, startByte, startBit);
                 SetPartialTimeOfDayActive(startByte, startBit, 1, 11, 7);
-                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(tempTOD, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
+                if (!SuppressPropertyChangedEvent && !System.Linq.Enumerable.SequenceEqual(previousTimeOfDayActive, TimeOfDayActive)) OnPropertyChanged("TimeOfDayActive");
                 this.TimeOfDayControl = 1;
             }
         }
@@ -1995,8 +1995,7 @@ namespace Express_Core.Models
         /// </summary>
         public static int GetSignalStrengthPercent(string generation, int signalstrength)
         {
-            int returnValue;
-            returnValue = 0;
+            int returnValue = 0;
             if (signalstrength != 0)
             {
                 if (generation.ToUpper() == "GEN2")
@@ -2014,11 +2013,11 @@ namespace Express_Core.Models
                 {
                     if (signalstrength > -80)
                     {
-                        returnValue = ((((signalstrength + 80) * 4) / 3) + 60);
+                        returnValue = (((signalstrength + 80) * 4) / 3) + 60;
                     }
                     else
                     {
-                        returnValue = (((signalstrength + 100) * 3));
+                        returnValue = (signalstrength + 100) * 3;
                     }
                 }
             }
