@@ -15,8 +15,6 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration.UserSecrets;
-using Microsoft.CSharp.RuntimeBinder;
-using System.Runtime.CompilerServices;
 using RedefineImpossible;
 
 namespace Express_Core.Controllers
@@ -63,7 +61,6 @@ namespace Express_Core.Controllers
                     {
                         return Content("Password must be at least 8 characters.");
                     }
-                    int WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
                     newUser.Salt = ExpressUtil.GenerateSalt();
                     newUser.WorkFactor = ConfigData.AppSettings("WorkFactor").ToInt();
                     newUser.SaltedPassword = ExpressUtil.GenerateHash(password, newUser.Salt, newUser.WorkFactor);

@@ -26,16 +26,16 @@ namespace Express_Core.Controllers
         [Authorize]
         public ActionResult ConfigEdit(IFormCollection collection)
         {
-            string Level;
+            string Enabled;
             // Duplicate keys are joined with commas by ToString, so a checkbox paired with a
             // hidden field posting "true,false" compares unequal and gives "False".
             if (collection["BACnet"].ToString().ToLower() == "true" || collection["BACnet"].ToString().ToLower() == "on")
             {
-                Level = "True";
+                Enabled = "True";
             }
             else
             {                
-                Level = "False";
+                Enabled = "False";
             }
             string Battery;
             if (collection["BatteryLevel"].ToString().ToLower() == "true" || collection["BatteryLevel"].ToString().ToLower() == "on")
@@ -64,7 +64,7 @@ namespace Express_Core.Controllers
             {
                 State = "False";
             }
-            BACnetConfig.SetAppSettings("BACnet", Level);
+            BACnetConfig.SetAppSettings("BACnet", Enabled);
             BACnetConfig.SetAppSettings("BatteryLevel", Battery);
             BACnetConfig.SetAppSettings("SignalStrength", Signal);
             BACnetConfig.SetAppSettings("State", State);

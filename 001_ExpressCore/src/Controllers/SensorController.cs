@@ -18,7 +18,7 @@ using Express_Core.Models;
 
 namespace Express_Core.Controllers
 {
-	public class SensorController : Microsoft.AspNetCore.Mvc.Controller
+	public class SensorController : Controller
 	{
 		private IWebHostEnvironment _env;
 
@@ -265,8 +265,8 @@ namespace Express_Core.Controllers
 			string url = string.Format("https://lookup.example/xml/LookUpGateway?GatewayID={0}&checkDigit={1}", id, code, ConfigData.FindValue("LookUpHost"));
 
 			XDocument doc = XDocument.Load(url);
-			var sensorElement = doc.Descendants("APILookUpGateway").FirstOrDefault();
-			if (sensorElement == null)
+			var gatewayElement = doc.Descendants("APILookUpGateway").FirstOrDefault();
+			if (gatewayElement == null)
 			{
 				return null;
 			}
@@ -292,8 +292,8 @@ namespace Express_Core.Controllers
 			string url = string.Format("https://lookup.example/xml/LookUpWiFiGateway?SensorID={0}&checkDigit={1}", id, code, ConfigData.FindValue("LookUpHost"));
 
 			XDocument doc = XDocument.Load(url);
-			var sensorElement = doc.Descendants("APILookUpGateway").FirstOrDefault();
-			if (sensorElement == null)
+			var gatewayElement = doc.Descendants("APILookUpGateway").FirstOrDefault();
+			if (gatewayElement == null)
 			{
 				return null;
 			}
@@ -327,7 +327,7 @@ namespace Express_Core.Controllers
 					sensor.IsActive = true;
 					sensor.MarkClean();
 
-					if (sensor.WitType.ToInt() == 4)
+					if (sensor.WitType.ToInt() == (int)eWitType.WIFI_Wit)
 					{
 						try
 						{
@@ -465,10 +465,10 @@ namespace Express_Core.Controllers
 
 
 
-				bool ggc = sensor.GeneralConfigDirty;
-				bool gg2c = sensor.GeneralConfig2Dirty;
-				bool pc = sensor.ProfileConfigDirty;
-				bool pg2c = sensor.ProfileConfig2Dirty;
+				bool generalConfigDirty = sensor.GeneralConfigDirty;
+				bool generalConfig2Dirty = sensor.GeneralConfig2Dirty;
+				bool profileConfigDirty = sensor.ProfileConfigDirty;
+				bool profileConfig2Dirty = sensor.ProfileConfig2Dirty;
 
 				try
 				{
@@ -522,13 +522,12 @@ namespace Express_Core.Controllers
 						sensor.ActiveStateInterval = minHeartBeat;
 					}
 
-					String SensorPrint = (String)collection["SensorPrint"];
+					String SensorPrint = collection["SensorPrint"];
 					if (!String.IsNullOrWhiteSpace(SensorPrint) && SensorPrint.Length == 64)
 					{
-						byte[] byteSensorPrint = SensorPrint.StringToByteArray();
-						sensor.SensorPrint = byteSensorPrint;
+						sensor.SensorPrint = SensorPrint.StringToByteArray();
 					}
-					if (sensor.SensorTypeID == 6)
+					if (sensor.IsPoESensor)
 					{
 
 						try
@@ -537,33 +536,33 @@ namespace Express_Core.Controllers
 
 							Gateway gateway = gateways.FirstOrDefault();
 							gateway.ReportInterval = sensor.ReportInterval;
-							gateway.NetworkListInterval = BoolCorrection((String)collection["NetworkListInterval"]) ? 1 : 0;
+							gateway.NetworkListInterval = BoolCorrection(collection["NetworkListInterval"]) ? 1 : 0;
 
-							if (!string.IsNullOrEmpty((String)collection["GatewayIP"]))
+							if (!string.IsNullOrEmpty(collection["GatewayIP"]))
 							{
-								gateway.GatewayIP = (String)collection["GatewayIP"];
+								gateway.GatewayIP = collection["GatewayIP"];
 							}
 
-							if (!string.IsNullOrEmpty((String)collection["GatewaySubnet"]))
+							if (!string.IsNullOrEmpty(collection["GatewaySubnet"]))
 							{
-								gateway.GatewaySubnet = (String)collection["GatewaySubnet"];
+								gateway.GatewaySubnet = collection["GatewaySubnet"];
 							}
 
-							if (!string.IsNullOrEmpty((String)collection["GatewayDNS"]))
+							if (!string.IsNullOrEmpty(collection["GatewayDNS"]))
 							{
-								gateway.GatewayDNS = (String)collection["GatewayDNS"];
+								gateway.GatewayDNS = collection["GatewayDNS"];
 							}
 
-							if (!string.IsNullOrEmpty((String)collection["DefaultRouterIP"]))
+							if (!string.IsNullOrEmpty(collection["DefaultRouterIP"]))
 							{
-								gateway.DefaultRouterIP = (String)collection["DefaultRouterIP"];
+								gateway.DefaultRouterIP = collection["DefaultRouterIP"];
 							}
 
 							if (gateway.IsUnlocked)
 							{
-								if (!string.IsNullOrEmpty((String)collection["GatewayServerHostAddress"]))
+								if (!string.IsNullOrEmpty(collection["GatewayServerHostAddress"]))
 								{
-									gateway.ServerHostAddress = (String)collection["GatewayServerHostAddress"];
+									gateway.ServerHostAddress = collection["GatewayServerHostAddress"];
 								}
 
 								if (((String)collection["GatewayPort"]).ToInt() > int.MinValue)
@@ -584,7 +583,7 @@ namespace Express_Core.Controllers
 						
 					}
 
-					if (sensor.SensorTypeID == 7)
+					if (sensor.IsLTESensor)
 					{
 						try
 						{
@@ -595,9 +594,9 @@ namespace Express_Core.Controllers
 
 							if (gateway.IsUnlocked)
 							{
-								if (!string.IsNullOrEmpty((String)collection["GatewayServerHostAddress"]))
+								if (!string.IsNullOrEmpty(collection["GatewayServerHostAddress"]))
 								{
-									gateway.ServerHostAddress = (String)collection["GatewayServerHostAddress"];
+									gateway.ServerHostAddress = collection["GatewayServerHostAddress"];
 								}
 
 								if (((String)collection["GatewayPort"]).ToInt() > int.MinValue)
@@ -637,8 +636,8 @@ namespace Express_Core.Controllers
 					}
 					else
 					{
-						sensor.GeneralConfigDirty = ggc;
-						sensor.ProfileConfigDirty = pc;
+						sensor.GeneralConfigDirty = generalConfigDirty;
+						sensor.ProfileConfigDirty = profileConfigDirty;
 					}
 
 				}
@@ -647,14 +646,14 @@ namespace Express_Core.Controllers
 					ModelState.AddModelError("", e.Message);
 					e.Log("SensorController.SensorEdit");
 
-					sensor.GeneralConfigDirty = ggc;
-					sensor.ProfileConfigDirty = pc;
+					sensor.GeneralConfigDirty = generalConfigDirty;
+					sensor.ProfileConfigDirty = profileConfigDirty;
 				}
 
-				sensor.GeneralConfigDirty = ggc;
-				sensor.GeneralConfig2Dirty = gg2c;
-				sensor.ProfileConfigDirty = pc;
-				sensor.ProfileConfig2Dirty = pg2c;
+				sensor.GeneralConfigDirty = generalConfigDirty;
+				sensor.GeneralConfig2Dirty = generalConfig2Dirty;
+				sensor.ProfileConfigDirty = profileConfigDirty;
+				sensor.ProfileConfig2Dirty = profileConfig2Dirty;
 			}
 
 			string path = string.Format("ApplicationCustomization\\app_{0}\\_Edit",
@@ -675,7 +674,7 @@ namespace Express_Core.Controllers
 		//make assembly reflection call
 		public static void SaveSensorSettings(Sensor sensor, IFormCollection collection)
 		{
-			Type applicationType = Monnit._ApplicationBase.GetType((long)(sensor.Application).ToInt());
+			Type applicationType = Monnit._ApplicationBase.GetType(sensor.Application.ToInt());
 			MethodInfo method = applicationType.GetMethod("SensorEdit");
 
 			ParameterInfo[] infos = method.GetParameters();
@@ -771,14 +770,14 @@ namespace Express_Core.Controllers
 			}
 			int queueID = GetNextQueueID(id);
 
-			int relay = (Convert.ToInt32(collection["Relay"]));
+			int relay = Convert.ToInt32(collection["Relay"]);
 
 			int lastState = 0;
 			int currentState = 0;
 			ushort activeTime = 0;
 			ushort timeout = 0;
 			int time;
-			if (String.IsNullOrEmpty((string)collection["Time"]))
+			if (String.IsNullOrEmpty(collection["Time"]))
 			{
 				time = 0;
 			}
@@ -823,7 +822,7 @@ namespace Express_Core.Controllers
 
 			s.PendingActionControlCommand = true;
 
-			GatewayServer.RegisterActionCommand((Int64)(s.SensorID), data, true);
+			GatewayServer.RegisterActionCommand(s.SensorID, data, true);
 			s.Save();
 			return View(s);
 		}
@@ -939,23 +938,23 @@ namespace Express_Core.Controllers
 			List<byte[]> data = Monnit.AttentionBase.Message(s.SensorID, messageID, messageText, displayTime,
 													isLightOn, isSmokeHornOn, isBackgroundOn, isSpeakerOn, isVibrateActive, messageDate, appSpecificContent);
 
-				foreach (byte[] cmd in data)
-				{
-					PendingCommand pc = new PendingCommand();
-					pc.QueueID = queueID;
-					pc.CommandFrame = cmd;
-					pc.SensorID = s.SensorID;
-					pc.SerializedRecipientProperties = PendingCommand.CreateLocalAlertSerializedRecipientProperties(isLightOn, isSmokeHornOn, isVibrateActive, isSpeakerOn, messageText);
-					pc.IsUrgent = true;
-					pc.Save();
+			foreach (byte[] cmd in data)
+			{
+				PendingCommand pc = new PendingCommand();
+				pc.QueueID = queueID;
+				pc.CommandFrame = cmd;
+				pc.SensorID = s.SensorID;
+				pc.SerializedRecipientProperties = PendingCommand.CreateLocalAlertSerializedRecipientProperties(isLightOn, isSmokeHornOn, isVibrateActive, isSpeakerOn, messageText);
+				pc.IsUrgent = true;
+				pc.Save();
 
-					s.PendingActionControlCommand = true;
+				s.PendingActionControlCommand = true;
 
-					GatewayServer.RegisterActionCommand((Int64)(s.SensorID), cmd, true);
+				GatewayServer.RegisterActionCommand(s.SensorID, cmd, true);
 
-				}
-				s.Save();
-				return Content("Success");
+			}
+			s.Save();
+			return Content("Success");
 		}
 
 		[Authorize]
@@ -1007,46 +1006,46 @@ namespace Express_Core.Controllers
 				List<Gateway> gateways = Gateway.LoadbySensorID(s.SensorID);
 				Gateway g = gateways.FirstOrDefault();
 
-				g.SingleQueueExpiration = ((string)collection["SingleQueueExpiration"][0]).ToDouble();
+				g.SingleQueueExpiration = collection["SingleQueueExpiration"][0].ToDouble();
 
-				g.SNMPInterface1Active = BoolCorrection((String)collection["SNMPInterface1Active"]);
+				g.SNMPInterface1Active = BoolCorrection(collection["SNMPInterface1Active"]);
 				if (g.SNMPInterface1Active)
 				{
-					g.SNMPInterfaceAddress1 = (string)collection["SNMPInterfaceAddress1"];
-					g.SNMPInterfaceAddress3 = (string)collection["SNMPInterfaceAddress3"];
-					g.SNMPInterfacePort1 = ((string)collection["SNMPInterfacePort1"][0]).ToInt();
-					g.SNMPCommunityString = (string)collection["SNMPCommunityString"];
+					g.SNMPInterfaceAddress1 = collection["SNMPInterfaceAddress1"];
+					g.SNMPInterfaceAddress3 = collection["SNMPInterfaceAddress3"];
+					g.SNMPInterfacePort1 = collection["SNMPInterfacePort1"][0].ToInt();
+					g.SNMPCommunityString = collection["SNMPCommunityString"];
 
-					g.SNMPTrap1Active = BoolCorrection((String)collection["SNMPTrap1Active"]);
+					g.SNMPTrap1Active = BoolCorrection(collection["SNMPTrap1Active"]);
 					if (g.SNMPTrap1Active)
                     {
-						g.SNMPInterfaceAddress2 = (string)collection["SNMPInterfaceAddress2"];
-						g.SNMPTrapPort1 = ((string)collection["SNMPTrapPort1"][0]).ToInt();
+						g.SNMPInterfaceAddress2 = collection["SNMPInterfaceAddress2"];
+						g.SNMPTrapPort1 = collection["SNMPTrapPort1"][0].ToInt();
 
-						g.SNMPTrap2Active = BoolCorrection((String)collection["SNMPTrap2Active"]);
-						g.SNMPTrap3Active = BoolCorrection((String)collection["SNMPTrap3Active"]);
-						g.SNMPTrap4Active = BoolCorrection((String)collection["SNMPTrap4Active"]);
+						g.SNMPTrap2Active = BoolCorrection(collection["SNMPTrap2Active"]);
+						g.SNMPTrap3Active = BoolCorrection(collection["SNMPTrap3Active"]);
+						g.SNMPTrap4Active = BoolCorrection(collection["SNMPTrap4Active"]);
 					}
 				}
 
-				g.ModbusInterfaceActive = BoolCorrection((String)collection["ModbusInterfaceActive"]);
+				g.ModbusInterfaceActive = BoolCorrection(collection["ModbusInterfaceActive"]);
 				if (g.ModbusInterfaceActive)
 				{
-					g.ModbusInterfaceTimeout = ((string)collection["ModbusInterfaceTimeout"][0]).ToDouble();
-					g.ModbusInterfacePort = ((string)collection["ModbusInterfacePort"][0]).ToInt();
+					g.ModbusInterfaceTimeout = collection["ModbusInterfaceTimeout"][0].ToDouble();
+					g.ModbusInterfacePort = collection["ModbusInterfacePort"][0].ToInt();
 				}
 
-				g.NTPInterfaceActive = BoolCorrection((String)collection["NTPInterfaceActive"]);
+				g.NTPInterfaceActive = BoolCorrection(collection["NTPInterfaceActive"]);
 				if (g.NTPInterfaceActive)
 				{
-					g.NTPServerIP = (string)collection["NTPServerIP"];
-					g.NTPMinSampleRate = ((string)collection["NTPMinSampleRate"][0]).ToDouble();
+					g.NTPServerIP = collection["NTPServerIP"];
+					g.NTPMinSampleRate = collection["NTPMinSampleRate"][0].ToDouble();
 				}
 
-				g.HTTPInterfaceActive = BoolCorrection((String)collection["HTTPInterfaceActive"]);
+				g.HTTPInterfaceActive = BoolCorrection(collection["HTTPInterfaceActive"]);
 				if (g.HTTPInterfaceActive)
 				{
-					g.HTTPServiceTimeout = ((string)collection["HTTPServiceTimeout"][0]).ToDouble();
+					g.HTTPServiceTimeout = collection["HTTPServiceTimeout"][0].ToDouble();
 				}
 
 				g.Save();

@@ -49,7 +49,7 @@ namespace Express_Core.Controllers
             MessageRuleResult Result = new MessageRuleResult();
             try
             {
-                Result.Message = this.User.Claims.FirstOrDefault(c => c.Type == "Email").Value;
+                Result.Message = User.Claims.FirstOrDefault(c => c.Type == "Email").Value;
             }
             catch(Exception ex)
             {
@@ -57,10 +57,10 @@ namespace Express_Core.Controllers
                 return Content("Claims: " + ex.Message);
             }
             Result.DoTrigger = true;
-            IActionRule er = null;
+            IActionRule actionRule = null;
             try
             {
-                er = RulesEngine.FindIActionRule(Result, 1);
+                actionRule = RulesEngine.FindIActionRule(Result, 1);
             }
             catch(Exception ex)
             {
@@ -68,11 +68,11 @@ namespace Express_Core.Controllers
                 return Content("FindIActionRule: " + ex.Message);
             }
             
-            if (er != null)
+            if (actionRule != null)
             {
                 try
                 {
-                    er.ExecuteAction(Result, 1);
+                    actionRule.ExecuteAction(Result, 1);
                 }
                 catch(Exception ex)
                 {
@@ -173,8 +173,8 @@ namespace Express_Core.Controllers
                 }
 
                 var jsonString = "{\"certificateSettings\": {\"filename\": \"certificate.pfx\",\"password\": " + JsonConvert.ToString(certPassword) + "}}";
-                var filePath2 = Path.Combine(ExpressUtil.RootPath, "certificate.json");
-                System.IO.File.WriteAllText(filePath2, jsonString);
+                var jsonFilePath = Path.Combine(ExpressUtil.RootPath, "certificate.json");
+                System.IO.File.WriteAllText(jsonFilePath, jsonString);
                 ViewBag.ErrMessage = "Success! Restart the application to implement the certification.";
             }
             else
