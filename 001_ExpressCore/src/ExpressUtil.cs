@@ -230,16 +230,16 @@ namespace Express_Core
                 if (string.IsNullOrEmpty(checkDigit))
                     return false;
 
-                var id = CheckDigit(input);
-                if (id == checkDigit)
+                var expected = CheckDigit(input);
+                if (expected == checkDigit)
                     return true;
 
                 if (checkDigit.Length < 3)
                     return false;
 
-                return id == checkDigit.Substring(2, checkDigit.Length - 2);
+                return expected == checkDigit.Substring(2, checkDigit.Length - 2);
             }
-            catch { }
+            catch
             {
                 return false;
             }
@@ -255,34 +255,34 @@ namespace Express_Core
             var listChar = new char[] { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J',
                                    'K', 'L', 'M', 'N', 'O', 'P', 'Q', 'R', 'S', 'T',
                                    'U', 'V', 'W', 'X', 'Y', 'Z'};
-            var dxOffset = listChar.Length;
+            var numberBase = listChar.Length;
 
-            int baseRev = 0;
-            int NdxaseRev = 0;
-            int baseBackRev = 0;
-            int ndxBaseBackRev = 0;
+            int firstDigit = 0;
+            int secondDigit = 0;
+            int thirdDigit = 0;
+            int fourthDigit = 0;
 
             // A six-character code carries a two-character prefix: the check digit is its last four.
             int start = input.Length - 4;
-            for (int j = (dxOffset - 1); j >= 0; j--)
+            for (int j = (numberBase - 1); j >= 0; j--)
             {
                 if (characters[start] == listChar[j])
-                    baseRev = j;
+                    firstDigit = j;
                 if (characters[start + 1] == listChar[j])
-                    NdxaseRev = j;
+                    secondDigit = j;
                 if (characters[start + 2] == listChar[j])
-                    baseBackRev = j;
+                    thirdDigit = j;
                 if (characters[start + 3] == listChar[j])
-                    ndxBaseBackRev = j;
+                    fourthDigit = j;
             }
 
-            var n = ndxBaseBackRev + (baseBackRev * dxOffset) + (NdxaseRev * Math.Pow(dxOffset, 2)) + (baseRev * Math.Pow(dxOffset, 3));
-            int dat = ((double)n).ToInt();
+            var n = fourthDigit + (thirdDigit * numberBase) + (secondDigit * Math.Pow(numberBase, 2)) + (firstDigit * Math.Pow(numberBase, 3));
+            int remaining = n.ToInt();
             int reversed = 0;
-            while (dat != 0)
+            while (remaining != 0)
             {
-                reversed = reversed * 10 + dat % 10;
-                dat /= 10;
+                reversed = reversed * 10 + remaining % 10;
+                remaining /= 10;
             }
 
             return reversed;
@@ -522,7 +522,7 @@ namespace Express_Core
 
         public static byte[] GenerateHash(string password, byte[] salt, int iterations)
         {
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(password);
+            byte[] bytes = Encoding.ASCII.GetBytes(password);
             using (var rfcPasswordHash = new Rfc2898DeriveBytes(bytes, salt, iterations))
             {
                 return rfcPasswordHash.GetBytes(24);

@@ -52,7 +52,7 @@ namespace Express_Core
                 {
                     byte[] pfxBytes = File.ReadAllBytes(pfxPath);
 
-                    var newCert = new X509Certificate2();
+                    X509Certificate2 newCert;
 
                     if (!String.IsNullOrEmpty(pfxPassword))
                     {
@@ -67,7 +67,7 @@ namespace Express_Core
 
                     // sslProtocol is cast straight to MqttSslProtocols, so callers must pass that
                     // enum's numeric values.
-                    mqttClient = new MqttClient(endPoint.ToString(), brokerPort, true, caCert, (X509Certificate)newCert, (MqttSslProtocols)sslProtocol);
+                    mqttClient = new MqttClient(endPoint, brokerPort, true, caCert, newCert, (MqttSslProtocols)sslProtocol);
 
                     mqttClient.Connect(clientID);
                 }
@@ -76,7 +76,7 @@ namespace Express_Core
                 {
                     try
                     {
-                        byte[] msg = System.Text.Encoding.UTF8.GetBytes(message);
+                        byte[] msg = Encoding.UTF8.GetBytes(message);
 
                         // QoS 1 means the broker may receive a message more than once. A publish
                         // failure is logged.
@@ -119,7 +119,7 @@ namespace Express_Core
 
                     rootCert = new X509Certificate(rootFile);
 
-                    mqttClient = new MqttClient(endPoint, brokerPort, true, rootCert, (X509Certificate)pfx, (MqttSslProtocols)sslProtocol);
+                    mqttClient = new MqttClient(endPoint, brokerPort, true, rootCert, pfx, (MqttSslProtocols)sslProtocol);
 
                     mqttClient.Connect(clientID);
                 }
@@ -128,7 +128,7 @@ namespace Express_Core
                 {
                     try
                     {
-                        byte[] msg = System.Text.Encoding.UTF8.GetBytes(message);
+                        byte[] msg = Encoding.UTF8.GetBytes(message);
 
                         mqttClient.Publish(topic, msg, MqttMsgBase.QOS_LEVEL_AT_LEAST_ONCE, false);
                     }

@@ -211,7 +211,7 @@ namespace Express_Core
 
                     if (sensor == null)
                     {
-                        Extensions.Log(new Exception("Unknown Sensor: " + msg.SensorID));
+                        new Exception("Unknown Sensor: " + msg.SensorID).Log();
 
                         continue;
                     }
@@ -275,7 +275,7 @@ namespace Express_Core
                     // is appended.
                     if (!File.Exists(filePath))
                     {
-                        using (FileStream fs = System.IO.File.Create(filePath))
+                        using (FileStream fs = File.Create(filePath))
                         {
                             Byte[] title = new UTF8Encoding(true).GetBytes(DataMessage.ToCSVHeaderString());
                             fs.Write(title, 0, title.Length);
@@ -406,18 +406,18 @@ namespace Express_Core
                     // processing of the remaining ones.
                     foreach (ExternalDataSubscription eds in subscriptions)
                     {
-                        var edsa = eds.Record(dataMessages);
+                        var message = eds.Record(dataMessages);
 
                         // The send is immediate only when Record returns something and the
                         // immediate-first-attempt setting is on. Only the two MQTT verbs are sent
                         // here.
-                        if (edsa != null && ExternalDataSubscription.FirstExternalSubscriptionAttemptImmediate)
+                        if (message != null && ExternalDataSubscription.FirstExternalSubscriptionAttemptImmediate)
                         {
                             switch (eds.verb)
                             {
                                 case "mqttaws":
                                 case "mqttazure":
-                                    eds.SendMQTT(edsa);
+                                    eds.SendMQTT(message);
                                     break;
                             }
                         }
@@ -441,7 +441,7 @@ namespace Express_Core
             Console.WriteLine("RegisterCommand Command");
             // Requires startServer to have created _Server. The long ID is narrowed to the uint
             // that Mine uses.
-            _Server.EnqueueCommand(Extensions.ToUInt(sensorID), commandFrame, isUrgent);
+            _Server.EnqueueCommand(sensorID.ToUInt(), commandFrame, isUrgent);
         }
         #endregion
 
@@ -461,7 +461,7 @@ namespace Express_Core
                 {
 
                     int QueueID = 0;
-                    if (data.Length != 0) QueueID = (int)data[0];
+                    if (data.Length != 0) QueueID = data[0];
 
                     foreach (var cmd in pendingCommands)
                     {

@@ -126,7 +126,7 @@ namespace Express_Core
 
 			try
 			{
-				string[] values = serialized.Split(new[] { "|".ToCharArray()[0] }, StringSplitOptions.RemoveEmptyEntries);
+				string[] values = serialized.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
 				state1 = values[0].ToInt();
 				state2 = values[1].ToInt();
@@ -167,7 +167,7 @@ namespace Express_Core
 
 			try
 			{
-				string[] values = serialized.Split(new[] { "|".ToCharArray()[0] }, StringSplitOptions.RemoveEmptyEntries);
+				string[] values = serialized.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
 				led = values[0].ToBool();
 				buzzer = values[1].ToBool();

@@ -21,7 +21,7 @@ namespace Express_Core
     {
         public static void Main(string[] args)
         {
-			bool dontRecover = true;
+			bool recover = true;
 
 			if(args != null)
             {
@@ -29,14 +29,14 @@ namespace Express_Core
                 {
 					if (s.ToLower(System.Globalization.CultureInfo.CurrentCulture) == "-dontrecover")
                     {
-						dontRecover = false;
+						recover = false;
 						break;
                     }
                 }
             }
 
 			//Checks the current version of the database and if needed updates it
-			DataBaseBuilder.UpdateDB(Assembly.GetExecutingAssembly().GetName().Version, dontRecover);
+			DataBaseBuilder.UpdateDB(Assembly.GetExecutingAssembly().GetName().Version, recover);
 
 			//Create key from machine name
 			string mKeyMName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName));
@@ -74,14 +74,14 @@ namespace Express_Core
 			Express_Core_Interfaces.PluginHelper.Instance.LoadSensorMethod = Sensor.LoadAllForPlugin;
 
 			//Resolve plugin DLLs
-            AppDomain.CurrentDomain.AssemblyResolve += Express_Core.Models.Plugin.Plugin_AssemblyResolve;
+            AppDomain.CurrentDomain.AssemblyResolve += Plugin.Plugin_AssemblyResolve;
 
 			if (ConfigData.FindValue("EnablePlugins").ToBool())
 			{
 				Thread pluginThread = new Thread(
 					delegate (object x)
 					{
-						Express_Core.Models.Plugin.StartPlugins(Express_Core_Interfaces.PluginHelper.Instance);
+						Plugin.StartPlugins(Express_Core_Interfaces.PluginHelper.Instance);
 					});
 				pluginThread.Start();
 			}
@@ -168,14 +168,14 @@ namespace Express_Core
 
 			using (RSA rsa = RSA.Create(2048))
 			{
-				var request = new CertificateRequest(distinguishedName, rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+				var request = new CertificateRequest(distinguishedName, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
 				request.CertificateExtensions.Add(
 					new X509KeyUsageExtension(X509KeyUsageFlags.DataEncipherment | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DigitalSignature, false));
 
 				request.CertificateExtensions.Add(
 					new X509EnhancedKeyUsageExtension(
-						new OidCollection { new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.1") }, false));
+						new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
 
 				request.CertificateExtensions.Add(sanBuilder.Build());
 

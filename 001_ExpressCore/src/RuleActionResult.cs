@@ -55,14 +55,14 @@ namespace Express_Core
             {
                 try
                 {
-                    this.SensorID = sensorID;
-                    base.Execute();
+                    SensorID = sensorID;
+                    Execute();
 
-                    this.Result = true;
+                    Result = true;
                 }
                 catch
                 {
-                    this.Result = false;
+                    Result = false;
                 }
             }
         }

@@ -87,7 +87,7 @@ namespace Express_Core
             try
             {
                 RuleDefinition rd = RuleDefinition.Load(ruleid);
-                RuleDefinitionType rdt = Express_Core.Models.RuleDefinitionType.Load(rd.RuleDefinitionTypeID);
+                RuleDefinitionType rdt = RuleDefinitionType.Load(rd.RuleDefinitionTypeID);
                 string dll = rdt.Dll;
                 string className = rdt.Class;
 
@@ -133,7 +133,7 @@ namespace Express_Core
             try
             {
                 RuleAction ra = RuleAction.Load(actionid);
-                RuleActionType rat = Express_Core.Models.RuleActionType.Load(ra.RuleActionTypeID);
+                RuleActionType rat = RuleActionType.Load(ra.RuleActionTypeID);
 
                 string dll = rat.Dll;
                 string className = rat.Class;

@@ -141,10 +141,10 @@ namespace Express_Core
         /// </summary>
         private void OnShutdown()
         {
-            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(Plugin.Plugin_AssemblyResolve);
+            AppDomain.CurrentDomain.AssemblyResolve -= Plugin.Plugin_AssemblyResolve;
 
             Console.WriteLine("Shut Down Command Received");
-            Express_Core.GatewayServer.isRunning = false;
+            GatewayServer.isRunning = false;
         }
     }
 }

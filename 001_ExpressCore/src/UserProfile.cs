@@ -164,10 +164,10 @@ namespace Express_Core
 			{
 				if (x != userList.LastOrDefault())
 				{
-					result = result + x.Email.ToString() + "|";
+					result = result + x.Email + "|";
 				}
 				else
-					result += x.Email.ToString();
+					result += x.Email;
 			}
 
 			return result;

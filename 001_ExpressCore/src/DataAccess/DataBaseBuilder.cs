@@ -16,10 +16,10 @@ namespace Express_Core.DataAccess
         private const string VersionKey = "DatabaseVersion";
 
         /// <summary>
-        /// dontRecover is accepted for the caller's sake; nothing is recovered either way, and a
+        /// recover is accepted for the caller's sake; nothing is recovered either way, and a
         /// database error is thrown to the caller.
         /// </summary>
-        public static void UpdateDB(Version appVersion, bool dontRecover)
+        public static void UpdateDB(Version appVersion, bool recover)
         {
             Database.ExecuteNonQuery(TablesSql);
 
