@@ -105,7 +105,7 @@ namespace Express_Core.Models
 
 			public LoadActive()
 			{
-				this.Result = BaseDBObject.Load<Plugin>(ToDataTable());
+				Result = BaseDBObject.Load<Plugin>(ToDataTable());
 			}
 		}
 

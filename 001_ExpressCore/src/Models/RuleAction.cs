@@ -124,7 +124,7 @@ namespace Express_Core.Models
         /// MySQL query behind the nested method class. LoadByRuleDefinitionID above goes through
         /// LoadByForeignKey instead.
         /// </summary>
-        [RedefineImpossible.DBMethodBody(DBMS.MySQL, @"
+        [DBMethodBody(DBMS.MySQL, @"
 SELECT
   * 
 FROM RuleAction 

@@ -75,8 +75,8 @@ namespace Express_Core.Models
         /// </summary>
         public static RuleActionParameter Find(string name, List<RuleActionParameter> parameters)
         {
-            RuleActionParameter action = parameters.Where(p => p.Name == name).FirstOrDefault();
-            return action;
+            RuleActionParameter parameter = parameters.Where(p => p.Name == name).FirstOrDefault();
+            return parameter;
         }
 
         /// <summary>

@@ -101,15 +101,12 @@ namespace Express_Core.Models
         {
             List<RuleActionType> actiontypes = LoadAll<RuleActionType>();
 
-            List<Express_Core.Models.Sensor> sensors = LoadAll<Express_Core.Models.Sensor>();
-
-            bool hascontrol = false;
-            bool haslocalalert = false;
+            List<Sensor> sensors = LoadAll<Sensor>();
 
             // Sensors with application 12 (marked Control) and 13 (marked Local Alert) enable the
             // two filtered action types.
-            hascontrol = sensors.Where(c => c.ApplicationID == 12L).Count() > 0; //Control
-            haslocalalert = sensors.Where(c => c.ApplicationID == 13L).Count() > 0; //Local Alert
+            bool hascontrol = sensors.Where(c => c.ApplicationID == 12L).Count() > 0; //Control
+            bool haslocalalert = sensors.Where(c => c.ApplicationID == 13L).Count() > 0; //Local Alert
 
             if (!hascontrol)
             {

@@ -115,20 +115,20 @@ namespace Express_Core.Models
         /// </summary>
         public static string EncodeDeviceList(List<string> list)
         {
-            string Sensors = string.Empty;
+            string Devices = string.Empty;
             int i = 0;
-            foreach (string Sensor in list)
+            foreach (string Device in list)
             {
                 if (++i < list.Count)
                 {
-                    Sensors += Sensor + "|";
+                    Devices += Device + "|";
                 }
                 else
                 {
-                    Sensors += Sensor;
+                    Devices += Device;
                 }
             }
-            return Sensors;
+            return Devices;
         }
     }
 }

@@ -71,8 +71,8 @@ namespace Express_Core.Models
         /// </summary>
         public static RuleParameter Find(string name, List<RuleParameter> parameters)
         {
-            RuleParameter action = parameters.Where(p => p.Name == name).FirstOrDefault();
-            return action;
+            RuleParameter parameter = parameters.Where(p => p.Name == name).FirstOrDefault();
+            return parameter;
         }
 
         /// <summary>

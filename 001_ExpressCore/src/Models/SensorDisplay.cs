@@ -155,24 +155,23 @@ namespace Express_Core.Models
         {
             var original = sensordisplay.TranslationValue;
             var list = original.Split(',');
-            var listt = new List<Monnit.Datum>();
+            var translations = new List<Monnit.Datum>();
             foreach (var item in list)
             {
                 Monnit.Datum trans = new Monnit.Datum();
-                var remove = item.Replace("[{","").Replace("}]","").Replace("\"","").Trim();
+                var pair = item.Replace("[{","").Replace("}]","").Replace("\"","").Trim();
                 // An entry without a ':' is skipped. Text after a second ':' is dropped, and a
                 // ',' inside a label splits that entry in two.
-                var remsplit = remove.Split(':');
-                if (remsplit.Length < 2)
+                var parts = pair.Split(':');
+                if (parts.Length < 2)
                     continue;
-                trans.Description = remsplit[0].Trim();
-                trans.Data =  remsplit[1].Trim();
-                listt.Add(trans);
+                trans.Description = parts[0].Trim();
+                trans.Data =  parts[1].Trim();
+                translations.Add(trans);
             }
-            foreach (var item in listt)
+            foreach (var item in translations)
             {
-                if (item.Description.ToString().ToLower() == value.ToLower())
-                    
+                if (item.Description.ToLower() == value.ToLower())
                     return item.Data.ToString();
             }
             return "Not Found";

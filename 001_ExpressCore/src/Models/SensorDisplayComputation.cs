@@ -114,21 +114,20 @@ namespace Express_Core.Models
         /// </summary>
         public static string BuildExpression(long computationid, List<string> variables)
         {
-            var _SensorDisplayComputation = SensorDisplayComputation.Load<SensorDisplayComputation>(computationid);
-            var _expression = _SensorDisplayComputation.Expression;
+            var computation = SensorDisplayComputation.Load<SensorDisplayComputation>(computationid);
+            var expression = computation.Expression;
             for (int i = 0; i < variables.Count; i++)
             {
-                _expression = _expression.Replace("{" + i + "}", variables[i].ToString());
+                expression = expression.Replace("{" + i + "}", variables[i]);
             }
-            return _expression;
+            return expression;
         }
 
         public static string DoTheMaths(string expression)
         {
             // NCalc evaluates the text, and a malformed expression throws instead of returning a
             // value. "20*1.8+32" returns "68".
-            var _Expression = new NCalc.Expression(expression);
-            return _Expression.Evaluate().ToString();
+            return new NCalc.Expression(expression).Evaluate().ToString();
         }
         #endregion
     }
