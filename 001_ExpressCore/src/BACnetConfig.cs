@@ -134,8 +134,7 @@ namespace Express_Core
 
         public static string FindValue(string key)
         {
-            var data = Find(key);
-            return data.Value;
+            return Find(key).Value;
         }
 
 
@@ -201,8 +200,7 @@ namespace Express_Core
         #endregion
         public bool IsEnabled()
         {
-            var CD = BACnetConfig.Find("BACnet");
-            return CD.Value.ToBool();
+            return BACnetConfig.Find("BACnet").Value.ToBool();
         }
 
         #endregion

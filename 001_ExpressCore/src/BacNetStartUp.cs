@@ -43,7 +43,7 @@ namespace Express_Core
                 // When the Port setting is missing or empty, the server listens on 0xBAC0, which
                 // is 47808, the standard BACnet/IP UDP port. Any other value is converted with
                 // ToInt, so a non-empty Port setting always replaces the default.
-                int port = string.IsNullOrEmpty(BACnetConfig.FindValue("Port")) == true ? 0xBAC0 : BACnetConfig.FindValue("Port").ToInt();
+                int port = string.IsNullOrEmpty(BACnetConfig.FindValue("Port")) ? 0xBAC0 : BACnetConfig.FindValue("Port").ToInt();
                 // Starts our Client
                 bacnet_client = new BacnetClient(new BacnetIpUdpProtocolTransport(port, false, false, 1472, ""), 1000, 3);
 
@@ -109,7 +109,7 @@ namespace Express_Core
 
             if (object_id.type != BacnetObjectTypes.OBJECT_ANALOG_VALUE ||  //We only want to allow our Analog_Value objects to be written
                 object_id.instance !=0 ||
-                value.property.propertyIdentifier != 0x55)
+                value.property.propertyIdentifier != (uint)BacnetPropertyIds.PROP_PRESENT_VALUE)
             //we only handle present value property
             {
                 // Rejected writes return before taking the lock, so refusing a request never waits
@@ -168,23 +168,21 @@ namespace Express_Core
         /// </summary>
         static void handler_OnWhoIs(BacnetClient sender, BacnetAddress adr, int low_limit, int high_limit)
         {
-            {
-                // Example: with DeviceId 5 and limits 10 to 20, the method returns at the
-                // lower-bound check and sends nothing.
-                if (low_limit != -1)
-                    if (m_storage.DeviceId < (uint)low_limit)
-                    {
-                        return; //Our device is below the requested range, so we shouldn't respond here
-                    }
-                if (high_limit != -1)
-                    if (m_storage.DeviceId > (uint)high_limit)
-                    {
-                        return; //Our device is above the requested range, so we shouldn't respond here
-                    }
-                //Response
-                sender.Iam(m_storage.DeviceId, BacnetSegmentations.SEGMENTATION_BOTH);
-                //Makes sure that our network's BACnet Clients can see our device and it's values
-            }
+            // Example: with DeviceId 5 and limits 10 to 20, the method returns at the
+            // lower-bound check and sends nothing.
+            if (low_limit != -1)
+                if (m_storage.DeviceId < (uint)low_limit)
+                {
+                    return; //Our device is below the requested range, so we shouldn't respond here
+                }
+            if (high_limit != -1)
+                if (m_storage.DeviceId > (uint)high_limit)
+                {
+                    return; //Our device is above the requested range, so we shouldn't respond here
+                }
+            //Response
+            sender.Iam(m_storage.DeviceId, BacnetSegmentations.SEGMENTATION_BOTH);
+            //Makes sure that our network's BACnet Clients can see our device and it's values
         }
 
 
@@ -292,8 +290,7 @@ namespace Express_Core
         public static void BuildDeviceStorage()
         {
             #region Build Test Devices From Sensors
-            List<Express_Core.Models.Sensor> AllSensor = new List<Express_Core.Models.Sensor>();
-            AllSensor = Express_Core.Models.Sensor.LoadAll();
+            List<Express_Core.Models.Sensor> AllSensor = Express_Core.Models.Sensor.LoadAll();
             #endregion
             // NodeID sets the device instance number, and DeviceId must match it so that Who-Is
             // range checks use the same number. Convert.ToUInt32 throws if the configured value is
@@ -303,11 +300,10 @@ namespace Express_Core
 
             #region Device Configurations
             IList<BacnetValue> SensorInstanceList = new List<BacnetValue>();
-            // This local variable has the same name as the static field, but it refers to
-            // BACnetDevice. Inside this method, writes go to the shared storage through this
-            // reference.
-            DeviceStorage m_storage = BACnetDevice;
-            m_storage.DeviceId = Convert.ToUInt32(NodeIDInt);
+            // This local refers to BACnetDevice, the same object as the static m_storage. Inside
+            // this method, writes go to the shared storage through this reference.
+            DeviceStorage storage = BACnetDevice;
+            storage.DeviceId = Convert.ToUInt32(NodeIDInt);
 
             BacnetObjectId device_id;
             device_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_DEVICE, Convert.ToUInt32(NodeIDInt));
@@ -316,27 +312,27 @@ namespace Express_Core
             SensorInstanceList.Add(new BacnetValue(device_id));  
             // Every property here is written with the trailing true flag and array index 1. The
             // same pattern is used for all objects in this file.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true); //OBJECT_IDENTIFIER
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(DeviceNameString) }, true); //OBJECT_NAME
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true); //OBJECT_TYPE
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true); //SYSTEM_STATUS
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_NAME, 1, new BacnetValue[] { new BacnetValue("Sensor Cert" ) }, true); //VENDOR_NAME
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true); //OBJECT_IDENTIFIER
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(DeviceNameString) }, true); //OBJECT_NAME
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true); //OBJECT_TYPE
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true); //SYSTEM_STATUS
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_NAME, 1, new BacnetValue[] { new BacnetValue("Sensor Cert" ) }, true); //VENDOR_NAME
             // The vendor identifier is converted to UInt16 so that it is stored as an unsigned
             // value rather than an int.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt16(1131) ) }, true); //VENDOR_IDENTIFIER
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MODEL_NAME, 1, new BacnetValue[] { new BacnetValue("Express Core") }, true); //MODEL_NAME
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_FIRMWARE_REVISION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true); //FIRMWARE_REVISION
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APPLICATION_SOFTWARE_VERSION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true); //APPLICATION_SOFTWARE_VERSION
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_VERSION, 1, new BacnetValue[] { new BacnetValue(1) }, true); //PROTOCOL_VERSION
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt16(1131) ) }, true); //VENDOR_IDENTIFIER
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MODEL_NAME, 1, new BacnetValue[] { new BacnetValue("Express Core") }, true); //MODEL_NAME
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_FIRMWARE_REVISION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true); //FIRMWARE_REVISION
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APPLICATION_SOFTWARE_VERSION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true); //APPLICATION_SOFTWARE_VERSION
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_VERSION, 1, new BacnetValue[] { new BacnetValue(1) }, true); //PROTOCOL_VERSION
             // These two bit strings are written exactly as given. Changing a single character
             // changes which services or object types the device reports as supported.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_SERVICES_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000000000001011000000000010000000100000")) }, true); //PROTOCOL_SERVICES_SUPPORTED
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("101100001000000000000000000000000000000000000000000")) }, true); //PROTOCOL_OBJECT_TYPES_SUPPORTED
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MAX_APDU_LENGTH_ACCEPTED, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //MAX_APDU_LENGTH_ACCEPTED
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SEGMENTATION_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(1) }, true); //SEGMENTATION_SUPPORTED
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APDU_TIMEOUT, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //APDU_TIMEOUT
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_NUMBER_OF_APDU_RETRIES, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //NUMBER_OF_APDU_RETRIES
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_DEVICE_ADDRESS_BINDING, 1, new BacnetValue[] { new BacnetValue(1) }, true); //DEVICE_ADDRESS_BINDING
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_SERVICES_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000000000001011000000000010000000100000")) }, true); //PROTOCOL_SERVICES_SUPPORTED
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("101100001000000000000000000000000000000000000000000")) }, true); //PROTOCOL_OBJECT_TYPES_SUPPORTED
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MAX_APDU_LENGTH_ACCEPTED, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //MAX_APDU_LENGTH_ACCEPTED
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SEGMENTATION_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(1) }, true); //SEGMENTATION_SUPPORTED
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APDU_TIMEOUT, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //APDU_TIMEOUT
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_NUMBER_OF_APDU_RETRIES, 1, new BacnetValue[] { new BacnetValue(Convert.ToUInt64(1)) }, true); //NUMBER_OF_APDU_RETRIES
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_DEVICE_ADDRESS_BINDING, 1, new BacnetValue[] { new BacnetValue(1) }, true); //DEVICE_ADDRESS_BINDING
             #endregion
 
             #region Instance Defining
@@ -357,7 +353,7 @@ namespace Express_Core
             // 1 and 2 (battery, signal, temperature) and then 3, 4 and 5. The binary input for a
             // dry contact also takes a number from this counter, so the analog instance numbers
             // skip that number.
-            uint parseInt = 0;
+            uint instanceNumber = 0;
 
             #region DB implementation
 
@@ -372,8 +368,8 @@ namespace Express_Core
                 #region Create Battery And add it to Dict
                 // Battery is always the first object created for a sensor, and its instance number
                 // is taken before the counter is incremented.
-                sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, parseInt);
-                parseInt++;
+                sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, instanceNumber);
+                instanceNumber++;
        
                 // Other code looks up objects by these exact key strings, so the key text and the
                 // object name suffix must stay the same.
@@ -381,37 +377,37 @@ namespace Express_Core
                 #endregion
                 #region Write Battery Object
                 SensorInstanceList.Add(new BacnetValue(sensor_id));
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id) }, true); //OBJECT_IDENTIFIER
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString()+ ":Battery") }, true); //OBJECT_NAME
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue( BacnetObjectTypes.OBJECT_ANALOG_INPUT ) }, true); 
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName+" : Battery") }, true);
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id) }, true); //OBJECT_IDENTIFIER
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString()+ ":Battery") }, true); //OBJECT_NAME
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue( BacnetObjectTypes.OBJECT_ANALOG_INPUT ) }, true); 
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName+" : Battery") }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
                 // Battery and signal strength take their event state and their percent units from
                 // TestObj.
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-                m_storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                storage.WriteProperty(sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
                 #endregion
                 #region BACnet Signal Object
                 BacnetObjectId SS_id;
-                SS_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, parseInt);
-                parseInt++;
+                SS_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, instanceNumber);
+                instanceNumber++;
          
                 // Every sensor, whatever its application, gets a SignalStrength object right after
                 // its Battery object.
                 BacNetDeviceDict[s.SensorID].Add("SignalStrength", SS_id);
 
                 SensorInstanceList.Add(new BacnetValue(SS_id));
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(SS_id) }, true); //OBJECT_IDENTIFIER
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":SignalStrength") }, true); //OBJECT_NAME
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true); 
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":SignalStrength") }, true);
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-                m_storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(SS_id) }, true); //OBJECT_IDENTIFIER
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":SignalStrength") }, true); //OBJECT_NAME
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true); 
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":SignalStrength") }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                storage.WriteProperty(SS_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
                 #endregion
 
                 // Only temperature, dry contact and humidity sensors get a value object. Sensors
@@ -419,89 +415,89 @@ namespace Express_Core
                 switch (s.Application)
                 {
                     case BaseApplication.eSensorApplication.TEMPERATURE:
-                        BacnetObjectId sensor_id1;
-                        sensor_id1 = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, parseInt);
-                        parseInt++;
+                        BacnetObjectId temperature_id;
+                        temperature_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, instanceNumber);
+                        instanceNumber++;
         
                         // The Temperature key is unique within each sensor's own dictionary, so
                         // the same key can appear for many sensors.
-                        BacNetDeviceDict[s.SensorID].Add("Temperature", sensor_id1);
+                        BacNetDeviceDict[s.SensorID].Add("Temperature", temperature_id);
 
-                        SensorInstanceList.Add(new BacnetValue(sensor_id1));
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id1) }, true); //OBJECT_IDENTIFIER
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Temperature") }, true);
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                        SensorInstanceList.Add(new BacnetValue(temperature_id));
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(temperature_id) }, true); //OBJECT_IDENTIFIER
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Temperature") }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
                         // Temperature objects take their event state and Celsius units from
                         // ObjectFake, not from TestObj.
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_EVENT_STATE) }, true);
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-                        m_storage.WriteProperty(sensor_id1, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_UNITS) }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_EVENT_STATE) }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                        storage.WriteProperty(temperature_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_UNITS) }, true);
                         break;
                     case BaseApplication.eSensorApplication.DRY_CONTACT:
-                        BacnetObjectId sensor_id2;
+                        BacnetObjectId dryContact_id;
                         // A dry contact is exposed as a Binary Input, but its instance number
                         // still comes from the shared counter.
-                        sensor_id2 = new BacnetObjectId(BacnetObjectTypes.OBJECT_BINARY_INPUT, parseInt);
-                        parseInt++;
-                        BacNetDeviceDict[s.SensorID].Add("Dry_Contact", sensor_id2);
+                        dryContact_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_BINARY_INPUT, instanceNumber);
+                        instanceNumber++;
+                        BacNetDeviceDict[s.SensorID].Add("Dry_Contact", dryContact_id);
 
-                        SensorInstanceList.Add(new BacnetValue(sensor_id2));
+                        SensorInstanceList.Add(new BacnetValue(dryContact_id));
                         // TestBInput only supplies the present value, event state and polarity
                         // written below. The instance number and name given to it are never
                         // stored.
                         BinaryInput TestBInput = new BinaryInput(2003, "TestDry_Contact", "MyDryContact", false);
 
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id2) }, true); //OBJECT_IDENTIFIER
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Dry_Contact") }, true); //OBJECT_NAME
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_PRESENT_VALUE) }, true);
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Dry_Contact") }, true);
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_EVENT_STATE) }, true);
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(dryContact_id) }, true); //OBJECT_IDENTIFIER
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Dry_Contact") }, true); //OBJECT_NAME
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_PRESENT_VALUE) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Dry_Contact") }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_EVENT_STATE) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
                         // The binary object gets a polarity property instead of units.
-                        m_storage.WriteProperty(sensor_id2, BacnetPropertyIds.PROP_POLARITY, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_POLARITY) }, true);
+                        storage.WriteProperty(dryContact_id, BacnetPropertyIds.PROP_POLARITY, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestBInput.PROP_POLARITY) }, true);
                         break;
                     case BaseApplication.eSensorApplication.HUMIDITY:
-                        BacnetObjectId sensor_id3;
-                        sensor_id3 = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, parseInt);
-                        parseInt++;
+                        BacnetObjectId humidity_id;
+                        humidity_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, instanceNumber);
+                        instanceNumber++;
          
                         // A humidity sensor produces two objects: Humidity first, then
                         // Temperature. This uses two counter numbers.
-                        BacNetDeviceDict[s.SensorID].Add("Humidity", sensor_id3);
+                        BacNetDeviceDict[s.SensorID].Add("Humidity", humidity_id);
 
-                        SensorInstanceList.Add(new BacnetValue(sensor_id3));
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id3) }, true); //OBJECT_IDENTIFIER
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Humidity") }, true); //OBJECT_NAME
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Humidity") }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-                        m_storage.WriteProperty(sensor_id3, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
+                        SensorInstanceList.Add(new BacnetValue(humidity_id));
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(humidity_id) }, true); //OBJECT_IDENTIFIER
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Humidity") }, true); //OBJECT_NAME
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Humidity") }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_EVENT_STATE) }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                        storage.WriteProperty(humidity_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, TestObj.PROP_UNITS) }, true);
                         // The second object for a humidity sensor reuses the Temperature key and
                         // the Celsius settings of the temperature case.
-                        BacnetObjectId sensor_id4;
-                        sensor_id4 = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, parseInt);
-                        parseInt++;
+                        BacnetObjectId humidityTemperature_id;
+                        humidityTemperature_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, instanceNumber);
+                        instanceNumber++;
      
-                        BacNetDeviceDict[s.SensorID].Add("Temperature", sensor_id4);
+                        BacNetDeviceDict[s.SensorID].Add("Temperature", humidityTemperature_id);
 
-                        SensorInstanceList.Add(new BacnetValue(sensor_id4));
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(sensor_id4) }, true); //OBJECT_IDENTIFIER
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Temperature") }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_EVENT_STATE) }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-                        m_storage.WriteProperty(sensor_id4, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_UNITS) }, true);
+                        SensorInstanceList.Add(new BacnetValue(humidityTemperature_id));
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(humidityTemperature_id) }, true); //OBJECT_IDENTIFIER
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(s.SensorID.ToString() + ":Temperature") }, true); //OBJECT_NAME
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(0.0f) }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_DESCRIPTION, 1, new BacnetValue[] { new BacnetValue(s.SensorName + ":Temperature") }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(BacnetBitString.Parse("0000")) }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_EVENT_STATE) }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+                        storage.WriteProperty(humidityTemperature_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, ObjectFake.PROP_UNITS) }, true);
                         break;
                     default:
                         break;
@@ -510,7 +506,7 @@ namespace Express_Core
 
             // The object list is written only after the loop, so it contains the device and every
             // sensor object created above. If the loop throws, the device has no object list.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_LIST, 1, SensorInstanceList, true); //OBJECT_LIST
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_LIST, 1, SensorInstanceList, true); //OBJECT_LIST
             #endregion
         }
 
@@ -558,8 +554,8 @@ namespace Express_Core
         
             // A new DeviceStorage is created here, so the shared server storage and its dictionary
             // are never changed by this method.
-            DeviceStorage m_storage = new DeviceStorage();
-            m_storage.DeviceId = Convert.ToUInt32(sensor.SensorID);
+            DeviceStorage storage = new DeviceStorage();
+            storage.DeviceId = Convert.ToUInt32(sensor.SensorID);
             #endregion
 
             #region Device_Instance
@@ -567,26 +563,26 @@ namespace Express_Core
 
             // The device name is the sensor name and the model name is the sensor's application
             // name. Every object below uses a fixed instance number instead of the shared counter.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(sensor.SensorName) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_NAME, 1, new BacnetValue[] { new BacnetValue("Example Sensor Vendor") }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(1131) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MODEL_NAME, 1, new BacnetValue[] { new BacnetValue(sensor.Application.ToString()) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_FIRMWARE_REVISION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APPLICATION_SOFTWARE_VERSION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_VERSION, 1, new BacnetValue[] { new BacnetValue(1) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_SERVICES_SUPPORTED, 1, device_serv_sup, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, 1, device_obj_types, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(device_id) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(sensor.SensorName) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_DEVICE) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SYSTEM_STATUS, 1, new BacnetValue[] { new BacnetValue(BacnetDeviceStatus.OPERATIONAL) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_NAME, 1, new BacnetValue[] { new BacnetValue("Example Sensor Vendor") }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_VENDOR_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(1131) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MODEL_NAME, 1, new BacnetValue[] { new BacnetValue(sensor.Application.ToString()) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_FIRMWARE_REVISION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APPLICATION_SOFTWARE_VERSION, 1, new BacnetValue[] { new BacnetValue("1.0") }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_VERSION, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_SERVICES_SUPPORTED, 1, device_serv_sup, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, 1, device_obj_types, true);
             // The object list written for this device holds only the device's own identifier.
             // The sensor objects created below are not listed in it.
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_LIST, 1, sample_object_list, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MAX_APDU_LENGTH_ACCEPTED, 1, new BacnetValue[] { new BacnetValue(1) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SEGMENTATION_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(1) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APDU_TIMEOUT, 1, new BacnetValue[] { new BacnetValue(1) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_NUMBER_OF_APDU_RETRIES, 1, new BacnetValue[] { new BacnetValue(1) }, true);
-            m_storage.WriteProperty(device_id, BacnetPropertyIds.PROP_DEVICE_ADDRESS_BINDING, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_OBJECT_LIST, 1, sample_object_list, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_MAX_APDU_LENGTH_ACCEPTED, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_SEGMENTATION_SUPPORTED, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_APDU_TIMEOUT, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_NUMBER_OF_APDU_RETRIES, 1, new BacnetValue[] { new BacnetValue(1) }, true);
+            storage.WriteProperty(device_id, BacnetPropertyIds.PROP_DEVICE_ADDRESS_BINDING, 1, new BacnetValue[] { new BacnetValue(1) }, true);
 
             #endregion
 
@@ -595,106 +591,106 @@ namespace Express_Core
             // Instance numbers here are fixed: the binary input is 0, and the analog inputs are
             // battery 1, signal strength 2, state 3, temperature 4, humidity 5 and data 6.
             d_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_BINARY_INPUT, 0);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(d_sensor_id) }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("DryContact") }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(d_sensor_id) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("DryContact") }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_BINARY_INPUT) }, true);
             // The dry contact, temperature, humidity and data objects all take their present value
             // from the first data entry. If the message has no data entries, this line throws and
             // no device is returned.
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_NO_UNITS) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(d_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_NO_UNITS) }, true);
             #endregion
 
             #region Temperature
             BacnetObjectId t_sensor_id;
             t_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 4);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(t_sensor_id) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Temperature") }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_DEGREES_CELSIUS) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(t_sensor_id) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Temperature") }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(t_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_DEGREES_CELSIUS) }, true);
             #endregion 
 
             #region Humidity 
             BacnetObjectId h_sensor_id;
             h_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 5);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(h_sensor_id) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Humidity") }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_PERCENT) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(h_sensor_id) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Humidity") }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(h_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_PERCENT) }, true);
             #endregion
 
             #region Data
             BacnetObjectId v_sensor_id;
             v_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 6);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(v_sensor_id) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(v_sensor_id) }, true);
             // The data object is named from the first data entry's description but is always given
             // Celsius units.
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Description) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_DEGREES_CELSIUS) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Description) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Data[0].Data) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(v_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_DEGREES_CELSIUS) }, true);
             #endregion
 
             #region Battery_Level
             BacnetObjectId b_sensor_id;
             b_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 1);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(b_sensor_id) }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Battery") }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(b_sensor_id) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Battery") }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // The battery value is the message voltage, so its units are volts rather than the
             // percent used in BuildDeviceStorage.
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Voltage) }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_VOLTS) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.Voltage) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(b_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_VOLTS) }, true);
             #endregion 
 
             #region SS_level
             BacnetObjectId s_sensor_id;
             s_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 2);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(s_sensor_id) }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Signal Strength") }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(s_sensor_id) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("Signal Strength") }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // Signal strength is written as the percentage computed by the message, not as a raw
             // reading.
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.SignalStrengthPercent()) }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_PERCENT) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.SignalStrengthPercent()) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(s_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_PERCENT) }, true);
             #endregion 
 
             #region State
             BacnetObjectId st_sensor_id;
             st_sensor_id = new BacnetObjectId(BacnetObjectTypes.OBJECT_ANALOG_INPUT, 3);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(st_sensor_id) }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("State") }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_IDENTIFIER, 1, new BacnetValue[] { new BacnetValue(st_sensor_id) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_NAME, 1, new BacnetValue[] { new BacnetValue("State") }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OBJECT_TYPE, 1, new BacnetValue[] { new BacnetValue(BacnetObjectTypes.OBJECT_ANALOG_INPUT) }, true);
             // State is stored as an analog input with no units.
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.State) }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
-            m_storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_NO_UNITS) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_PRESENT_VALUE, 1, new BacnetValue[] { new BacnetValue(dataMessage.State) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_STATUS_FLAGS, 1, new BacnetValue[] { new BacnetValue(0) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_EVENT_STATE, 1, new BacnetValue[] { new BacnetValue(BacnetEventStates.EVENT_STATE_NORMAL) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_OUT_OF_SERVICE, 1, new BacnetValue[] { new BacnetValue(false) }, true);
+            storage.WriteProperty(st_sensor_id, BacnetPropertyIds.PROP_UNITS, 1, new BacnetValue[] { new BacnetValue(BacnetUnitsId.UNITS_NO_UNITS) }, true);
             #endregion
             // The returned storage is not attached to the running client. A caller must register
             // it to make it reachable on the network.
-            return m_storage;
+            return storage;
         }
     }
 }

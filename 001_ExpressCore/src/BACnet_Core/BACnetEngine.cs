@@ -20,7 +20,7 @@ namespace BACnet_Core
         /// <summary>
         /// Static state, so every instance of the plugin shares one device and one lookup table.
         /// </summary>
-        static DeviceObject BACnetDevice = null;
+        static DeviceObject BACnetDevice;
         /// <summary>
         /// Maps SensorID to a point key and then to its BACnet object. Sensors added after startup
         /// have no entry.
@@ -90,7 +90,7 @@ namespace BACnet_Core
         /// Only the newest message per sensor is applied from each batch. Older readings in the
         /// same batch are discarded, not replayed in order.
         /// </summary>
-        public void ProcessData(object obj, SensorMessagesEventArgs e)
+        public void ProcessData(object sender, SensorMessagesEventArgs e)
         {
             Dictionary<long, SensorMessage> smMessage = new Dictionary<long, SensorMessage>();
 
@@ -317,17 +317,17 @@ namespace BACnet_Core
                 switch (sensor.ApplicationID)
                 {
                     case (int)SensorApplications.DC_Voltage_1V:
-                        AnalogInput<float> accelInput = new AnalogInput<float>(index, $"{sensor.SensorID}:DC_Voltage_1V", sensor.SensorID+":Volts", 0, BacnetUnitsId.UNITS_VOLTS);
+                        AnalogInput<float> voltInput = new AnalogInput<float>(index, $"{sensor.SensorID}:DC_Voltage_1V", sensor.SensorID+":Volts", 0, BacnetUnitsId.UNITS_VOLTS);
                         // Thresholds for this application are scaled down by 1000 to give volts.
                         // For example, a MaximumThreshold of 1500 becomes a high limit of 1.5.
-                        accelInput.m_PROP_HIGH_LIMIT = (float)(sensor.MaximumThreshold / (double)1000);
-                        accelInput.m_PROP_LOW_LIMIT = (float)(sensor.MinimumThreshold / (double)1000);
-                        accelInput.m_PROP_DEADBAND = (float)(sensor.Hysteresis / (double)1000);
-                        accelInput.Enable_Reporting(true);
-                        accelInput.PROP_STATUS_FLAGS.SetBit((byte)BacnetStatusFlags.STATUS_FLAG_IN_ALARM, true);
+                        voltInput.m_PROP_HIGH_LIMIT = (float)(sensor.MaximumThreshold / (double)1000);
+                        voltInput.m_PROP_LOW_LIMIT = (float)(sensor.MinimumThreshold / (double)1000);
+                        voltInput.m_PROP_DEADBAND = (float)(sensor.Hysteresis / (double)1000);
+                        voltInput.Enable_Reporting(true);
+                        voltInput.PROP_STATUS_FLAGS.SetBit((byte)BacnetStatusFlags.STATUS_FLAG_IN_ALARM, true);
 
-                        BACnetDevice.AddBacnetObject(accelInput);
-                        BacNetDeviceDict[sensor.SensorID].Add("DC_Voltage_1V", accelInput);
+                        BACnetDevice.AddBacnetObject(voltInput);
+                        BacNetDeviceDict[sensor.SensorID].Add("DC_Voltage_1V", voltInput);
                         index++;
                         break;
                     case (int)SensorApplications.Temperature:

@@ -44,7 +44,7 @@ namespace Express_Core.Models
             SensorID = mineMessage.SensorID;
             ApplicationID = mineMessage.ProfileID;
             MessageDate = mineMessage.MessageDate;
-            State = (int)mineMessage.State;
+            State = mineMessage.State;
             InsertDate = DateTime.UtcNow;
             SignalStrength = mineMessage.SignalStrength;
             Voltage = mineMessage.Voltage;
@@ -269,8 +269,7 @@ namespace Express_Core.Models
         {
             if (data.Count > 0)
             {
-                var json = JsonConvert.SerializeObject(data);
-                return json;
+                return JsonConvert.SerializeObject(data);
             }
             else
             {
@@ -279,8 +278,7 @@ namespace Express_Core.Models
         }
         public static List<Monnit.Datum> JsonDeStringify(string json)
         {
-            var data = JsonConvert.DeserializeObject<List<Monnit.Datum>>(json);
-            return data;
+            return JsonConvert.DeserializeObject<List<Monnit.Datum>>(json);
         }
         public static List<TranslationDatum> JsonDeStringifyTranslationDatum(string json)
         {
@@ -288,8 +286,7 @@ namespace Express_Core.Models
             // JSON.
             json = json.Replace("\"\"", "\"");
 
-            var data = JsonConvert.DeserializeObject<List<TranslationDatum>>(json);
-            return data;
+            return JsonConvert.DeserializeObject<List<TranslationDatum>>(json);
         }
         /// <summary>
         /// Builds CalculatedData: boolean readings are translated through the sensor display, then
@@ -302,7 +299,6 @@ namespace Express_Core.Models
             SensorDisplay curSensorDisplay = SensorDisplay.Load(curSensor.SensorDisplayID);
             List<SensorDisplayComputation> calculations = SensorDisplayComputation.LoadBySensorDisplayID(curSensorDisplay.SensorDisplayID);
             List<Monnit.Datum> decodedData = new List<Monnit.Datum>();
-            bool hasTranslation = curSensorDisplay.TranslationValue != "" ? true : false;
 
             List<string> valueToProcess = new List<string>();
             int i = 0;
@@ -338,9 +334,7 @@ namespace Express_Core.Models
                 decodedData.Add(newItem);
             }
 
-            string json = DataMessage.JsonStringify(decodedData);
-
-            return json;
+            return DataMessage.JsonStringify(decodedData);
         }
         /// <summary>
         /// Fills the display template. "{i}" takes raw Data item i, and "}i{" takes calculated item
@@ -381,8 +375,8 @@ namespace Express_Core.Models
                     {
                         // Numeric calculated values are shown rounded to 3 decimals; non-numeric
                         // ones are inserted unchanged.
-                        var roundedTestValue = Math.Round(doubleValue, 3);
-                        output = output.Replace("}" + i.ToString() + "{", roundedTestValue.ToString());
+                        var roundedValue = Math.Round(doubleValue, 3);
+                        output = output.Replace("}" + i.ToString() + "{", roundedValue.ToString());
 
 
                     }

@@ -4,5 +4,5 @@ namespace Microsoft.CodeAnalysis
     /// Sealed marker attribute with no members, kept internal so it is not exposed outside this
     /// assembly.
     /// </summary>
-    internal sealed class EmbeddedAttribute : global::System.Attribute { }
+    internal sealed class EmbeddedAttribute : System.Attribute { }
 }
